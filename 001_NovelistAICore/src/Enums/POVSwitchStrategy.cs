@@ -1,0 +1,12 @@
+/*
+ * Point-of-view switching strategies; the zero default value is None.
+ */
+namespace NovelistAI.Core.Enums;
+
+public enum POVSwitchStrategy
+{
+    None,
+    ByChapter,
+    ByScene,
+    Free
+}
