@@ -69,7 +69,7 @@ public static class EnumDisplay
     {
         { ChapterStatus.Draft, "草稿" }, { ChapterStatus.Generating, "生成中" },
         { ChapterStatus.Completed, "已完成" }, { ChapterStatus.NeedsRevision, "待修改" },
-        { ChapterStatus.Locked, "已锁定" }
+        { ChapterStatus.Locked, "已锁定" }, { ChapterStatus.Writing, "写作中" }
     };
 
     public static readonly Dictionary<AIEngineType, string> AIEngineTypeNames = new()
@@ -85,7 +85,8 @@ public static class EnumDisplay
     {
         { CharacterRole.Protagonist, "主角" }, { CharacterRole.Deuteragonist, "次要主角" },
         { CharacterRole.Antagonist, "反派" }, { CharacterRole.Supporting, "配角" },
-        { CharacterRole.Minor, "次要角色" }, { CharacterRole.Background, "背景角色" }
+        { CharacterRole.Minor, "次要角色" }, { CharacterRole.Background, "背景角色" },
+        { CharacterRole.Mentor, "导师" }
     };
 
     /// <summary>
@@ -267,7 +268,8 @@ public static class EnumDisplay
     {
         { EmotionCurve.Ascending, "上升" }, { EmotionCurve.Descending, "下降" },
         { EmotionCurve.VShape, "V型" }, { EmotionCurve.InvertedV, "倒V型" },
-        { EmotionCurve.WShape, "W型" }, { EmotionCurve.Wave, "波浪" }
+        { EmotionCurve.WShape, "W型" }, { EmotionCurve.Wave, "波浪" },
+        { EmotionCurve.Flat, "平稳" }, { EmotionCurve.Custom, "自定义" }
     };
 
     public static readonly Dictionary<EmotionIntensity, string> EmotionIntensityNames = new()

@@ -53,9 +53,9 @@ public static class StylePromptBuilder
         // ──────── 叙事风格 ────────
         sb.AppendLine("【叙事风格】");
         sb.AppendLine($"- 叙事视角：{GetPOV(style.Narrative.POV)}");
-        // The switch line appears only when the strategy is not NoSwitch, so GetPOVSwitch's
+        // The switch line appears only when the strategy is not None, so GetPOVSwitch's
         // fallback text is reached here only for values outside its three named cases.
-        if (style.Narrative.POVSwitch != POVSwitchStrategy.NoSwitch)
+        if (style.Narrative.POVSwitch != POVSwitchStrategy.None)
             sb.AppendLine($"- 视角切换：{GetPOVSwitch(style.Narrative.POVSwitch)}");
         sb.AppendLine($"- 叙事时间线：{GetTimeline(style.Narrative.Timeline)}");
         sb.AppendLine($"- 叙事节奏：{GetPacing(style.Narrative.Pacing)}");
@@ -178,11 +178,11 @@ public static class StylePromptBuilder
 
     private static string GetTextRatio(TextRatio v) => v switch
     {
-        TextRatio.AllVernacular => "纯白话",
-        TextRatio.MostlyVernacular => "偏白话",
-        TextRatio.BalancedBlend => "文白各半",
+        TextRatio.PureColloquial => "纯白话",
+        TextRatio.MostlyColloquial => "偏白话",
+        TextRatio.Balanced => "文白各半",
         TextRatio.MostlyClassical => "偏文言",
-        TextRatio.AllClassical => "纯文言",
+        TextRatio.PureClassical => "纯文言",
         _ => "文白各半"
     };
 
@@ -193,23 +193,23 @@ public static class StylePromptBuilder
     /// </summary>
     private static string GetVocabDifficulty(VocabularyDifficulty v) => v switch
     {
-        VocabularyDifficulty.Simple => "通俗易懂",
-        VocabularyDifficulty.Standard => "适中",
+        VocabularyDifficulty.Accessible => "通俗易懂",
+        VocabularyDifficulty.Moderate => "适中",
         VocabularyDifficulty.Advanced => "略有深度",
-        VocabularyDifficulty.Rare => "生僻考究",
+        VocabularyDifficulty.Erudite => "生僻考究",
         _ => "适中"
     };
 
     /// <summary>
-    /// VeryLow through High map to four phrases running from 极简 to 华丽. Any other value falls back
-    /// to 适中, the same text Low produces.
+    /// Minimal through Ornate map to four phrases running from 极简 to 华丽. Any other value falls back
+    /// to 适中, the same text Moderate produces.
     /// </summary>
     private static string GetRhetoricDensity(RhetoricDensity v) => v switch
     {
-        RhetoricDensity.VeryLow => "极简（少修辞）",
-        RhetoricDensity.Low => "适中",
-        RhetoricDensity.Medium => "丰富",
-        RhetoricDensity.High => "华丽（高密度修辞）",
+        RhetoricDensity.Minimal => "极简（少修辞）",
+        RhetoricDensity.Moderate => "适中",
+        RhetoricDensity.Rich => "丰富",
+        RhetoricDensity.Ornate => "华丽（高密度修辞）",
         _ => "适中"
     };
 
@@ -221,14 +221,14 @@ public static class StylePromptBuilder
     {
         NarrativePOV.FirstPerson => "第一人称",
         NarrativePOV.SecondPerson => "第二人称",
-        NarrativePOV.ThirdPersonLimited => "第三人称限知视角",
-        NarrativePOV.ThirdPersonOmniscient => "第三人称全知视角",
+        NarrativePOV.ThirdLimited => "第三人称限知视角",
+        NarrativePOV.ThirdOmniscient => "第三人称全知视角",
         NarrativePOV.MultiPOV => "多视角切换",
         _ => "第三人称限知视角"
     };
 
     /// <summary>
-    /// Only reached when Build has already excluded NoSwitch, so in practice the 不切换 arm serves
+    /// Only reached when Build has already excluded None, so in practice the 不切换 arm serves
     /// unnamed values.
     /// </summary>
     private static string GetPOVSwitch(POVSwitchStrategy v) => v switch
@@ -241,11 +241,11 @@ public static class StylePromptBuilder
 
     private static string GetTimeline(NarrativeTimeline v) => v switch
     {
-        NarrativeTimeline.Linear => "顺叙",
-        NarrativeTimeline.NonLinearFlashback => "倒叙",
-        NarrativeTimeline.Intercut => "插叙",
-        NarrativeTimeline.MultiParallel => "多线并行",
-        NarrativeTimeline.NonLinear => "非线性",
+        NarrativeTimeline.Chronological => "顺叙",
+        NarrativeTimeline.ReverseChronological => "倒叙",
+        NarrativeTimeline.Flashback => "插叙",
+        NarrativeTimeline.MultiThread => "多线并行",
+        NarrativeTimeline.Nonlinear => "非线性",
         _ => "顺叙"
     };
 
@@ -254,7 +254,7 @@ public static class StylePromptBuilder
         NarrativePacing.Fast => "紧凑快节奏",
         NarrativePacing.Balanced => "张弛有度",
         NarrativePacing.Slow => "舒缓慢节奏",
-        NarrativePacing.Dynamic => "变奏丰富",
+        NarrativePacing.Variable => "变奏丰富",
         _ => "张弛有度"
     };
 
@@ -262,7 +262,7 @@ public static class StylePromptBuilder
     {
         InfoRevealStrategy.Gradual => "逐步揭示",
         InfoRevealStrategy.AllAtOnce => "一次性揭露",
-        InfoRevealStrategy.DelayedReveal => "悬念延迟",
+        InfoRevealStrategy.DelayedSuspense => "悬念延迟",
         InfoRevealStrategy.MultipleTwists => "多次反转",
         _ => "逐步揭示"
     };
@@ -273,9 +273,9 @@ public static class StylePromptBuilder
     /// </summary>
     private static string GetSuspense(SuspenseStrategy v) => v switch
     {
-        SuspenseStrategy.DelayReveal => "章末设疑",
+        SuspenseStrategy.ChapterEnd => "章末设疑",
         SuspenseStrategy.CrossChapter => "跨章悬念",
-        SuspenseStrategy.MultiLayered => "多重悬念",
+        SuspenseStrategy.Multiple => "多重悬念",
         SuspenseStrategy.None => "不设悬念",
         _ => "章末设疑"
     };
@@ -285,7 +285,7 @@ public static class StylePromptBuilder
         NarratorIntervention.None => "完全不介入",
         NarratorIntervention.Occasional => "偶尔点评",
         NarratorIntervention.Frequent => "频繁介入",
-        NarratorIntervention.Narrator => "叙述者即角色",
+        NarratorIntervention.NarratorAsCharacter => "叙述者即角色",
         _ => "完全不介入"
     };
 
@@ -294,7 +294,7 @@ public static class StylePromptBuilder
         DescriptionDepth.Minimal => "极简白描",
         DescriptionDepth.Moderate => "适度描写",
         DescriptionDepth.Rich => "丰富细腻",
-        DescriptionDepth.Elaborate => "极尽铺陈",
+        DescriptionDepth.Lavish => "极尽铺陈",
         _ => "适度描写"
     };
 
@@ -306,15 +306,15 @@ public static class StylePromptBuilder
     {
         PsychologicalDepth.Minimal => "极少",
         PsychologicalDepth.Moderate => "适度",
-        PsychologicalDepth.Heavy => "大量",
+        PsychologicalDepth.Extensive => "大量",
         PsychologicalDepth.StreamOfConsciousness => "意识流",
         _ => "适度"
     };
 
     private static string GetActionDesc(ActionDescription v) => v switch
     {
-        ActionDescription.Abstract => "简洁概括",
-        ActionDescription.Balanced => "适度展开",
+        ActionDescription.Brief => "简洁概括",
+        ActionDescription.Moderate => "适度展开",
         ActionDescription.Detailed => "招式详尽",
         ActionDescription.Cinematic => "电影化分镜",
         _ => "适度展开"
@@ -322,8 +322,8 @@ public static class StylePromptBuilder
 
     private static string GetAppearanceDesc(AppearanceDescription v) => v switch
     {
-        AppearanceDescription.Brief => "一笔带过",
-        AppearanceDescription.KeyTrait => "抓特征",
+        AppearanceDescription.Passing => "一笔带过",
+        AppearanceDescription.FeatureFocus => "抓特征",
         AppearanceDescription.Detailed => "详细刻画",
         AppearanceDescription.Recurring => "反复提及",
         _ => "抓特征"
@@ -331,10 +331,10 @@ public static class StylePromptBuilder
 
     private static string GetSceneTransition(SceneTransition v) => v switch
     {
-        SceneTransition.Hard => "硬切",
-        SceneTransition.Soft => "软过渡",
+        SceneTransition.HardCut => "硬切",
+        SceneTransition.SoftTransition => "软过渡",
         SceneTransition.Montage => "蒙太奇",
-        SceneTransition.FlowOfConsciousness => "意识流衔接",
+        SceneTransition.Stream => "意识流衔接",
         _ => "软过渡"
     };
 
@@ -381,9 +381,9 @@ public static class StylePromptBuilder
     private static string GetSentenceRhythm(SentenceRhythm v) => v switch
     {
         SentenceRhythm.AllShort => "全短句",
-        SentenceRhythm.MostageShort => "短为主",
+        SentenceRhythm.ShortDominant => "短为主",
         SentenceRhythm.Mixed => "长短交错",
-        SentenceRhythm.MostageLong => "长为主",
+        SentenceRhythm.LongDominant => "长为主",
         SentenceRhythm.AllLong => "全长句",
         _ => "长短交错"
     };
@@ -405,7 +405,7 @@ public static class StylePromptBuilder
     private static string GetPunctuation(PunctuationStyle v) => v switch
     {
         PunctuationStyle.Standard => "标准",
-        PunctuationStyle.Simple => "简洁",
+        PunctuationStyle.Concise => "简洁",
         PunctuationStyle.Rich => "丰富（破折号/省略号多）",
         PunctuationStyle.Minimalist => "极简",
         _ => "标准"
@@ -419,18 +419,18 @@ public static class StylePromptBuilder
     {
         EmotionCurve.Ascending => "上升（越来越好）",
         EmotionCurve.Descending => "下降（越来越悲）",
-        EmotionCurve.VShaped => "V形（先抑后扬）",
+        EmotionCurve.VShape => "V形（先抑后扬）",
         EmotionCurve.InvertedV => "倒V（先扬后抑）",
-        EmotionCurve.WShaped => "W形（多次起伏）",
+        EmotionCurve.WShape => "W形（多次起伏）",
         EmotionCurve.Wave => "波浪式",
         _ => "V形（先抑后扬）"
     };
 
     private static string GetEmotionIntensity(EmotionIntensity v) => v switch
     {
-        EmotionIntensity.Subtle => "克制内敛",
+        EmotionIntensity.Restrained => "克制内敛",
         EmotionIntensity.Moderate => "适度",
-        EmotionIntensity.Strong => "强烈",
+        EmotionIntensity.Intense => "强烈",
         EmotionIntensity.Extreme => "极致浓烈",
         _ => "适度"
     };
@@ -439,7 +439,7 @@ public static class StylePromptBuilder
     {
         EmotionPace.Gradual => "渐变",
         EmotionPace.Sudden => "突变",
-        EmotionPace.Step => "阶梯式",
+        EmotionPace.Stepped => "阶梯式",
         EmotionPace.Irregular => "不规则",
         _ => "渐变"
     };
@@ -449,10 +449,10 @@ public static class StylePromptBuilder
     /// </summary>
     private static string GetAgeRating(AgeRating v) => v switch
     {
-        AgeRating.All => "全年龄",
-        AgeRating.K12 => "12+",
-        AgeRating.K16 => "16+",
-        AgeRating.K18 => "18+",
+        AgeRating.AllAges => "全年龄",
+        AgeRating.Plus12 => "12+",
+        AgeRating.Plus16 => "16+",
+        AgeRating.Plus18 => "18+",
         _ => "全年龄"
     };
 
@@ -465,17 +465,17 @@ public static class StylePromptBuilder
         ViolenceLevel.None => "无",
         ViolenceLevel.Mild => "轻微",
         ViolenceLevel.Moderate => "适度",
-        ViolenceLevel.Intense => "较重",
-        ViolenceLevel.Realistic => "真实残酷",
+        ViolenceLevel.Heavy => "较重",
+        ViolenceLevel.Graphic => "真实残酷",
         _ => "轻微"
     };
 
     private static string GetRomance(RomanceLevel v) => v switch
     {
         RomanceLevel.None => "无",
-        RomanceLevel.Hint => "暗线",
+        RomanceLevel.Subtle => "暗线",
         RomanceLevel.Moderate => "适度",
-        RomanceLevel.Substantial => "较多",
+        RomanceLevel.Frequent => "较多",
         RomanceLevel.Explicit => "露骨",
         _ => "无"
     };

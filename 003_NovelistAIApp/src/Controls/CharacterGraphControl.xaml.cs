@@ -360,7 +360,7 @@ public partial class CharacterGraphControl : UserControl
                 var nodeRadius = character.Role switch
                 {
                     CharacterRole.Protagonist => 40,
-                    CharacterRole.Major => 32,
+                    CharacterRole.Deuteragonist => 32,
                     CharacterRole.Antagonist => 32,
                     CharacterRole.Supporting => 26,
                     _ => 20
@@ -392,7 +392,7 @@ public partial class CharacterGraphControl : UserControl
                 {
                     // 主角/主要角色/反派静态光环
                     var role = character.Role;
-                    if (role == CharacterRole.Protagonist || role == CharacterRole.Major || role == CharacterRole.Antagonist)
+                    if (role == CharacterRole.Protagonist || role == CharacterRole.Deuteragonist || role == CharacterRole.Antagonist)
                     {
                         // Unselected protagonist, major and antagonist nodes get a softer filled
                         // halo 12 pixels wider than the node instead of the glow ring.
@@ -458,7 +458,7 @@ public partial class CharacterGraphControl : UserControl
                 var nameText = new TextBlock
                 {
                     Text = character.Name,
-                    FontSize = character.Role is CharacterRole.Protagonist or CharacterRole.Major ? 12 : 10,
+                    FontSize = character.Role is CharacterRole.Protagonist or CharacterRole.Deuteragonist ? 12 : 10,
                     FontWeight = character.Role == CharacterRole.Protagonist ||
                                  character.Role == CharacterRole.Antagonist ||
                                  isSelected ? FontWeights.Bold : FontWeights.Medium,
@@ -553,7 +553,7 @@ public partial class CharacterGraphControl : UserControl
         // 其余角色按角色类型分层环形分布
         var roleGroups = new[]
         {
-            others.Where(c => c.Role is CharacterRole.Protagonist or CharacterRole.Major or CharacterRole.Antagonist).ToList(),
+            others.Where(c => c.Role is CharacterRole.Protagonist or CharacterRole.Deuteragonist or CharacterRole.Antagonist).ToList(),
             others.Where(c => c.Role == CharacterRole.Supporting).ToList(),
             others.Where(c => c.Role is CharacterRole.Minor or CharacterRole.Background).ToList()
         };
@@ -730,18 +730,18 @@ public partial class CharacterGraphControl : UserControl
     }
 
     /// <summary>
-    /// Returns a new brush on each call; Mentor and Servant share a colour, and any other type gets
+    /// Returns a new brush on each call; Mentor and Master share a colour, and any other type gets
     /// the grey default.
     /// </summary>
     private static System.Windows.Media.Brush GetRelationshipBrush(RelationshipType type) => type switch
     {
         RelationshipType.Family => new SolidColorBrush(Color.FromRgb(255, 107, 107)),
-        RelationshipType.Romantic => new SolidColorBrush(Color.FromRgb(255, 77, 157)),
-        RelationshipType.Friend => new SolidColorBrush(Color.FromRgb(0, 212, 170)),
-        RelationshipType.Rival => new SolidColorBrush(Color.FromRgb(255, 165, 0)),
+        RelationshipType.Love => new SolidColorBrush(Color.FromRgb(255, 77, 157)),
+        RelationshipType.Friendship => new SolidColorBrush(Color.FromRgb(0, 212, 170)),
+        RelationshipType.Rivalry => new SolidColorBrush(Color.FromRgb(255, 165, 0)),
         RelationshipType.Mentor => new SolidColorBrush(Color.FromRgb(124, 92, 252)),
-        RelationshipType.Servant => new SolidColorBrush(Color.FromRgb(124, 92, 252)),
-        RelationshipType.Colleague => new SolidColorBrush(Color.FromRgb(0, 191, 255)),
+        RelationshipType.Master => new SolidColorBrush(Color.FromRgb(124, 92, 252)),
+        RelationshipType.Ally => new SolidColorBrush(Color.FromRgb(0, 191, 255)),
         RelationshipType.Enemy => new SolidColorBrush(Color.FromRgb(255, 92, 92)),
         _ => new SolidColorBrush(Color.FromRgb(160, 160, 184))
     };
@@ -753,12 +753,12 @@ public partial class CharacterGraphControl : UserControl
     private static string GetRelationshipLabel(RelationshipType type, string? desc) => type switch
     {
         RelationshipType.Family => "亲属",
-        RelationshipType.Romantic => "恋人",
-        RelationshipType.Friend => "朋友",
-        RelationshipType.Rival => "对手",
+        RelationshipType.Love => "恋人",
+        RelationshipType.Friendship => "朋友",
+        RelationshipType.Rivalry => "对手",
         RelationshipType.Mentor => "师徒",
-        RelationshipType.Servant => "主仆",
-        RelationshipType.Colleague => "盟友",
+        RelationshipType.Master => "主仆",
+        RelationshipType.Ally => "盟友",
         RelationshipType.Enemy => "敌人",
         _ => ""
     } + (!string.IsNullOrEmpty(desc) ? $"·{desc}" : "");
@@ -769,7 +769,7 @@ public partial class CharacterGraphControl : UserControl
     private static string GetRoleLabel(CharacterRole role) => role switch
     {
         CharacterRole.Protagonist => "主角",
-        CharacterRole.Major => "重要角色",
+        CharacterRole.Deuteragonist => "重要角色",
         CharacterRole.Antagonist => "反派",
         CharacterRole.Supporting => "配角",
         CharacterRole.Minor => "次要",

@@ -100,8 +100,8 @@ namespace NovelistAI.App.Services
             // 确定需要生成的角色数量
             var charCount = project.Length switch
             {
-                NovelLength.Short => 5, NovelLength.MediumShort => 8,
-                NovelLength.Long => 12, NovelLength.VeryLong => 16,
+                NovelLength.Short => 5, NovelLength.Medium => 8,
+                NovelLength.Long => 12, NovelLength.ExtraLong => 16,
                 _ => 8
             };
 
@@ -1333,9 +1333,9 @@ JSON格式：{{""score"": 0-100, ""passed"": true/false, ""issues"": [""问题1"
             var targetCount = project.Length switch
             {
                 NovelLength.Short => 5,
-                NovelLength.MediumShort => 8,
+                NovelLength.Medium => 8,
                 NovelLength.Long => 12,
-                NovelLength.VeryLong => 16,
+                NovelLength.ExtraLong => 16,
                 _ => 8
             };
 
@@ -1874,8 +1874,8 @@ JSON格式：{{""score"": 0-100, ""passed"": true/false, ""issues"": [""问题1"
             {
                 NovelGenre.Romance => "言情", NovelGenre.Fantasy => "奇幻", NovelGenre.SciFi => "科幻",
                 NovelGenre.Mystery => "悬疑", NovelGenre.Urban => "都市", NovelGenre.Historical => "历史",
-                NovelGenre.WuxiaXianxia => "武侠", NovelGenre.Horror => "恐怖", NovelGenre.LightNovel => "轻小说",
-                NovelGenre.Transmigration => "穿越", _ => "其他"
+                NovelGenre.Wuxia => "武侠", NovelGenre.Horror => "恐怖", NovelGenre.LightNovel => "轻小说",
+                NovelGenre.Isekai => "穿越", _ => "其他"
             };
 
             // The template shows the exact keys and enum names ParseCharacterJsonStrict expects;
@@ -1937,8 +1937,8 @@ JSON格式：{{""score"": 0-100, ""passed"": true/false, ""issues"": [""问题1"
             {
                 NovelGenre.Romance => "言情", NovelGenre.Fantasy => "奇幻", NovelGenre.SciFi => "科幻",
                 NovelGenre.Mystery => "悬疑", NovelGenre.Urban => "都市", NovelGenre.Historical => "历史",
-                NovelGenre.WuxiaXianxia => "武侠", NovelGenre.Horror => "恐怖", NovelGenre.LightNovel => "轻小说",
-                NovelGenre.Transmigration => "穿越", _ => "其他"
+                NovelGenre.Wuxia => "武侠", NovelGenre.Horror => "恐怖", NovelGenre.LightNovel => "轻小说",
+                NovelGenre.Isekai => "穿越", _ => "其他"
             };
 
             // Built by concatenation instead of interpolation, so single braces in the template

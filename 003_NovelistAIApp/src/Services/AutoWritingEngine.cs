@@ -1,7 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using NovelistAI.AI.Management;
-using NovelistAI.AI.Providers;
 using NovelistAI.Core;
 using NovelistAI.Core.Enums;
 using NovelistAI.Core.Models;
@@ -752,7 +751,7 @@ public class AutoWritingEngine : IAutoWritingEngine
         sb.AppendLine("15) 中心思想句压轴：如果结尾出现点题句（如'他不是不知道，他只是不肯先开口''原来有些路只能一个人走'），必须替换为未完成的动作、被打断的对白、或具体物件特写，让情绪悬在那里不点破。");
         sb.AppendLine("16) 细节功能性过强：如果发现全章所有细节都为伏笔或主线服务（每个细节都有功能），必须在报告里标记，并建议在某处增加 1 个无功能的私人化记忆质块（如鞋底粘的泥、被磨圆的硬币、一口没吃完的东西）。补丁形式：在某个过渡段插入一句无功能细节描写。");
         sb.AppendLine();
-        if (project.HumanizationLevel != HumanizationLevel.Off)
+        if (project.HumanizationLevel != HumanizationLevel.None)
         {
             var levelName = project.HumanizationLevel switch
             {
@@ -851,7 +850,7 @@ public class AutoWritingEngine : IAutoWritingEngine
         // 找到覆盖此章节的情节节点（Event或Scene）
         var allNodes = await plotSvc.GetProjectPlotNodesAsync(projectId);
         var matchingNodes = allNodes
-            .Where(n => (n.Type == PlotNodeType.Event || n.Type == PlotNodeType.Scene))
+            .Where(n => (n.Type == PlotNodeType.Chapter || n.Type == PlotNodeType.Scene))
             .Where(n => n.StartChapter <= chapterOrder && n.EndChapter >= chapterOrder)
             .OrderBy(n => n.Order)
             .ToList();
@@ -911,7 +910,7 @@ public class AutoWritingEngine : IAutoWritingEngine
         var centralThemePatterns = new[] { "他不是不知道", "他只是不肯", "原来有些路", "不是A，而是", "不是……而是" };
         var themeHits = centralThemePatterns.Where(p => content.Contains(p, StringComparison.Ordinal)).Take(2).ToList();
         if (themeHits.Count > 0) issues.Add("疑似中心思想句压轴收尾：" + string.Join("、", themeHits) + "。建议改为未完成的动作或物件特写。");
-        return issues.Count == 0 ? (humanizationLevel != HumanizationLevel.Off ? $"本地规则未发现明显AI痕迹（人类模式{humanizationLevel}：故意不完美视为正常）；已保留原正文。" : "本地规则未发现明显AI痕迹；已保留原正文。") : string.Join("；", issues);
+        return issues.Count == 0 ? (humanizationLevel != HumanizationLevel.None ? $"本地规则未发现明显AI痕迹（人类模式{humanizationLevel}：故意不完美视为正常）；已保留原正文。" : "本地规则未发现明显AI痕迹；已保留原正文。") : string.Join("；", issues);
     }
 
     private static string CompactReviewReport(string report)
@@ -1212,7 +1211,7 @@ public class AutoWritingEngine : IAutoWritingEngine
         sb.AppendLine("- 禁止中心思想句压轴收尾。结尾绝对不要出现点题句（如'他不是不知道，他只是不肯先开口''原来有些路只能一个人走'）。结尾应该是未完成的动作、被打断的对白、一个具体物件的特写、或者人物做了一个没解释原因的决定，让情绪悬在那里，不要替读者总结中心思想。");
         sb.AppendLine("- 细节的功能性必须低于真实性。不要让每个细节都为情感主线或伏笔服务（如'许姗写过字'当伏笔、'夹层日记'当钩子，全都为主线服务）。全章至少要有 2 处无功能、私人化的记忆质块（如一口没吃的鸡蛋羹、卷边的作业本、被磨圆的硬币、鞋底粘的泥），这些细节不推动情节、不埋伏笔、不点题，只让人物有重量。当'细节为立意服务'的密度压倒'细节为真实服务'时，就是 AI 的领地。");
         sb.AppendLine("- 抒情高潮段要特别克制。AI 味最难压住的地方是情绪最浓的段落——写到亲情、离别、和解时，最容易手痒写金句、写对仗、写点题句。这些段落必须用具体动作和不完美对白承载，不要用修辞升华。越想抒情的地方，越要写具体物件和身体感受。");
-        if (project.HumanizationLevel != HumanizationLevel.Off)
+        if (project.HumanizationLevel != HumanizationLevel.None)
         {
             var level = project.HumanizationLevel;
             var density = level switch

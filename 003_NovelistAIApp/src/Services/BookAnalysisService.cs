@@ -1281,38 +1281,38 @@ public class BookAnalysisService : IBookAnalysisService
             style.RhetoricPreference = analysis.RhetoricDevices;
         }
 
-        // A TextRatio the model never supplied stays 0 and maps to TextFocused. 0.25 gives
-        // Balanced, and 0.4 or more gives DialogueFocused.
+        // A TextRatio the model never supplied stays 0 and maps to PureColloquial. 0.25 gives
+        // Balanced, and 0.4 or more gives MostlyClassical.
         style.TextRatio = analysis.TextRatio switch
         {
-            < 0.2 => TextRatio.TextFocused,
+            < 0.2 => TextRatio.PureColloquial,
             < 0.4 => TextRatio.Balanced,
-            _ => TextRatio.DialogueFocused
+            _ => TextRatio.MostlyClassical
         };
 
         // The richness score is expected on a small integer scale. 5 falls through "< 5" and maps
-        // to College, while 7 or more maps to Literary.
+        // to Advanced, while 7 or more maps to Erudite.
         style.VocabularyDifficulty = analysis.VocabularyRichness switch
         {
-            < 3 => VocabularyDifficulty.Primary,
-            < 5 => VocabularyDifficulty.Middle,
-            < 7 => VocabularyDifficulty.College,
-            _ => VocabularyDifficulty.Literary
+            < 3 => VocabularyDifficulty.Accessible,
+            < 5 => VocabularyDifficulty.Moderate,
+            < 7 => VocabularyDifficulty.Advanced,
+            _ => VocabularyDifficulty.Erudite
         };
 
-        // Based on how many devices were listed. 4 devices give Medium, and none gives Minimal.
+        // Based on how many devices were listed. 4 devices give Rich, and none gives Minimal.
         style.RhetoricDensity = analysis.RhetoricDevices.Count switch
         {
             0 => RhetoricDensity.Minimal,
-            < 3 => RhetoricDensity.Low,
-            < 6 => RhetoricDensity.Medium,
-            _ => RhetoricDensity.High
+            < 3 => RhetoricDensity.Moderate,
+            < 6 => RhetoricDensity.Rich,
+            _ => RhetoricDensity.Ornate
         };
     }
 
     /// <summary>
-    /// Matching is on the exact whole string. "第三人称限知" reaches ThirdPersonLimited only through the
-    /// default arm, and a longer answer such as "第一人称视角" also falls to ThirdPersonLimited.
+    /// Matching is on the exact whole string. "第三人称限知" reaches ThirdLimited only through the
+    /// default arm, and a longer answer such as "第一人称视角" also falls to ThirdLimited.
     /// </summary>
     private static void MapNarrativeAnalysis(NarrativeAnalysis analysis, NarrativeStyle style)
     {
@@ -1320,28 +1320,28 @@ public class BookAnalysisService : IBookAnalysisService
         {
             "第一人称" => NarrativePOV.FirstPerson,
             "第二人称" => NarrativePOV.SecondPerson,
-            "第三人称全知" or "第三人称全知视角" => NarrativePOV.ThirdPersonOmniscient,
-            "多视角" or "多视角切换" => NarrativePOV.Multi,
-            _ => NarrativePOV.ThirdPersonLimited
+            "第三人称全知" or "第三人称全知视角" => NarrativePOV.ThirdOmniscient,
+            "多视角" or "多视角切换" => NarrativePOV.MultiPOV,
+            _ => NarrativePOV.ThirdLimited
         };
 
         style.Timeline = analysis.Timeline switch
         {
-            "倒叙" => NarrativeTimeline.Reverse,
-            "插叙" => NarrativeTimeline.Interleaved,
+            "倒叙" => NarrativeTimeline.ReverseChronological,
+            "插叙" => NarrativeTimeline.Flashback,
             "多线并行" => NarrativeTimeline.MultiThread,
-            "非线性" => NarrativeTimeline.NonLinear,
-            _ => NarrativeTimeline.Linear
+            "非线性" => NarrativeTimeline.Nonlinear,
+            _ => NarrativeTimeline.Chronological
         };
 
         // Any answer not listed, including the empty string from a failed request, maps to
-        // GradualRevelation.
+        // Gradual.
         style.InfoReveal = analysis.InfoReveal switch
         {
             "一次性揭露" or "全盘托出" => InfoRevealStrategy.AllAtOnce,
-            "悬念延迟" => InfoRevealStrategy.LazySuspense,
+            "悬念延迟" => InfoRevealStrategy.DelayedSuspense,
             "多次反转" => InfoRevealStrategy.MultipleTwists,
-            _ => InfoRevealStrategy.GradualRevelation
+            _ => InfoRevealStrategy.Gradual
         };
 
         style.Suspense = analysis.SuspenseTechnique switch
@@ -1349,7 +1349,7 @@ public class BookAnalysisService : IBookAnalysisService
             "跨章悬念" => SuspenseStrategy.CrossChapter,
             "多重悬念" => SuspenseStrategy.Multiple,
             "不设悬念" or "无悬念" => SuspenseStrategy.None,
-            _ => SuspenseStrategy.SingleChapter
+            _ => SuspenseStrategy.ChapterEnd
         };
     }
 
@@ -1374,13 +1374,13 @@ public class BookAnalysisService : IBookAnalysisService
 
     private static void MapSentenceAnalysis(SentenceAnalysis analysis, SentenceStyle style)
     {
-        // 18.4 characters per sentence gives Medium. An average of 0 from empty input gives Short.
+        // 18.4 characters per sentence gives MediumShort. An average of 0 from empty input gives Short.
         style.AvgLength = analysis.AvgSentenceLength switch
         {
             < 15 => SentenceLength.Short,
-            < 25 => SentenceLength.Medium,
-            < 40 => SentenceLength.Long,
-            _ => SentenceLength.VeryLong
+            < 25 => SentenceLength.MediumShort,
+            < 40 => SentenceLength.MediumLong,
+            _ => SentenceLength.Long
         };
 
         if (!string.IsNullOrEmpty(analysis.LengthPattern))
@@ -1409,9 +1409,9 @@ public class BookAnalysisService : IBookAnalysisService
     {
         style.Curve = analysis.EmotionTrend switch
         {
-            "先抑后扬" => EmotionCurve.AscArc,
-            "先扬后抑" => EmotionCurve.DescArc,
-            "跌宕起伏" => EmotionCurve.Turbulent,
+            "先抑后扬" => EmotionCurve.VShape,
+            "先扬后抑" => EmotionCurve.InvertedV,
+            "跌宕起伏" => EmotionCurve.WShape,
             "平稳推进" => EmotionCurve.Flat,
             _ => EmotionCurve.Custom
         };

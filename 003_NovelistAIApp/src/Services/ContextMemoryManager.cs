@@ -98,7 +98,7 @@ public class ContextMemoryManager : IContextMemoryManager
             // Holds the start chapters of main-plot nodes. A StartChapter of zero or less is
             // ignored, so such nodes never mark a chapter as a turning point.
             var mainPlotStarts = new HashSet<int>();
-            foreach (var n in plotNodes.Where(n => n.Type == Core.Enums.PlotNodeType.MainPlot))
+            foreach (var n in plotNodes.Where(n => n.Type == Core.Enums.PlotNodeType.Act))
                 if (n.StartChapter > 0) mainPlotStarts.Add(n.StartChapter);
 
             sb.AppendLine("--- 故事进度 ---");
@@ -243,7 +243,7 @@ public class ContextMemoryManager : IContextMemoryManager
         if (plotNodes.Count > 0)
         {
             sb.AppendLine("情节大纲：");
-            foreach (var n in plotNodes.Where(n => n.Type == Core.Enums.PlotNodeType.MainPlot))
+            foreach (var n in plotNodes.Where(n => n.Type == Core.Enums.PlotNodeType.Act))
             {
                 sb.AppendLine($"  [{n.Title}] {n.Summary}");
             }

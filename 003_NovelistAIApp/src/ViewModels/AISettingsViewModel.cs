@@ -279,43 +279,43 @@ namespace NovelistAI.App.ViewModels
                     config.Provider = "deepseek";
                     config.ApiUrl = "https://api.deepseek.com/v1/chat/completions";
                     config.DefaultModel = "deepseek-chat";
-                    config.Type = AIEngineType.OpenAI;
+                    config.Type = AIEngineType.Cloud;
                     break;
                 case "OpenAI":
                     config.Provider = "openai";
                     config.ApiUrl = "https://api.openai.com/v1/chat/completions";
                     config.DefaultModel = "gpt-4o";
-                    config.Type = AIEngineType.OpenAI;
+                    config.Type = AIEngineType.Cloud;
                     break;
                 case "通义千问":
                     config.Provider = "qwen";
                     config.ApiUrl = "https://dashscope.aliyuncs.com/compatible-mode/v1/chat/completions";
                     config.DefaultModel = "qwen-plus";
-                    config.Type = AIEngineType.OpenAI;
+                    config.Type = AIEngineType.Cloud;
                     break;
                 case "月之暗面":
                     config.Provider = "moonshot";
                     config.ApiUrl = "https://api.moonshot.cn/v1/chat/completions";
                     config.DefaultModel = "moonshot-v1-8k";
-                    config.Type = AIEngineType.OpenAI;
+                    config.Type = AIEngineType.Cloud;
                     break;
                 case "智谱":
                     config.Provider = "zhipu";
                     config.ApiUrl = "https://open.bigmodel.cn/api/paas/v4/chat/completions";
                     config.DefaultModel = "glm-4";
-                    config.Type = AIEngineType.OpenAI;
+                    config.Type = AIEngineType.Cloud;
                     break;
                 case "小米MiMo":
                     config.Provider = "xiaomi";
                     config.ApiUrl = "https://api.xiaomimimo.com/v1/chat/completions";
                     config.DefaultModel = "mimo-v2.5-pro";
-                    config.Type = AIEngineType.OpenAI;
+                    config.Type = AIEngineType.Cloud;
                     break;
                 case "Ollama":
                     config.Provider = "ollama";
                     config.ApiUrl = "http://localhost:11434/";
                     config.DefaultModel = "llama3";
-                    config.Type = AIEngineType.Ollama;
+                    config.Type = AIEngineType.Local;
                     break;
             }
 
@@ -335,7 +335,7 @@ namespace NovelistAI.App.ViewModels
             var newEngine = new AIEngineConfig
             {
                 Name = "新AI引擎",
-                Type = AIEngineType.OpenAI,
+                Type = AIEngineType.Cloud,
                 Provider = "deepseek",
                 ApiUrl = "https://api.deepseek.com/v1/chat/completions",
                 DefaultModel = "deepseek-chat",
@@ -357,7 +357,7 @@ namespace NovelistAI.App.ViewModels
             var newEngine = new AIEngineConfig
             {
                 Name = "Ollama本地模型",
-                Type = AIEngineType.Ollama,
+                Type = AIEngineType.Local,
                 Provider = "ollama",
                 ApiUrl = "http://localhost:11434/",
                 DefaultModel = "llama3",
@@ -379,7 +379,7 @@ namespace NovelistAI.App.ViewModels
             var newEngine = new AIEngineConfig
             {
                 Name = "小米MiMo",
-                Type = AIEngineType.OpenAI,
+                Type = AIEngineType.Cloud,
                 Provider = "xiaomi",
                 ApiUrl = "https://api.xiaomimimo.com/v1/chat/completions",
                 DefaultModel = "mimo-v2.5-pro",

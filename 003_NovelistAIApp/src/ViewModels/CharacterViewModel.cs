@@ -120,7 +120,7 @@ public partial class CharacterViewModel : ObservableObject
             ProjectId = ProjectId.Value,
             SourceCharacterId = Characters[0].Id,
             TargetCharacterId = Characters[1].Id,
-            Type = RelationshipType.Cooperation,
+            Type = RelationshipType.Ally,
             Strength = 3,
             IsBidirectional = true
         };

@@ -430,7 +430,7 @@ public partial class MainViewModel : ObservableObject
                 // fresh list.
                 ProjectListViewModel.SyncSelectionFromMain(SelectedProject);
                 Log($"项目已创建：{project.Title}");
-                if (project.Mode == CreationMode.Imitate || project.Mode == CreationMode.Continue)
+                if (project.Mode == CreationMode.Imitation || project.Mode == CreationMode.Continuation)
                     await SetupImitationStyleAsync(project, dialog);
             }
         }
@@ -462,7 +462,7 @@ public partial class MainViewModel : ObservableObject
                 var referenceContent = await File.ReadAllTextAsync(dialog.ImitationReferenceFilePath);
                 // Stores the path of the copied file, not the user's original path.
                 project.ReferenceSourcePath = await StoreReferenceSourceAsync(project.Id, dialog.ImitationReferenceFilePath);
-                project.ContinuationContext = project.Mode == CreationMode.Imitate
+                project.ContinuationContext = project.Mode == CreationMode.Imitation
                     ? BuildImitationReferenceContext(referenceContent)
                     : BuildContinuationContext(referenceContent);
                 // Marks the long-term reference memory as ready once ContinuationContext is
@@ -472,7 +472,7 @@ public partial class MainViewModel : ObservableObject
                 Log(GetStylePurposeLabel(project.Mode) + "参考内容已保存为项目长期记忆。");
 
                 // 续写模式：从原文自动抽取角色信息
-                if (project.Mode == CreationMode.Continue)
+                if (project.Mode == CreationMode.Continuation)
                     await ExtractCharactersFromReferenceAsync(project, dialog.ImitationReferenceFilePath);
 
                 // The analysis report feeds the generation of style settings; the result is
@@ -550,7 +550,7 @@ public partial class MainViewModel : ObservableObject
     /// Only Continue maps to the continuation label; every other mode, including Imitate, gets the
     /// imitation label.
     /// </summary>
-    private static string GetStylePurposeLabel(CreationMode mode) => mode == CreationMode.Continue ? "续写" : "仿写";
+    private static string GetStylePurposeLabel(CreationMode mode) => mode == CreationMode.Continuation ? "续写" : "仿写";
 
     /// <summary>
     /// Copies the file to reference plus the original extension, inside a per-project folder under

@@ -83,7 +83,7 @@ public partial class PlotViewModel : ObservableObject
         if (ProjectId == null) return;
         // Order is one past the current count; for example, with 3 nodes listed the new node gets
         // Order 4. The node is stored before it is listed and selected.
-        var node = new PlotNode { ProjectId = ProjectId.Value, Title = "新情节节点", Summary = string.Empty, Type = PlotNodeType.Custom, Order = PlotNodes.Count + 1, StartChapter = 1, EndChapter = 5 };
+        var node = new PlotNode { ProjectId = ProjectId.Value, Title = "新情节节点", Summary = string.Empty, Type = PlotNodeType.Scene, Order = PlotNodes.Count + 1, StartChapter = 1, EndChapter = 5 };
         await _plotService.CreatePlotNodeAsync(node);
         PlotNodes.Add(node);
         SelectedNode = node;

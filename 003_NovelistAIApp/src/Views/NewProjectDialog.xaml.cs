@@ -240,9 +240,9 @@ public partial class NewProjectDialog : Window
             defs = (60000, 30, 2000);
         }
 
-        TargetWordsBox.Text = defs.Words.ToString();
-        TargetChaptersBox.Text = defs.Chapters.ToString();
-        WordsPerChapterBox.Text = defs.PerChapter.ToString();
+        TargetWordsBox.Text = defs.totalWords.ToString();
+        TargetChaptersBox.Text = defs.chapterCount.ToString();
+        WordsPerChapterBox.Text = defs.wordsPerChapter.ToString();
     }
 
     private void CreateButton_Click(object sender, RoutedEventArgs e)
@@ -293,7 +293,7 @@ public partial class NewProjectDialog : Window
             Result.Author = AuthorBox.Text.Trim();
             Result.Description = DescBox.Text.Trim();
             Result.WritingPrompt = PromptBox.Text.Trim();
-            Result.Genre = (GenreBox.SelectedValue as NovelGenre?) ?? NovelGenre.General;
+            Result.Genre = (GenreBox.SelectedValue as NovelGenre?) ?? NovelGenre.Other;
             Result.Length = (LengthBox.SelectedValue as NovelLength?) ?? NovelLength.Medium;
             Result.Mode = mode;
             // Empty or non-numeric text falls back to fixed values: "abc" gives 50000 words, 30
@@ -316,13 +316,13 @@ public partial class NewProjectDialog : Window
                 Author = AuthorBox.Text.Trim(),
                 Description = DescBox.Text.Trim(),
                 WritingPrompt = PromptBox.Text.Trim(),
-                Genre = (GenreBox.SelectedValue as NovelGenre?) ?? NovelGenre.General,
+                Genre = (GenreBox.SelectedValue as NovelGenre?) ?? NovelGenre.Other,
                 Length = (LengthBox.SelectedValue as NovelLength?) ?? NovelLength.Medium,
                 Mode = mode,
                 TargetWordCount = int.TryParse(TargetWordsBox.Text, out var w) ? w : 50000,
                 TargetChapterCount = int.TryParse(TargetChaptersBox.Text, out var c) ? c : 30,
                 WordsPerChapter = int.TryParse(WordsPerChapterBox.Text, out var pc) ? pc : 2500,
-                Status = NovelistAI.Core.Enums.ProjectStatus.Drafting,
+                Status = NovelistAI.Core.Enums.ProjectStatus.Planning,
                 StylePresetId = mode == CreationMode.Imitation && PresetBox.SelectedItem is StyleSettings sx ? sx.Id : null,
                 HumanizationLevel = GetHumanizationSelection()
             };

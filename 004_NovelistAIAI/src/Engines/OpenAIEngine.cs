@@ -632,7 +632,7 @@ public class OpenAIEngine : IAIEngine
         var effort = _config.ReasoningEffort;
         // Off sets every known disable field at once, since different servers read different
         // fields.
-        if (effort == ReasoningEffort.Off)
+        if (effort == ReasoningEffort.Disabled)
         {
             // 官方：thinking.type=disabled（主开关）；enable_thinking=false 对官方无效，只给自建后端备胎
             payload.Thinking = new ThinkingPayload { Type = "disabled" };

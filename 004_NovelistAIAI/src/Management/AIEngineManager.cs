@@ -54,7 +54,7 @@ public class AIEngineManager
         IAIEngine engine;
         // Ollama is chosen only when both the type and the provider string match (provider
         // compared case-insensitively); every other combination gets an OpenAIEngine.
-        if (config.Type == Core.Enums.AIEngineType.Ollama &&
+        if (config.Type == Core.Enums.AIEngineType.Local &&
             config.Provider.Equals("ollama", StringComparison.OrdinalIgnoreCase))
         {
             engine = new OllamaEngine(client, config, _loggerFactory.CreateLogger<OllamaEngine>());

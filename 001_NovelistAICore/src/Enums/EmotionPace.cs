@@ -1,0 +1,12 @@
+/*
+ * How emotions change.
+ */
+namespace NovelistAI.Core.Enums;
+
+public enum EmotionPace
+{
+    Gradual,
+    Sudden,
+    Stepped,
+    Irregular
+}

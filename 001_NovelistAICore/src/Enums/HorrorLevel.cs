@@ -1,0 +1,13 @@
+/*
+ * Horror content levels, None to Extreme.
+ */
+namespace NovelistAI.Core.Enums;
+
+public enum HorrorLevel
+{
+    None,
+    Mild,
+    Moderate,
+    Intense,
+    Extreme
+}

@@ -1,0 +1,12 @@
+/*
+ * Ways information is revealed to the reader.
+ */
+namespace NovelistAI.Core.Enums;
+
+public enum InfoRevealStrategy
+{
+    Gradual,
+    AllAtOnce,
+    DelayedSuspense,
+    MultipleTwists
+}

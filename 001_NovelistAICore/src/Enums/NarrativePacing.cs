@@ -1,0 +1,12 @@
+/*
+ * Narrative pacing choices.
+ */
+namespace NovelistAI.Core.Enums;
+
+public enum NarrativePacing
+{
+    Fast,
+    Balanced,
+    Slow,
+    Variable
+}

@@ -1,0 +1,14 @@
+/*
+ * Overall story structures.
+ */
+namespace NovelistAI.Core.Enums;
+
+public enum NarrativeStructure
+{
+    ThreeAct,
+    HerosJourney,
+    QiChengZhuanHe,
+    FiveAct,
+    WebNovel,
+    MultiThread
+}
