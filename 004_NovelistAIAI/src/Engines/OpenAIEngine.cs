@@ -465,7 +465,7 @@ public class OpenAIEngine : IAIEngine
     }
 
     /// <summary>提取可以展示给用户的异常原因，过滤掉泛化的外层封装文本</summary>
-    private static string GetConnectionErrorMessage(Exception exception)
+    internal static string GetConnectionErrorMessage(Exception exception)
     {
         // Walks to the innermost exception. For an HttpRequestException that wraps a socket error,
         // the result is the outer message followed by the inner message in the bracketed cause
@@ -479,7 +479,7 @@ public class OpenAIEngine : IAIEngine
             : $"{exception.Message}（底层原因：{actual.Message}）";
     }
 
-    private static string GetResponseSummary(string responseBody)
+    internal static string GetResponseSummary(string responseBody)
     {
         // Flattens line breaks and keeps at most 500 characters, so a large HTML error page does
         // not flood the message.
@@ -691,7 +691,7 @@ public class OpenAIEngine : IAIEngine
     /// Case-insensitive substring search for "/no_think" or one of three phrases; null or blank
     /// text never matches.
     /// </summary>
-    private static bool ContainsNoThinkingDirective(string? text)
+    internal static bool ContainsNoThinkingDirective(string? text)
     {
         if (string.IsNullOrWhiteSpace(text)) return false;
         return text.Contains("/no_think", StringComparison.OrdinalIgnoreCase) ||
