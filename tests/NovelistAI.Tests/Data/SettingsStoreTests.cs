@@ -1,0 +1,94 @@
+/*
+ * AI engine configs and task routings through AIConfigRepository, and the run log through
+ * AppLogRepository with its project and date filters.
+ */
+using Dapper;
+using Microsoft.Data.Sqlite;
+using NovelistAI.Core.Enums;
+using NovelistAI.Core.Models;
+using NovelistAI.Core.Models.AI;
+using NovelistAI.Data.Repositories;
+
+namespace NovelistAI.Tests.Data;
+
+public class AIConfigStoreTests(TestDb db) : IClassFixture<TestDb>
+{
+    private readonly AIConfigRepository _repo = new(db.Cs);
+
+    [Fact]
+    public async Task Engine_round_trips_and_an_update_keeps_its_creation_time()
+    {
+        var engine = new AIEngineConfig
+        {
+            Name = "本地", Type = AIEngineType.Local, Provider = "ollama", ApiUrl = "http://127.0.0.1:11434",
+            ApiKey = "k", DefaultModel = "llama3", IsActive = true, MaxTokens = 8192, Temperature = 0.3,
+            TopP = 0.9, FrequencyPenalty = 0.1, PresencePenalty = 0.2, ReasoningEffort = ReasoningEffort.High,
+            TotalTokensUsed = 5_000_000_000,
+        };
+        await _repo.SaveEngineAsync(engine);
+        TestDb.AssertSame(engine, (await _repo.LoadEnginesAsync()).Single(e => e.Id == engine.Id));
+
+        var created = engine.CreatedAt;
+        engine.Name = "改名"; engine.IsActive = false; engine.ReasoningEffort = ReasoningEffort.Disabled;
+        engine.CreatedAt = created.AddDays(1);
+        await _repo.SaveEngineAsync(engine);
+        engine.CreatedAt = created;
+        TestDb.AssertSame(engine, (await _repo.LoadEnginesAsync()).Single(e => e.Id == engine.Id));
+
+        await _repo.DeleteEngineAsync(engine.Id);
+        Assert.DoesNotContain(await _repo.LoadEnginesAsync(), e => e.Id == engine.Id);
+    }
+
+    [Fact]
+    public async Task ReasoningEffort_column_defaults_to_low()
+    {
+        var id = Guid.NewGuid();
+        using (var conn = new SqliteConnection(db.Cs))
+            await conn.ExecuteAsync(
+                "INSERT INTO AIEngineConfigs (Id, Name, Type, IsActive) VALUES (@Id, @Name, 0, 0)",
+                new { Id = id.ToString(), Name = "旧行" });
+
+        Assert.Equal(ReasoningEffort.Low, (await _repo.LoadEnginesAsync()).Single(e => e.Id == id).ReasoningEffort);
+    }
+
+    [Fact]
+    public async Task Task_routing_keeps_a_null_engine_as_disabled_and_replaces_by_task()
+    {
+        var engineId = Guid.NewGuid();
+        await _repo.SaveTaskRoutingAsync(new TaskRouting { TaskType = TaskTypes.Writing, EngineId = Guid.NewGuid() });
+        await _repo.SaveTaskRoutingAsync(new TaskRouting { TaskType = TaskTypes.Writing, EngineId = engineId });
+        await _repo.SaveTaskRoutingAsync(new TaskRouting { TaskType = TaskTypes.Editing, EngineId = null });
+
+        var routes = (await _repo.LoadTaskRoutingsAsync()).ToDictionary(r => r.TaskType, r => r.EngineId);
+
+        Assert.Equal(2, routes.Count);
+        Assert.Equal(engineId, routes[TaskTypes.Writing]);
+        Assert.Null(routes[TaskTypes.Editing]);
+    }
+}
+
+public class AppLogStoreTests(TestDb db) : IClassFixture<TestDb>
+{
+    [Fact]
+    public async Task Logs_filter_by_project_and_inclusive_dates_and_clear()
+    {
+        var repo = new AppLogRepository(db.Cs);
+        Guid a = Guid.NewGuid(), b = Guid.NewGuid();
+        DateTime day1 = new(2024, 1, 1, 10, 0, 0), day2 = day1.AddDays(1), day3 = day1.AddDays(2);
+        var first = new AppLogEntry { ProjectId = a, Scope = "Writer", Level = "Error", Message = "一", CreatedAt = day1 };
+        AppLogEntry aLater = new() { ProjectId = a, Message = "二", CreatedAt = day2 },
+            global = new() { Message = "全局", CreatedAt = day2 }, other = new() { ProjectId = b, Message = "三", CreatedAt = day3 };
+        foreach (var e in new[] { other, aLater, global, first }) await repo.AddLogAsync(e);
+
+        TestDb.AssertSame(first, (await repo.GetLogsAsync(a))[0]);
+        Assert.Equal([first.Id, aLater.Id], (await repo.GetLogsAsync(a)).Select(e => e.Id));
+        Assert.Equal(new[] { aLater.Id, global.Id }.Order(), (await repo.GetLogsAsync(null, day2, day2)).Select(e => e.Id).Order());
+        Assert.Equal([aLater.Id], (await repo.GetLogsAsync(a, from: day2)).Select(e => e.Id));
+        Assert.Equal(4, (await repo.GetLogsAsync()).Count);
+
+        await repo.ClearLogsAsync(a);
+        Assert.Equal(2, (await repo.GetLogsAsync()).Count);
+        await repo.ClearLogsAsync();
+        Assert.Empty(await repo.GetLogsAsync());
+    }
+}
