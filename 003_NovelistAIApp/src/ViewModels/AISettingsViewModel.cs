@@ -130,6 +130,9 @@ namespace NovelistAI.App.ViewModels
                 {
                     _engineManager.RegisterEngine(engine);
                 }
+                // A fresh manager knows no active engine: the stored flag SetActive saved is handed on.
+                var storedActive = saved.FirstOrDefault(e => e.IsActive);
+                if (storedActive != null) _engineManager.SetActiveEngine(storedActive.Id);
 
                 // Only one engine may be IsActive: sync flags with the manager's active engine.
                 ActiveEngineId = _engineManager.GetActiveEngineId();
@@ -199,8 +202,10 @@ namespace NovelistAI.App.ViewModels
                     // the placeholder; a saved "writing" record with null falls back to
                     // ActiveEngineId; a task with no record uses ActiveEngineId, or for writing
                     // only the first engine when no engine is active.
-                    if (saveId.HasValue) { item.SelectedEngineId = saveId; }
-                    else if (def.CanDisable) { item.SelectedEngineId = null; } // 子任务空记录：保持【不启用】
+                    // Saved routes are handed on to the manager too; one to a removed engine is not,
+                    // so that task keeps the fallback RemoveEngine left it.
+                    if (saveId.HasValue) { item.SelectedEngineId = saveId; if (_engineManager.GetEngine(saveId.Value) != null) _engineManager.SetRouting(def.TaskType, saveId.Value); }
+                    else if (def.CanDisable) { item.SelectedEngineId = null; _engineManager.DisableRouting(def.TaskType); } // 子任务空记录：保持【不启用】
                     else if (ActiveEngineId.HasValue) { item.SelectedEngineId = ActiveEngineId; } // 核心任务空记录回落到 ActiveEngine
                 }
                 else if (ActiveEngineId.HasValue)

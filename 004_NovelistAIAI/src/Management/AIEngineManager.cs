@@ -140,8 +140,8 @@ public class AIEngineManager
             return activeId;
         }
 
-        // With no engines this yields Guid.Empty, so the method never returns null.
-        return _engines.Keys.FirstOrDefault();
+        // With no engines this yields null: no active engine.
+        return _engines.Keys.Cast<Guid?>().FirstOrDefault();
     }
 
     public AIEngineConfig? GetEngineConfigForTask(string taskType)
