@@ -314,6 +314,8 @@ public class NovelRepairService : INovelRepairService
         var response = await aiEngine.ChatAsync("editing", request, ct);
         if (!response.Success)
         {
+            // The engine reports a cancelled call as a failure; it ends the run as cancelled.
+            ct.ThrowIfCancellationRequested();
             // Throwing here is what stops the run; the caller does not catch it.
             throw new InvalidOperationException($"小说修复失败：{response.Error}");
         }
