@@ -4,7 +4,9 @@
  * database); the rules routing rests on: a disabled task reaches no engine, a removed engine's
  * routes fall back to the active engine, now and after a restart.
  */
+using LlmStandIn;
 using Microsoft.Extensions.DependencyInjection;
+using NovelistAI.AI.Engines;
 using NovelistAI.AI.Management;
 using NovelistAI.App;
 using NovelistAI.App.ViewModels;
@@ -104,6 +106,29 @@ public class SettingsTests
         var reloaded = next.GetRequiredService<AIEngineManager>();
         Assert.Equal(kept.Id, reloaded.GetEngineForTask("editing")?.Id);
         Assert.True(reloaded.IsTaskEnabled("editing"));
+    }
+
+    [Fact]
+    public async Task Test_connection_and_model_list_against_the_stand_in_for_both_engine_kinds()
+    {
+        using var standIn = LlmStandInServer.Start();
+        using var app = new TestApp();
+        var vm = await Start(app.Services);
+        var manager = app.Get<AIEngineManager>();
+        foreach (var (provider, url, kind) in new[] { ("OpenAI", standIn.BaseUrl + "v1/chat/completions", typeof(OpenAIEngine)), ("Ollama", standIn.BaseUrl, typeof(OllamaEngine)) })
+        {
+            vm.AddEngineCommand.Execute(null);
+            vm.SelectedProvider = provider;
+            var engine = vm.SelectedEngine!;
+            (engine.ApiUrl, engine.ApiKey) = (url, "sk-test");
+
+            await vm.TestConnectionCommand.ExecuteAsync(null);
+
+            Assert.Equal("连接成功！", vm.TestResult);
+            Assert.IsType(kind, manager.GetEngine(engine.Id));
+            Assert.Contains(await manager.GetEngine(engine.Id)!.GetAvailableModelsAsync(), m => m.StartsWith(engine.DefaultModel));
+            Assert.Contains(await app.Get<IAIConfigService>().LoadEnginesAsync(), e => e.Id == engine.Id && e.ApiUrl == url);
+        }
     }
 
     /// <summary>The settings page as the start builds it, once its engines and routes are loaded.</summary>
