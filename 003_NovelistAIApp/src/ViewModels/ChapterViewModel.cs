@@ -170,28 +170,20 @@ public partial class ChapterViewModel : ObservableObject
             if (project is not null)
             {
                 var allChapters = await _chapterService.GetProjectChaptersAsync(pid.Value);
-                // The chapter count is the highest Order in the list fetched after deletion, taken
-                // before the renumbering below; an empty book gives 0.
-                var maxOrder = allChapters.Count == 0 ? 0 : allChapters.Max(c => c.Order);
-                project.CurrentChapterCount = maxOrder;
+                // The chapter count is the number of chapters left, which is the highest Order once
+                // the gaps are closed below; an empty book gives 0.
+                project.CurrentChapterCount = allChapters.Count;
                 project.CurrentWordCount = allChapters.Sum(c => c.WordCount);
                 await _projectService.UpdateProjectAsync(project);
 
                 if (allChapters.Count > 0)
                 {
                     // Orders are closed up to run 1, 2, 3 with no gaps: after deleting chapter 3
-                    // of 1, 2, 3, 4, the chapter with Order 4 becomes 3 and only it is written
-                    // back.
-                    var ordered = allChapters.OrderBy(c => c.Order).ToList();
-                    for (int i = 0; i < ordered.Count; i++)
-                    {
-                        var expectedOrder = i + 1;
-                        if (ordered[i].Order != expectedOrder)
-                        {
-                            ordered[i].Order = expectedOrder;
-                            await _chapterService.UpdateChapterAsync(ordered[i]);
-                        }
-                    }
+                    // of 1, 2, 3, 4, the chapter with Order 4 becomes 3. UpdateChapterAsync leaves
+                    // Order alone, so ReorderChaptersAsync writes it: each id takes its list index,
+                    // and Guid.Empty, which matches no chapter, holds index 0.
+                    var ordered = allChapters.OrderBy(c => c.Order).Select(c => c.Id).Prepend(Guid.Empty).ToList();
+                    await _chapterService.ReorderChaptersAsync(pid.Value, ordered);
                 }
 
                 // The book's context memory is reset after chapters change, since stored order and
