@@ -96,12 +96,13 @@ public class AutoWritingEngine : IAutoWritingEngine
                     if (allChapters[i].Order != i + 1)
                     {
                         allChapters[i].Order = i + 1;
-                        await chapterSvc.UpdateChapterAsync(allChapters[i]);
                         needRenumber = true;
                     }
                 }
                 if (needRenumber)
                 {
+                    // UpdateChapterAsync leaves Order alone; ReorderChaptersAsync writes each id's list index, Guid.Empty holding index 0.
+                    await chapterSvc.ReorderChaptersAsync(projectId, allChapters.Select(c => c.Id).Prepend(Guid.Empty).ToList());
                     var project = await projectSvc.GetProjectAsync(projectId);
                     if (project != null)
                     {
