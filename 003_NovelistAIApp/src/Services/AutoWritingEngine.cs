@@ -349,13 +349,14 @@ public class AutoWritingEngine : IAutoWritingEngine
         };
 
         // ═══ AI 调用包在 try/catch 中，草稿生成失败时返回占位草稿而非抛异常 ═══
+        // A stop (cancelled token) is no generation failure: it ends the chapter without a placeholder.
         bool draftSucceeded = true;
         string draft;
         try
         {
             draft = await GenerateChapterDraftAsync(aiEngineMgr, request, chapterOrder, ct);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Chapter {Chapter} draft generation failed", chapterOrder);
             ErrorOccurred?.Invoke($"第 {chapterOrder} 章草稿生成失败：{ex.Message}");

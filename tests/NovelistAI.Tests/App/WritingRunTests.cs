@@ -1,8 +1,9 @@
 /*
  * Jobs 10 and 11 (write the next chapter, automatic writing) through IAutoWritingEngine as the
  * program's container builds it, the same singleton MainViewModel's commands use behind the
- * licence check.
+ * licence check, with the program's engine on the LLM stand-in.
  */
+using System.Text;
 using NovelistAI.Core.Enums;
 using NovelistAI.Core.Models;
 using NovelistAI.Core.Models.Characters;
@@ -13,13 +14,16 @@ namespace NovelistAI.Tests.App;
 
 public class WritingRunTests
 {
-    /// <summary>A project with a cast and an outline, so a run goes straight to its chapters.</summary>
-    private static async Task<Guid> SeedProjectAsync(TestApp app, int target, int wordsPerChapter = 900)
-    {
-        var id = (await app.Get<IProjectService>().CreateProjectAsync(new NovelProject
+    private static async Task<Guid> NewProjectAsync(TestApp app, int target, int wordsPerChapter = 900) =>
+        (await app.Get<IProjectService>().CreateProjectAsync(new NovelProject
         {
             Title = "雾港", Description = "港口悬疑", TargetChapterCount = target, WordsPerChapter = wordsPerChapter,
         })).Id;
+
+    /// <summary>A project with a cast and an outline, so writing goes straight to its chapters.</summary>
+    private static async Task<Guid> SeedProjectAsync(TestApp app, int target, int wordsPerChapter = 900)
+    {
+        var id = await NewProjectAsync(app, target, wordsPerChapter);
         await app.Get<ICharacterService>().CreateCharacterAsync(new Character
             { ProjectId = id, Name = "林舟", Role = CharacterRole.Protagonist, Identity = "船工", Motivation = "找回父亲" });
         await app.Get<IPlotService>().CreatePlotNodeAsync(new PlotNode
@@ -27,30 +31,111 @@ public class WritingRunTests
         return id;
     }
 
-    /// <summary>Starts a run and waits for WritingStopped; the run's events are recorded.</summary>
-    private static async Task<List<string>> RunAsync(IAutoWritingEngine engine, Guid id, Action<IAutoWritingEngine>? onProgress = null)
+    /// <summary>
+    /// Records the engine's events (chapters as "chapter N title words", errors as "错误 …") while
+    /// `work` runs.
+    /// </summary>
+    private static async Task<(List<string> Events, string Streamed)> RecordAsync(IAutoWritingEngine engine, Func<Task> work, string? stopAt = null)
     {
         var events = new List<string>();
-        var stopped = new TaskCompletionSource();
-        Action<int, string, int> generated = (n, title, words) => events.Add($"chapter {n} {title} {words}");
-        Action<string, int, int> progress = (msg, _, _) => { lock (events) events.Add(msg); onProgress?.Invoke(engine); };
-        Action done = () => stopped.TrySetResult();
+        var streamed = new StringBuilder();
+        Action<int, string, int> generated = (n, title, words) => { lock (events) events.Add($"chapter {n} {title} {words}"); };
+        Action<string, int, int> progress = (msg, _, _) =>
+        {
+            lock (events) events.Add(msg);
+            if (stopAt != null && msg.StartsWith(stopAt)) engine.StopAutoWritingAsync();
+        };
+        Action<string> error = msg => { lock (events) events.Add("错误 " + msg); };
+        Action<int, string> text = (_, chunk) => { lock (streamed) streamed.Append(chunk); };
         engine.ChapterGenerated += generated;
         engine.ProgressChanged += progress;
-        engine.WritingStopped += done;
-        try
-        {
-            Assert.True(await engine.StartAutoWritingAsync(id));
-            await stopped.Task.WaitAsync(TimeSpan.FromMinutes(2));
-        }
+        engine.ErrorOccurred += error;
+        engine.StreamingText += text;
+        try { await work(); }
         finally
         {
             engine.ChapterGenerated -= generated;
             engine.ProgressChanged -= progress;
-            engine.WritingStopped -= done;
+            engine.ErrorOccurred -= error;
+            engine.StreamingText -= text;
         }
-        Assert.False(engine.IsRunning);
-        return events;
+        return (events, streamed.ToString());
+    }
+
+    /// <summary>Starts a run and waits for WritingStopped.</summary>
+    private static Task<(List<string> Events, string Streamed)> RunAsync(IAutoWritingEngine engine, Guid id, string? stopAt = null) =>
+        RecordAsync(engine, async () =>
+        {
+            var stopped = new TaskCompletionSource();
+            Action done = () => stopped.TrySetResult();
+            engine.WritingStopped += done;
+            try
+            {
+                Assert.True(await engine.StartAutoWritingAsync(id));
+                await stopped.Task.WaitAsync(TimeSpan.FromMinutes(2));
+            }
+            finally { engine.WritingStopped -= done; }
+            Assert.False(engine.IsRunning);
+        }, stopAt);
+
+    [Fact]
+    public async Task Next_chapter_is_streamed_reviewed_summarised_saved_and_remembered()
+    {
+        using var app = new TestApp();
+        await app.UseStandInAsync();
+        var id = await SeedProjectAsync(app, target: 2);
+        var engine = app.Get<IAutoWritingEngine>();
+
+        var (events, streamed) = await RecordAsync(engine, () => engine.GenerateChapterAsync(id, 1));
+
+        var chapter = Assert.Single(await app.Get<IChapterService>().GetProjectChaptersAsync(id));
+        Assert.Matches(@"^第一章 \S{2,12}$", chapter.Title);
+        Assert.StartsWith(chapter.Title + "\n", streamed);
+        Assert.Contains(chapter.Content[..40], streamed);
+        Assert.InRange(chapter.WordCount, 800, 1000);
+        Assert.Equal((1, ChapterStatus.Writing), (chapter.Order, chapter.Status));
+        Assert.False(string.IsNullOrWhiteSpace(chapter.Synopsis));
+        Assert.DoesNotContain("本章共", chapter.Synopsis);
+        Assert.Contains(events, e => e.StartsWith("第 1 章AI审查完成"));
+        Assert.DoesNotContain(events, e => e.Contains("失败") || e.Contains("本地") || e.Contains("跳过"));
+        Assert.StartsWith("第1章：", await app.Get<IContextMemoryManager>().RetrieveRelevantAsync(id, chapter.Synopsis![..12]));
+    }
+
+    [Fact]
+    public async Task A_run_prepares_cast_and_outline_writes_to_the_target_and_completes_the_project()
+    {
+        using var app = new TestApp();
+        await app.UseStandInAsync();
+        var id = await NewProjectAsync(app, target: 2, wordsPerChapter: 800);
+
+        var (events, _) = await RunAsync(app.Get<IAutoWritingEngine>(), id);
+
+        Assert.NotEmpty(await app.Get<ICharacterService>().GetProjectCharactersAsync(id));
+        Assert.NotEmpty(await app.Get<IPlotService>().GetProjectPlotNodesAsync(id));
+        var chapters = await app.Get<IChapterService>().GetProjectChaptersAsync(id);
+        Assert.Equal(chapters.Select(c => $"chapter {c.Order} {c.Title} {c.WordCount}"), events.Where(e => e.StartsWith("chapter ")));
+        Assert.Equal([1, 2], chapters.Select(c => c.Order));
+        Assert.All(chapters, c => Assert.InRange(c.WordCount, 700, 900));
+        Assert.DoesNotContain(events, e => e.StartsWith("错误"));
+        var project = (await app.Get<IProjectService>().GetProjectAsync(id))!;
+        Assert.Equal((ProjectStatus.Completed, 2, chapters.Sum(c => c.WordCount)),
+            (project.Status, project.CurrentChapterCount, project.CurrentWordCount));
+        Assert.Equal("小说已完结！", events[^1]);
+    }
+
+    [Fact]
+    public async Task A_stop_ends_the_run_without_saving_the_chapter_it_interrupted()
+    {
+        using var app = new TestApp();
+        await app.UseStandInAsync();
+        var id = await SeedProjectAsync(app, target: 3);
+
+        var (events, _) = await RunAsync(app.Get<IAutoWritingEngine>(), id, stopAt: "正在生成第 1/3 章");
+
+        Assert.Contains("写作已停止", events);
+        Assert.Empty(await app.Get<IChapterService>().GetProjectChaptersAsync(id));
+        Assert.DoesNotContain(events, e => e.StartsWith("chapter "));
+        Assert.NotEqual(ProjectStatus.Completed, (await app.Get<IProjectService>().GetProjectAsync(id))!.Status);
     }
 
     [Fact]
@@ -62,12 +147,29 @@ public class WritingRunTests
         var second = await chapters.CreateChapterAsync(new Chapter { ProjectId = id, Order = 5, Content = "乙", WordCount = 400 });
         var first = await chapters.CreateChapterAsync(new Chapter { ProjectId = id, Order = 2, Content = "甲", WordCount = 300 });
 
-        var events = await RunAsync(app.Get<IAutoWritingEngine>(), id);
+        var (events, _) = await RunAsync(app.Get<IAutoWritingEngine>(), id);
 
         Assert.Equal([(first.Id, 1), (second.Id, 2)], (await chapters.GetProjectChaptersAsync(id)).Select(c => (c.Id, c.Order)));
         var project = (await app.Get<IProjectService>().GetProjectAsync(id))!;
         Assert.Equal((ProjectStatus.Completed, 2, 700), (project.Status, project.CurrentChapterCount, project.CurrentWordCount));
         Assert.NotNull(project.CompletedAt);
         Assert.Equal("小说已完结！", events[^1]);
+    }
+
+    [Fact]
+    public async Task A_short_draft_skips_the_editing_steps_and_gets_a_local_synopsis()
+    {
+        using var app = new TestApp();
+        await app.UseStandInAsync();
+        var id = await SeedProjectAsync(app, target: 2, wordsPerChapter: 100);
+        var engine = app.Get<IAutoWritingEngine>();
+
+        var (events, _) = await RecordAsync(engine, () => engine.GenerateChapterAsync(id, 1));
+
+        var chapter = Assert.Single(await app.Get<IChapterService>().GetProjectChaptersAsync(id));
+        Assert.InRange(chapter.WordCount, 80, 159);
+        Assert.StartsWith($"{chapter.Title}：本章共", chapter.Synopsis);
+        Assert.Contains("第 1 章草稿过短或生成失败，已跳过后续AI审查、修订和摘要生成。", events);
+        Assert.DoesNotContain(events, e => e.StartsWith("正在AI审查"));
     }
 }
