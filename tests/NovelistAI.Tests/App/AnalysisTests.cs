@@ -5,7 +5,9 @@
 using System.Text;
 using NovelistAI.AI.Management;
 using NovelistAI.App.ViewModels;
+using NovelistAI.Core.Enums;
 using NovelistAI.Core.Models.AI;
+using NovelistAI.Core.Services;
 
 namespace NovelistAI.Tests.App;
 
@@ -24,6 +26,34 @@ public class AnalysisTests
                     : "暮色沉沉压在城头，长街尽处的灯火一盏接一盏亮起来，照着那些被雨水打湿了多年的青石板和檐下默默等人的旅客，远处钟声缓缓传来，像是旧日的回声。\n\n");
         }
         return sb.ToString();
+    }
+
+    [Fact]
+    public async Task Analysis_fills_every_checked_section_and_maps_dialogue_and_narration_apart()
+    {
+        using var app = new TestApp();
+        await app.UseStandInAsync();
+        var page = app.Get<AnalysisViewModel>();
+        var analysis = app.Get<IBookAnalysisService>();
+
+        page.BookContent = Book(dialogue: true);
+        await page.AnalyzeCommand.ExecuteAsync(null);
+        var report = page.Report!;
+        Assert.StartsWith("分析完成", page.AnalysisProgress);
+        Assert.NotEmpty(report.Language.WordPreference);
+        Assert.NotEmpty(report.Narrative.POV);
+        Assert.NotEmpty(report.Dialogue.DialogueStyle);
+        Assert.NotEmpty(report.Sentence.LengthPattern);
+        Assert.NotEqual("分析生成失败。", report.OverallAssessment);
+        Assert.DoesNotContain("待补充", report.StyleTags);
+        var talk = await analysis.GenerateStyleSettingsFromAnalysisAsync(report);
+        Assert.Equal(app.Get<IStyleService>().BuildSystemPrompt(talk), page.StylePreview);
+
+        page.ClearAllCommand.Execute(null);
+        Assert.Equal((null, "", ""), (page.Report, page.BookContent, page.StylePreview));
+        var prose = await analysis.GenerateStyleSettingsFromAnalysisAsync(await analysis.AnalyzeBookAsync(Book(dialogue: false)));
+        Assert.True(talk.Dialogue.DialogueRatio > 50 && prose.Dialogue.DialogueRatio == 0, $"{talk.Dialogue.DialogueRatio} {prose.Dialogue.DialogueRatio}");
+        Assert.Equal((SentenceLength.Short, SentenceLength.Long), (talk.Sentence.AvgLength, prose.Sentence.AvgLength));
     }
 
     [Fact]
