@@ -212,13 +212,16 @@ public static class Replies
             return (text.ToString() + paragraph).Trim();
         }
 
-        /// <summary>The size the prompt asks for: a target, "约N字", "N字左右", or the widest "A-B字" range's middle.</summary>
+        /// <summary>
+        /// The size the prompt asks for: a target, "约N字", "N字左右", or the widest "A-B字" range's
+        /// middle; an unset "0-0字" range (a style without word counts) asks for no size.
+        /// </summary>
         public int? Size()
         {
             foreach (var pattern in new[] { @"目标字数[：:]\s*约?(\d+)字", @"约(\d+)字", @"(\d+)字左右" })
                 if (Regex.Match(_all, pattern) is { Success: true } m) return int.Parse(m.Groups[1].Value);
             var widest = Regex.Matches(_all, @"(\d+)\s*-\s*(\d+)字").MaxBy(m => int.Parse(m.Groups[2].Value));
-            return widest == null ? null : (int.Parse(widest.Groups[1].Value) + int.Parse(widest.Groups[2].Value)) / 2;
+            return widest == null || int.Parse(widest.Groups[2].Value) == 0 ? null : (int.Parse(widest.Groups[1].Value) + int.Parse(widest.Groups[2].Value)) / 2;
         }
 
         private int Count(string key, int templateCount) => key switch
