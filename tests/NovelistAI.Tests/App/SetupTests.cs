@@ -21,6 +21,50 @@ public class SetupTests
         typeof(MainViewModel).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance)!.Invoke(target, args);
 
     [Fact]
+    public async Task Continuation_setup_from_a_reference_file_saves_memory_style_characters_and_relation()
+    {
+        using var app = new TestApp();
+        await app.UseStandInAsync();
+        var projects = app.Get<IProjectService>();
+        var analysis = app.Get<IBookAnalysisService>();
+        var people = app.Get<ICharacterService>();
+        var file = Path.Combine(Path.GetTempPath(), $"ref-{Guid.NewGuid():N}.txt");
+        var body = string.Concat(Enumerable.Repeat("张三笑道：“雨停了，船也该开了。”\n李四叹道：“再等一等，灯还没灭。”\n渡口的风把旧旗吹得噼啪作响。\n\n", 4));
+        await File.WriteAllTextAsync(file, "第一章 渡口\n\n" + body);
+        var project = await projects.CreateProjectAsync(new NovelProject { Title = "渡口", Mode = CreationMode.Continuation });
+        try
+        {
+            // SetupImitationStyleAsync's reference-file branch, in its order.
+            var content = await File.ReadAllTextAsync(file);
+            project.ReferenceSourcePath = await (Task<string?>)Call(null, "StoreReferenceSourceAsync", project.Id, file)!;
+            project.ContinuationContext = (string)Call(null, "BuildContinuationContext", content)!;
+            project.ReferenceMemoryReady = true;
+            await projects.UpdateProjectAsync(project);
+            await (Task)Call(app.Get<MainViewModel>(), "ExtractCharactersFromReferenceAsync", project, file)!;
+            var settings = await analysis.GenerateStyleSettingsFromAnalysisAsync(await analysis.AnalyzeBookAsync(content));
+            settings.ProjectId = project.Id;
+            settings.IsPreset = false;
+            await app.Get<IStyleService>().CreateStyleAsync(settings);
+            await projects.UpdateProjectAsync(project);
+
+            var stored = (await projects.GetProjectAsync(project.Id))!;
+            Assert.True(stored.ReferenceMemoryReady);
+            Assert.Contains(body, stored.ContinuationContext);
+            Assert.Equal(content, await File.ReadAllTextAsync(stored.ReferenceSourcePath!));
+            Assert.NotNull(await app.Get<IStyleService>().GetProjectStyleAsync(project.Id));
+            var cast = (await people.GetProjectCharactersAsync(project.Id)).ToDictionary(c => c.Id, c => c.Name);
+            Assert.Equal(["张三", "李四"], cast.Values.Order());
+            Assert.Contains(await people.GetProjectRelationsAsync(project.Id), r =>
+                new[] { cast[r.SourceCharacterId], cast[r.TargetCharacterId] }.Order().SequenceEqual(["张三", "李四"]));
+        }
+        finally
+        {
+            File.Delete(file);
+            if (project.ReferenceSourcePath is { } copy) Directory.Delete(Path.GetDirectoryName(copy)!, true);
+        }
+    }
+
+    [Fact]
     public async Task Style_saved_from_an_analysis_as_json_becomes_the_imitation_project_style()
     {
         using var app = new TestApp();
