@@ -8,6 +8,7 @@
  * properties feed the choice controls.
  */
 using System.Collections.ObjectModel;
+using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using NovelistAI.Core;
@@ -139,6 +140,16 @@ public partial class StyleViewModel : ObservableObject
     {
         if (ProjectId == null)
             return;
+
+        // A preset picked from the list is CurrentStyle itself; it is stored as the project's own
+        // copy, under the id of the project's stored style if there is one, and the preset stays.
+        if (CurrentStyle.IsPreset)
+        {
+            var copy = JsonSerializer.Deserialize<StyleSettings>(JsonSerializer.Serialize(CurrentStyle))!;
+            copy.Id = (await _styleService.GetProjectStyleAsync(ProjectId.Value))?.Id ?? Guid.NewGuid();
+            copy.IsPreset = false;
+            CurrentStyle = copy;
+        }
 
         // Ties the saved record to the current project, whatever id CurrentStyle held before.
         CurrentStyle.ProjectId = ProjectId;

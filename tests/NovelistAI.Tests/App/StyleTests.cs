@@ -44,5 +44,11 @@ public class StyleTests
         page.ApplyPresetCommand.Execute(null);
         Assert.Equal(styles.BuildSystemPrompt(preset), page.SystemPromptPreview);
         Assert.DoesNotContain("第一人称", page.SystemPromptPreview);
+
+        // Saving after applying a preset stores the preset's settings as the project's own style.
+        await page.SaveCommand.ExecuteAsync(null);
+        var saved = Assert.Single(await styles.GetProjectStylesAsync(projectId));
+        Assert.Equal((stored.Id, NarrativePOV.ThirdOmniscient), (saved.Id, saved.Narrative.POV));
+        Assert.True(Assert.Single(await styles.GetPresetsAsync()).IsPreset);
     }
 }
