@@ -172,4 +172,27 @@ public class WritingRunTests
         Assert.Contains("第 1 章草稿过短或生成失败，已跳过后续AI审查、修订和摘要生成。", events);
         Assert.DoesNotContain(events, e => e.StartsWith("正在AI审查"));
     }
+
+    [Fact]
+    public async Task Consistency_check_answers_from_the_models_json_and_counts_an_unreadable_reply_as_consistent()
+    {
+        using var app = new TestApp();
+        var verdict = "{\"consistent\": false, \"issues\": [\"林舟的船工身份前后矛盾\"]}";
+        var model = await ScriptedStandIn.InstallAsync(app, (system, _) => system.Contains("全局一致性") ? verdict : null);
+        var id = await SeedProjectAsync(app, target: 2);
+        var engine = app.Get<IAutoWritingEngine>();
+        const string chapter = "第一章 暗潮\n林舟是灯塔的守夜人，从没上过船。";
+
+        Assert.False(await engine.CheckConsistencyAsync(id, chapter));
+        verdict = "{\"consistent\": true, \"issues\": []}";
+        Assert.True(await engine.CheckConsistencyAsync(id, chapter));
+        verdict = "前后一致，没有问题。";
+        Assert.True(await engine.CheckConsistencyAsync(id, chapter));
+
+        // While writing, an inconsistent verdict sends the chapter to revision with the issues found.
+        verdict = "{\"consistent\": false, \"issues\": [\"林舟的船工身份前后矛盾\"]}";
+        await engine.GenerateChapterAsync(id, 1);
+        Assert.Contains(model.Prompts, p => p.User.Contains("林舟的船工身份前后矛盾") && p.User.Contains("=== 需修订的章节 ==="));
+        Assert.StartsWith("第一章", Assert.Single(await app.Get<IChapterService>().GetProjectChaptersAsync(id)).Title);
+    }
 }
