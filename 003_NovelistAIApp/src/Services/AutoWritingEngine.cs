@@ -498,6 +498,7 @@ public class AutoWritingEngine : IAutoWritingEngine
         };
 
         // ═══ 保存章节库 ═══
+        ct.ThrowIfCancellationRequested();
         await chapterSvc.CreateChapterAsync(chapter);
 
         // ═══ 更新记忆图谱（摘要已过滤噪音）═══

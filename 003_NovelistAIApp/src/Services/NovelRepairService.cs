@@ -72,8 +72,8 @@ public class NovelRepairService : INovelRepairService
 
         for (var i = 0; i < segments.Count; i++)
         {
-            // Cancellation is checked here once per segment; the model calls in the loop also
-            // receive the token.
+            // Cancellation is checked here once per segment and once after the last; the model
+            // calls in the loop also receive the token.
             ct.ThrowIfCancellationRequested();
             var segmentNumber = i + 1;
             progress?.Report(new NovelRepairProgress
@@ -150,6 +150,7 @@ public class NovelRepairService : INovelRepairService
             });
         }
 
+        ct.ThrowIfCancellationRequested();
         return repaired.ToString().TrimEnd();
     }
 
@@ -344,9 +345,10 @@ public class NovelRepairService : INovelRepairService
 
         var response = await aiEngine.ChatAsync("editing", request, ct);
         // A failed or blank reply is reported as not succeeded, and the caller keeps the
-        // first-pass text.
+        // first-pass text; a cancelled call ends the run as cancelled.
         if (!response.Success || string.IsNullOrWhiteSpace(response.Content))
         {
+            ct.ThrowIfCancellationRequested();
             return new AiTraceReviewResult(string.Empty, response.Error ?? "审查调用失败", false);
         }
 

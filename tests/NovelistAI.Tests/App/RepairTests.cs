@@ -2,7 +2,7 @@
  * Job 16 (novel repair) through the program's container and the LLM stand-in: RepairNovelAsync
  * runs each segment of a three-chapter text through its three "editing" passes and reports it;
  * the repair page saves the result beside the source without overwriting an earlier result, and a
- * cancel mid-run ends the run as cancelled. The page's progress callbacks run inline here, as they
+ * cancel mid-run, also during the last segment's review, ends the run as cancelled. The page's progress callbacks run inline here, as they
  * would on the UI thread, so what they show is in place when a step is checked.
  */
 using NovelistAI.App.ViewModels;
@@ -51,8 +51,10 @@ public class RepairTests
         Assert.Equal((100, false), (vm.ProgressValue, vm.IsRepairing));
     }
 
-    [Fact]
-    public async Task Cancel_mid_run_ends_as_cancelled_with_no_file_and_clear_all_resets()
+    [Theory]
+    [InlineData("正在修复第 2/3 段", "第二章")]
+    [InlineData("正在审查第 3/3 段", "第三章")]
+    public async Task Cancel_mid_run_ends_as_cancelled_with_no_file_and_clear_all_resets(string cancelAt, string interrupted)
     {
         using var app = new TestApp();
         await app.UseStandInAsync();
@@ -62,7 +64,7 @@ public class RepairTests
         vm.SourceContent = File.ReadAllText(vm.SourceFilePath);
         vm.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(vm.StatusText) && vm.StatusText.StartsWith("正在修复第 2/3 段"))
+            if (e.PropertyName == nameof(vm.StatusText) && vm.StatusText.StartsWith(cancelAt))
                 vm.CancelCommand.Execute(null);
         };
 
@@ -70,7 +72,7 @@ public class RepairTests
 
         Assert.Equal("已取消修复。", vm.StatusText);
         Assert.StartsWith("第一章", vm.RepairedContent);
-        Assert.DoesNotContain("第二章", vm.RepairedContent);
+        Assert.DoesNotContain(interrupted, vm.RepairedContent);
         Assert.Equal(("", false), (vm.OutputFilePath, vm.IsRepairing));
         Assert.Single(Directory.GetFiles(dir.Path));
 

@@ -123,14 +123,16 @@ public class WritingRunTests
         Assert.Equal("小说已完结！", events[^1]);
     }
 
-    [Fact]
-    public async Task A_stop_ends_the_run_without_saving_the_chapter_it_interrupted()
+    [Theory]
+    [InlineData("正在生成第 1/3 章")]
+    [InlineData("正在AI审查第 1 章")]
+    public async Task A_stop_ends_the_run_without_saving_the_chapter_it_interrupted(string stopAt)
     {
         using var app = new TestApp();
         await app.UseStandInAsync();
         var id = await SeedProjectAsync(app, target: 3);
 
-        var (events, _) = await RunAsync(app.Get<IAutoWritingEngine>(), id, stopAt: "正在生成第 1/3 章");
+        var (events, _) = await RunAsync(app.Get<IAutoWritingEngine>(), id, stopAt);
 
         Assert.Contains("写作已停止", events);
         Assert.Empty(await app.Get<IChapterService>().GetProjectChaptersAsync(id));
