@@ -29,7 +29,7 @@ public class SetupTests
         var analysis = app.Get<IBookAnalysisService>();
         var people = app.Get<ICharacterService>();
         var file = Path.Combine(Path.GetTempPath(), $"ref-{Guid.NewGuid():N}.txt");
-        var body = string.Concat(Enumerable.Repeat("张三笑道：“雨停了，船也该开了。”\n李四叹道：“再等一等，灯还没灭。”\n渡口的风把旧旗吹得噼啪作响。\n\n", 4));
+        var body = string.Concat(Enumerable.Repeat("张三笑道：“雨停了，船也该开了。”\n李四叹道：“再等一等，灯还没灭。”\n沈青说道：“潮要涨了。”\n林晚问道：“船呢？”\n渡口的风把旧旗吹得噼啪作响。\n\n", 4));
         await File.WriteAllTextAsync(file, "第一章 渡口\n\n" + body);
         var project = await projects.CreateProjectAsync(new NovelProject { Title = "渡口", Mode = CreationMode.Continuation });
         try
@@ -53,7 +53,7 @@ public class SetupTests
             Assert.Equal(content, await File.ReadAllTextAsync(stored.ReferenceSourcePath!));
             Assert.NotNull(await app.Get<IStyleService>().GetProjectStyleAsync(project.Id));
             var cast = (await people.GetProjectCharactersAsync(project.Id)).ToDictionary(c => c.Id, c => c.Name);
-            Assert.Equal(["张三", "李四"], cast.Values.Order());
+            Assert.Equal(["张三", "李四", "林晚", "沈青"], cast.Values.Order());
             Assert.Contains(await people.GetProjectRelationsAsync(project.Id), r =>
                 new[] { cast[r.SourceCharacterId], cast[r.TargetCharacterId] }.Order().SequenceEqual(["张三", "李四"]));
         }
