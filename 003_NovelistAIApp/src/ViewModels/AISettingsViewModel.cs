@@ -151,7 +151,7 @@ namespace NovelistAI.App.ViewModels
                 }
 
                 // Must run after Engines is set, because every route dropdown copies the engines
-                // that exist at this moment.
+                // that exist at this moment; saving, activating and removing an engine rebuild them.
                 await LoadTaskRoutesAsync();
             }
             catch { }
@@ -410,6 +410,7 @@ namespace NovelistAI.App.ViewModels
             _engineManager.RemoveEngine(SelectedEngine.Id);
             Engines.Remove(SelectedEngine);
             SelectedEngine = null;
+            await LoadTaskRoutesAsync();
         }
 
         // 保存并注册当前选中的引擎配置；切换当前使用的引擎由【设为当前】负责。
@@ -421,6 +422,7 @@ namespace NovelistAI.App.ViewModels
             if (SelectedEngine == null) return;
             await _configService.SaveEngineAsync(SelectedEngine);
             _engineManager.RegisterEngine(SelectedEngine);
+            await LoadTaskRoutesAsync();
             TestResult = "配置已保存并注册成功！";
         }
 
@@ -457,6 +459,7 @@ namespace NovelistAI.App.ViewModels
             // not run again.
             Engines = new ObservableCollection<AIEngineConfig>(all);
             SelectedEngine = Engines.FirstOrDefault(e => e.Id == selected?.Id);
+            await LoadTaskRoutesAsync();
 
             // Falls back to the captured engine in case the lookup finds nothing.
             var target = SelectedEngine ?? selected;

@@ -38,11 +38,14 @@ public class SettingsTests
             await vm.SetActiveCommand.ExecuteAsync(null);
             Assert.Equal([true, false], vm.Engines.Select(e => e.IsActive));
 
-            Route(vm, "editing").SelectedEngineId = local.Id;
-            Route(vm, "analysis").SelectedEngineId = null;
+            // The routes were built before any engine existed; the dropdowns now list both.
+            Pick(vm, "editing", local.Id);
+            Pick(vm, "analysis", Guid.Empty);
             await vm.SaveRoutingCommand.ExecuteAsync(null);
+            Assert.EndsWith("对应功能会直接跳过：分析。", vm.TestResult);
             var manager = first.GetRequiredService<AIEngineManager>();
             Assert.Equal(cloud.Id, manager.GetEngineForTask("writing")?.Id);
+            Assert.Equal(cloud.Id, manager.GetEngineForTask("character_design")?.Id);
             Assert.Equal(local.Id, manager.GetEngineForTask("editing")?.Id);
         }
 
@@ -66,7 +69,7 @@ public class SettingsTests
         await Add(vm, vm.AddMiMoEngineCommand);
         Assert.Equal(("xiaomi", "mimo-v2.5-pro"), (vm.SelectedEngine!.Provider, vm.SelectedEngine.DefaultModel));
         await vm.SetActiveCommand.ExecuteAsync(null);
-        Route(vm, "editing").SelectedEngineId = null;
+        Pick(vm, "editing", Guid.Empty);
         await vm.SaveRoutingCommand.ExecuteAsync(null);
 
         Assert.Contains("审查编辑", vm.TestResult);
@@ -90,7 +93,7 @@ public class SettingsTests
             kept = await Add(vm, vm.AddEngineCommand);
             await vm.SetActiveCommand.ExecuteAsync(null);
             var gone = await Add(vm, vm.AddMiMoEngineCommand);
-            Route(vm, "editing").SelectedEngineId = gone.Id;
+            Pick(vm, "editing", gone.Id);
             await vm.SaveRoutingCommand.ExecuteAsync(null);
             var manager = first.GetRequiredService<AIEngineManager>();
             Assert.Equal(gone.Id, manager.GetEngineForTask("editing")?.Id);
@@ -151,6 +154,13 @@ public class SettingsTests
     }
 
     private static TaskRouteItem Route(AISettingsViewModel vm, string task) => vm.TaskRoutes.Single(r => r.TaskType == task);
+
+    /// <summary>Picks a route's entry as its dropdown does (Guid.Empty is 【不启用】).</summary>
+    private static void Pick(AISettingsViewModel vm, string task, Guid id)
+    {
+        var route = Route(vm, task);
+        route.SelectedEngineObject = route.DropdownEngines.Single(e => e.Id == id);
+    }
 }
 
 /// <summary>An IProgress that runs its handler at once, on the reporting thread.</summary>
