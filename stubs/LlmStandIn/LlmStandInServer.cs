@@ -5,7 +5,7 @@
  *   POST …/chat/completions  plain JSON, or SSE chunks, a stop chunk, a usage chunk and [DONE]
  *   GET  …/models            {"data":[{"id":…}]}
  *   POST /api/chat           plain JSON, or NDJSON lines ending with done=true (Ollama's default)
- *   GET  /api/tags, /api/version
+ *   GET  /api/tags
  * The models listed are the stand-in's own plus every model a request has named. Each answer is
  * computed from the request's prompts by Replies; usage counts are integers (characters).
  */
@@ -66,10 +66,6 @@ public sealed class LlmStandInServer : IDisposable
                 var (method, path, body) = await ReadRequestAsync(stream);
                 await RouteAsync(stream, method, path, body);
             }
-            catch (JsonException ex)
-            {
-                await WriteAsync(stream, "400 Bad Request", "application/json", Json(new JsonObject { ["error"] = ex.Message }));
-            }
             catch (IOException) { }
         }
     }
@@ -120,8 +116,6 @@ public sealed class LlmStandInServer : IDisposable
                 ["models"] = new JsonArray(_models.Keys.Order().Select(m => (JsonNode)new JsonObject
                     { ["name"] = m.Contains(':') ? m : m + ":latest", ["model"] = m, ["size"] = 0 }).ToArray()),
             }));
-        else if (method == "GET" && path == "/api/version")
-            await WriteAsync(stream, "200 OK", json, Json(new JsonObject { ["version"] = "0.0.0-standin" }));
         else
             await WriteAsync(stream, "404 Not Found", json, Json(new JsonObject { ["error"] = $"no route for {method} {path}" }));
     }
@@ -132,11 +126,8 @@ public sealed class LlmStandInServer : IDisposable
         var model = Text(request["model"]) is { Length: > 0 } named ? named : "novelist-standin";
         _models.TryAdd(model.Split(':')[0], true);
         var messages = (request["messages"] as JsonArray ?? []).Where(m => m != null).ToList();
-        string Content(JsonNode? content) => content is JsonArray parts
-            ? string.Concat(parts.Select(p => Text(p) is { Length: > 0 } s ? s : Text(p?["text"])))
-            : Text(content);
-        var system = string.Join("\n", messages.Where(m => Text(m!["role"]) == "system").Select(m => Content(m!["content"])));
-        var user = Content(messages.LastOrDefault(m => Text(m!["role"]) == "user")?["content"]);
+        var system = string.Join("\n", messages.Where(m => Text(m!["role"]) == "system").Select(m => Text(m!["content"])));
+        var user = Text(messages.LastOrDefault(m => Text(m!["role"]) == "user")?["content"]);
         var reply = Replies.Answer(system, user);
         return (model, reply, system.Length + user.Length, reply.Length);
     }

@@ -1,16 +1,16 @@
 /*
  * The stand-in's answers. Each one is computed from the request's system and user prompts by the
- * general rules below (shared/LLM-STANDIN.md section 4); no reply is a stored text.
- *  - Echo (R7): a prompt that hands over text to revise after one of the markers below gets that
+ * general rules below; no reply is a stored text.
+ *  - Echo: a prompt that hands over text to revise after one of the markers below gets that
  *    text back; the final-review prompt gets it wrapped as 【审查结果】 … 【修订正文】 <text>.
- *  - JSON (R3-R5): a prompt showing a JSON template ("{" then a quote; the system prompt first)
+ *  - JSON: a prompt showing a JSON template ("{" then a quote; the system prompt first)
  *    gets bare JSON of the template's shape: every literal keeps its JSON type, a range "A-B"
  *    becomes B, "true/false" becomes true, "…如A/B" becomes A, and strings are filled from the
  *    prompt's own words. Array sizes come from the numbers the prompt asks for (characters,
  *    outline nodes, foreshadowings, tags), from its candidate and pair lines, or else from the
  *    template; outline nodes cover chapters 1..T contiguously, and patches quote the reviewed text.
- *  - Chapter (R6): "请撰写《…》第X章" gets "第X章 <title>" and then about the asked "约N字" of prose.
- *  - Prose (R8): anything else gets plain paragraphs of the asked size ("约N字", "N字左右",
+ *  - Chapter: "请撰写《…》第X章" gets "第X章 <title>" and then about the asked "约N字" of prose.
+ *  - Prose: anything else gets plain paragraphs of the asked size ("约N字", "N字左右",
  *    "A-B字", "A-B段", "N条以内"), built from the prompt's words, without markdown or 【】.
  */
 using System.Text;

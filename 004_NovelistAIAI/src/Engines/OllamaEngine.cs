@@ -39,9 +39,8 @@ public class OllamaEngine : IAIEngine
         _httpClient.Timeout = TimeSpan.FromMinutes(5);
     }
 
-    /// <summary>Joins the base URL and an API path; an empty ApiUrl means the preset local server.</summary>
-    private string Url(string path) =>
-        (string.IsNullOrWhiteSpace(_config.ApiUrl) ? "http://localhost:11434" : _config.ApiUrl.Trim().TrimEnd('/')) + "/" + path;
+    /// <summary>Joins the base URL and an API path.</summary>
+    private string Url(string path) => _config.ApiUrl.Trim().TrimEnd('/') + "/" + path;
 
     /// <summary>Never throws: every failure, cancellation included, comes back as Success=false.</summary>
     public async Task<ChatResponse> ChatAsync(ChatRequest request, CancellationToken ct = default)
@@ -207,24 +206,18 @@ public class OllamaEngine : IAIEngine
     }
 
     /// <summary>
-    /// Posts to api/chat and returns the successful response with its headers read. An error that
-    /// names "think" (a server or model without that switch) is retried once without it; any
-    /// other non-2xx status throws HttpRequestException with the body's summary.
+    /// Posts to api/chat and returns the successful response with its headers read; a non-2xx
+    /// status throws HttpRequestException with the body's summary.
     /// </summary>
     private async Task<HttpResponseMessage> PostChatAsync(JsonObject payload, CancellationToken ct)
     {
-        while (true)
-        {
-            using var content = new StringContent(payload.ToJsonString(), Encoding.UTF8, "application/json");
-            using var message = new HttpRequestMessage(HttpMethod.Post, Url("api/chat")) { Content = content };
-            var response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, ct);
-            if (response.IsSuccessStatusCode) return response;
-            var body = await response.Content.ReadAsStringAsync(ct);
-            response.Dispose();
-            if (payload.Remove("think") && body.Contains("think", StringComparison.OrdinalIgnoreCase))
-                continue;
-            throw new HttpRequestException($"Ollama返回 {(int)response.StatusCode} {response.ReasonPhrase}：{OpenAIEngine.GetResponseSummary(body)}");
-        }
+        using var content = new StringContent(payload.ToJsonString(), Encoding.UTF8, "application/json");
+        using var message = new HttpRequestMessage(HttpMethod.Post, Url("api/chat")) { Content = content };
+        var response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, ct);
+        if (response.IsSuccessStatusCode) return response;
+        var body = await response.Content.ReadAsStringAsync(ct);
+        response.Dispose();
+        throw new HttpRequestException($"Ollama返回 {(int)response.StatusCode} {response.ReasonPhrase}：{OpenAIEngine.GetResponseSummary(body)}");
     }
 
     /// <summary>A string property's value, or "" when it is missing or not a string.</summary>

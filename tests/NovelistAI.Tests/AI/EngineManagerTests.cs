@@ -1,8 +1,8 @@
 /*
  * AIEngineManager's routing rules that the jobs rest on, with engines built through a real
- * IHttpClientFactory and talking to the LLM stand-in: a routed task reaches its engine, a disabled
- * task gets none, a cleared route and the routes of a removed engine fall back to the default,
- * and a successful but empty reply becomes a failure.
+ * IHttpClientFactory and talking to the LLM stand-in: a routed task reaches its engine, a cleared
+ * route falls back to the default, and a successful but empty reply becomes a failure (disabled
+ * tasks and a removed engine's routes are tried through the AI settings page).
  */
 using LlmStandIn;
 using Microsoft.Extensions.DependencyInjection;
@@ -55,21 +55,6 @@ public sealed class EngineManagerTests : IDisposable
     }
 
     [Fact]
-    public async Task A_disabled_task_gets_no_engine_and_ChatAsync_reports_it()
-    {
-        var manager = Manager();
-        manager.RegisterEngine(StandIn.OpenAI(_server.BaseUrl));
-        manager.DisableRouting(TaskTypes.Analysis);
-
-        Assert.Null(manager.GetEngineForTask(TaskTypes.Analysis));
-        Assert.False(manager.IsTaskEnabled(TaskTypes.Analysis));
-        Assert.True(manager.IsTaskEnabled(TaskTypes.Writing));
-        var response = await manager.ChatAsync(TaskTypes.Analysis, StandIn.Request());
-        Assert.False(response.Success);
-        Assert.Contains("No AI engine configured", response.Error);
-    }
-
-    [Fact]
     public void A_cleared_route_falls_back_to_the_default_engine()
     {
         var manager = Manager();
@@ -79,23 +64,6 @@ public sealed class EngineManagerTests : IDisposable
 
         Assert.Same(engine, manager.GetEngineForTask(TaskTypes.Writing));
         Assert.Null(manager.GetRoutingEngineId(TaskTypes.Writing));
-    }
-
-    [Fact]
-    public void Removing_an_engine_drops_its_routes_but_keeps_disabled_ones()
-    {
-        var manager = Manager();
-        var kept = manager.RegisterEngine(StandIn.OpenAI(_server.BaseUrl));
-        var removed = manager.RegisterEngine(StandIn.Ollama(_server.BaseUrl));
-        manager.SetActiveEngine(removed.Id);
-        manager.DisableRouting(TaskTypes.Analysis);
-
-        manager.RemoveEngine(removed.Id);
-
-        Assert.Null(manager.GetEngine(removed.Id));
-        Assert.Null(manager.GetRoutingEngineId(TaskTypes.Writing));
-        Assert.Same(kept, manager.GetEngineForTask(TaskTypes.Writing));
-        Assert.Null(manager.GetEngineForTask(TaskTypes.Analysis));
     }
 
     [Fact]

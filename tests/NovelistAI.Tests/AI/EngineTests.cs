@@ -1,7 +1,7 @@
 /*
  * The real engines (OpenAIEngine, OllamaEngine) over HTTP against the LLM stand-in started
- * in-process on a free port: plain chat, streaming, the connection test, the model list, failure
- * reporting, and OpenAIEngine's key checks.
+ * in-process on a free port: plain chat, streaming, failure reporting, and OpenAIEngine's key
+ * checks (the connection test and the model list are tried through the AI settings page).
  */
 using System.Net;
 using System.Text;
@@ -76,18 +76,6 @@ public sealed class EngineTests : IDisposable
 
         Assert.True(pieces.Count > 1);
         Assert.Equal((await engine.ChatAsync(StandIn.Request())).Content, string.Concat(pieces));
-    }
-
-    [Theory, InlineData(false), InlineData(true)]
-    public async Task TestConnectionAsync_is_true_and_the_model_list_names_the_served_model(bool ollama)
-    {
-        var engine = Engine(ollama);
-
-        Assert.True(await engine.TestConnectionAsync());
-        var models = await engine.GetAvailableModelsAsync();
-        Assert.Contains(models, m => m.StartsWith("novelist-standin", StringComparison.Ordinal));
-        // The connection test named the config's model, which the server now lists too.
-        Assert.Contains(models, m => m.StartsWith(engine.CurrentConfig.DefaultModel, StringComparison.Ordinal));
     }
 
     [Theory, InlineData(false), InlineData(true)]

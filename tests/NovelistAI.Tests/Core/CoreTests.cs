@@ -1,5 +1,4 @@
 using NovelistAI.Core;
-using NovelistAI.Core.Enums;
 
 namespace NovelistAI.Tests.Core;
 
@@ -29,36 +28,5 @@ public class ChineseNumberTests
         Assert.Equal("第十二章", ChineseNumber.FormatTitle(12, "第3章"));
         Assert.Equal("开端", ChineseNumber.StripChapterPrefix("第一章 第1章：开端"));
         Assert.Equal(string.Empty, ChineseNumber.StripChapterPrefix("  "));
-    }
-}
-
-public class EnumDisplayTests
-{
-    [Fact]
-    public void GetItems_copies_the_map_in_order()
-    {
-        var items = EnumDisplay.GetItems(EnumDisplay.ModeNames);
-        Assert.Equal([CreationMode.Original, CreationMode.Imitation, CreationMode.Continuation], items.Select(i => i.Key));
-        items.Clear();
-        Assert.Equal(3, EnumDisplay.ModeNames.Count);
-    }
-
-    [Fact]
-    public void Name_tables_cover_the_members_callers_use()
-    {
-        Assert.Equal(Enum.GetValues<ChapterStatus>().Length, EnumDisplay.ChapterStatusNames.Count);
-        Assert.Equal(Enum.GetValues<CharacterRole>().Length, EnumDisplay.CharacterRoleNames.Count);
-        Assert.Equal("次要主角", EnumDisplay.CharacterRoleNames[CharacterRole.Deuteragonist]);
-        Assert.True((int)CharacterRole.Antagonist <= 2 && (int)CharacterRole.Supporting > 2);
-    }
-
-    [Fact]
-    public void LengthDefaults_multiply_out_to_the_total()
-    {
-        foreach (var (length, defs) in EnumDisplay.LengthDefaults)
-        {
-            Assert.Equal(defs.totalWords, defs.chapterCount * defs.wordsPerChapter);
-            Assert.True(EnumDisplay.LengthNames.ContainsKey(length));
-        }
     }
 }

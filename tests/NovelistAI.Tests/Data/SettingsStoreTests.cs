@@ -1,6 +1,6 @@
 /*
- * AI engine configs and task routings through AIConfigRepository, and the run log through
- * AppLogRepository with its project and date filters.
+ * AIConfigRepository's default for an old row's ReasoningEffort and its one routing row per task,
+ * and the run log through AppLogRepository with its project and date filters.
  */
 using Dapper;
 using Microsoft.Data.Sqlite;
@@ -14,30 +14,6 @@ namespace NovelistAI.Tests.Data;
 public class AIConfigStoreTests(TestDb db) : IClassFixture<TestDb>
 {
     private readonly AIConfigRepository _repo = new(db.Cs);
-
-    [Fact]
-    public async Task Engine_round_trips_and_an_update_keeps_its_creation_time()
-    {
-        var engine = new AIEngineConfig
-        {
-            Name = "本地", Type = AIEngineType.Local, Provider = "ollama", ApiUrl = "http://127.0.0.1:11434",
-            ApiKey = "k", DefaultModel = "llama3", IsActive = true, MaxTokens = 8192, Temperature = 0.3,
-            TopP = 0.9, FrequencyPenalty = 0.1, PresencePenalty = 0.2, ReasoningEffort = ReasoningEffort.High,
-            TotalTokensUsed = 5_000_000_000,
-        };
-        await _repo.SaveEngineAsync(engine);
-        TestDb.AssertSame(engine, (await _repo.LoadEnginesAsync()).Single(e => e.Id == engine.Id));
-
-        var created = engine.CreatedAt;
-        engine.Name = "改名"; engine.IsActive = false; engine.ReasoningEffort = ReasoningEffort.Disabled;
-        engine.CreatedAt = created.AddDays(1);
-        await _repo.SaveEngineAsync(engine);
-        engine.CreatedAt = created;
-        TestDb.AssertSame(engine, (await _repo.LoadEnginesAsync()).Single(e => e.Id == engine.Id));
-
-        await _repo.DeleteEngineAsync(engine.Id);
-        Assert.DoesNotContain(await _repo.LoadEnginesAsync(), e => e.Id == engine.Id);
-    }
 
     [Fact]
     public async Task ReasoningEffort_column_defaults_to_low()

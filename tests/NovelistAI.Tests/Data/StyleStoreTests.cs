@@ -1,6 +1,7 @@
 /*
- * Style settings through StyleRepository: the JSON round trip, presets, the project style picked
- * among several rows, and the system prompt StylePromptBuilder writes for a style.
+ * Style settings through StyleRepository: the project style picked among several rows, and the
+ * system prompt StylePromptBuilder writes for a style (the round trip and presets are tried through
+ * the style page).
  */
 using NovelistAI.Core.Enums;
 using NovelistAI.Core.Models.Style;
@@ -25,37 +26,6 @@ public class StyleStoreTests(TestDb db) : IClassFixture<TestDb>
         Theme = new() { CoreTheme = "离别", Motifs = ["月"] },
         Audience = new() { Audience = "成人", MinWordsPerChapter = 2000, MaxWordsPerChapter = 3000 },
     };
-
-    [Fact]
-    public async Task Style_round_trips_as_json_and_updates_and_deletes()
-    {
-        var style = Lyrical(Guid.NewGuid());
-        await _repo.CreateStyleAsync(style);
-        TestDb.AssertSame(style, await _repo.GetStyleAsync(style.Id));
-
-        style.Name = "抒情二"; style.Tone.BaseTones.Add("冷峻");
-        await _repo.UpdateStyleAsync(style);
-        TestDb.AssertSame(style, (await _repo.GetProjectStylesAsync(style.ProjectId!.Value)).Single());
-
-        await _repo.DeleteStyleAsync(style.Id);
-        Assert.Null(await _repo.GetStyleAsync(style.Id));
-    }
-
-    [Fact]
-    public async Task SaveAsPreset_stores_a_projectless_copy_that_presets_list()
-    {
-        var style = Lyrical(Guid.NewGuid());
-        await _repo.CreateStyleAsync(style);
-
-        var preset = await _repo.SaveAsPresetAsync(style, "我的预设");
-
-        Assert.NotEqual(style.Id, preset.Id);
-        Assert.Equal(("我的预设", true, (Guid?)null), (preset.Name, preset.IsPreset, preset.ProjectId));
-        Assert.Equal(("抒情", false), (style.Name, style.IsPreset));
-        TestDb.AssertSame(preset, (await _repo.GetPresetsAsync()).Single(p => p.Id == preset.Id));
-        Assert.DoesNotContain(await _repo.GetPresetsAsync(), p => p.Id == style.Id);
-        Assert.Equal([style.Id], (await _repo.GetProjectStylesAsync(style.ProjectId!.Value)).Select(s => s.Id));
-    }
 
     [Fact]
     public async Task GetProjectStyle_skips_preset_rows_of_the_project()

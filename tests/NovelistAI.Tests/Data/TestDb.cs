@@ -17,12 +17,10 @@ public sealed class TestDb : IDisposable
     public TestDb()
     {
         Cs = $"Data Source={_path};Pooling=False";
-        // Initialize registers Dapper's process-wide type handlers; test classes start in parallel.
-        lock (typeof(TestDb))
-        {
-            new DatabaseInitializer(Cs).Initialize();
-            new DatabaseInitializer(Cs).Initialize();
-        }
+        // Initialize registers Dapper's process-wide type handlers; test classes run one after
+        // another (AssemblyInfo.cs), so no two initialise at once.
+        new DatabaseInitializer(Cs).Initialize();
+        new DatabaseInitializer(Cs).Initialize();
     }
 
     public void Dispose() => File.Delete(_path);
