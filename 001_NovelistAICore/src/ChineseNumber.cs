@@ -105,7 +105,7 @@ public static class ChineseNumber
         if (ge > 0)
         {
             // Example 10005: wan is 1 and ge is 5, so a 零 goes here, giving 一万零五.
-            if (hasPrev && (value % 10_000) < 1000 && (wan > 0 || yi > 0) && ge < 1000)
+            if (hasPrev && (value % 10_000) < 1000 && wan > 0 && ge < 1000)
                 result.Append('零');
             string s = ConvertSection(ge, hasPrev, first);
             result.Append(s);
@@ -126,7 +126,7 @@ public static class ChineseNumber
     /// </summary>
     public static string FormatTitle(int order, string title, string chapterUnit = "章")
     {
-        string stripped = StripChapterPrefix(title);
+        string stripped = StripChapterPrefix(title, "章节回卷部" + chapterUnit);
         if (!string.IsNullOrEmpty(stripped))
             return ToChapterPrefix(order, chapterUnit) + " " + stripped;
         return ToChapterPrefix(order, chapterUnit);
