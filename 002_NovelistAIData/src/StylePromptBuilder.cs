@@ -142,7 +142,8 @@ public static class StylePromptBuilder
         sb.AppendLine();
 
         // ──────── 主题与母题 ────────
-        if (!string.IsNullOrEmpty(style.Theme.CoreTheme) || style.Theme.Motifs.Count > 0)
+        if (!string.IsNullOrEmpty(style.Theme.CoreTheme) || style.Theme.Motifs.Count > 0
+            || !string.IsNullOrEmpty(style.Theme.Philosophy) || !string.IsNullOrEmpty(style.Theme.Values))
         {
             sb.AppendLine("【主题与母题】");
             if (!string.IsNullOrEmpty(style.Theme.CoreTheme))
