@@ -14,8 +14,8 @@ public class EnumToIntConverter : IValueConverter
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
         if (value is null) return 0;
-        // 值已经是枚举时转为 int
-        return (int)value;
+        // 值是枚举或 int 时转为 int，其它类型回退为 0
+        return value is Enum or int ? System.Convert.ToInt32(value) : 0;
     }
 
     /// <summary>int 转回枚举</summary>
