@@ -65,12 +65,15 @@ public partial class ImitationViewModel : ObservableObject
             // Captured before the reload so the same style can be reselected from the rebuilt
             // list.
             var selectedId = SelectedStyle?.Id;
+            var projectId = ProjectId;
             var presets = await _styleService.GetPresetsAsync();
+            if (ProjectId != projectId) return;
 
             var all = new List<StyleSettings>(presets);
-            if (ProjectId is { } projectId)
+            if (projectId is { } id)
             {
-                var projectStyles = await _styleService.GetProjectStylesAsync(projectId);
+                var projectStyles = await _styleService.GetProjectStylesAsync(id);
+                if (ProjectId != projectId) return;
                 foreach (var s in projectStyles)
                 {
                     // Matching by Id means a project style sharing an Id with a preset is dropped

@@ -109,7 +109,9 @@ public partial class StyleViewModel : ObservableObject
 
     private async Task LoadAsync()
     {
+        var projectId = ProjectId;
         var presets = await _styleService.GetPresetsAsync();
+        if (ProjectId != projectId) return;
         // A new collection replaces the old one, so the generated Presets property raises a change
         // and bound lists rebind.
         Presets = new ObservableCollection<StyleSettings>(presets);
@@ -118,6 +120,7 @@ public partial class StyleViewModel : ObservableObject
         if (ProjectId.HasValue)
         {
             var style = await _styleService.GetProjectStyleAsync(ProjectId.Value);
+            if (ProjectId != projectId) return;
             if (style != null)
             {
                 CurrentStyle = style;
@@ -177,9 +180,8 @@ public partial class StyleViewModel : ObservableObject
         if (dialog.ShowDialog() == true && !string.IsNullOrWhiteSpace(dialog.InputText))
         {
             await _styleService.SaveAsPresetAsync(CurrentStyle, dialog.InputText);
-            // Reloads the preset list. When a project is set, this also re-reads its stored style
-            // into CurrentStyle.
-            await LoadAsync();
+            // Reloads only the preset list, so unsaved edits in CurrentStyle stay.
+            Presets = new ObservableCollection<StyleSettings>(await _styleService.GetPresetsAsync());
         }
     }
 
