@@ -410,9 +410,8 @@ namespace NovelistAI.App.Services
             // The three lists are parallel by index: charNameRefs[i] holds the raw names for
             // nodes[i], or null when the node had none or the regex parser was used.
             var (nodes, foreshadowings, charNameRefs) = ParsePlotJson(response.Content, projectId);
-            // ToDictionary throws ArgumentException if two stored characters share the same exact
-            // name, before any node is saved.
-            var nameToId = characters.ToDictionary(c => c.Name, c => c.Id);
+            // Two stored characters may share the same exact name; the first one listed takes it.
+            var nameToId = characters.DistinctBy(c => c.Name).ToDictionary(c => c.Name, c => c.Id);
 
             // 设置涉及角色
             for (var i = 0; i < nodes.Count && i < charNameRefs.Count; i++)

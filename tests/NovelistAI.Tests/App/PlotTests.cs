@@ -59,7 +59,7 @@ public class PlotTests
             Genre = NovelGenre.Mystery, Length = NovelLength.Short, TargetChapterCount = 3, WordsPerChapter = 900,
         });
         var characters = app.Get<ICharacterService>();
-        foreach (var name in new[] { "沈岸", "顾迟" })
+        foreach (var name in new[] { "沈岸", "顾迟", "沈岸" })
             await characters.CreateCharacterAsync(new Character { ProjectId = project.Id, Name = name });
         var cast = await characters.GetProjectCharactersAsync(project.Id);
         var ai = app.Get<IAIOutlineService>();
