@@ -62,14 +62,19 @@ public partial class PlotViewModel : ObservableObject
         // With no project, both lists are emptied in place rather than replaced, and the status
         // text is left unchanged.
         if (ProjectId == null) { PlotNodes.Clear(); Foreshadowings.Clear(); return; }
+        // A load overtaken by a project switch stops, so an older load finishing last cannot
+        // overwrite the newer project's lists.
+        var projectId = ProjectId;
         try
         {
-            var nodes = await _plotService.GetProjectPlotNodesAsync(ProjectId.Value);
+            var nodes = await _plotService.GetProjectPlotNodesAsync(projectId.Value);
+            if (ProjectId != projectId) return;
             // Assigning a new collection raises a property change, so bound lists rebind to the
             // fresh data.
             PlotNodes = new ObservableCollection<PlotNode>(nodes);
 
-            var fs = await _plotService.GetProjectForeshadowingsAsync(ProjectId.Value);
+            var fs = await _plotService.GetProjectForeshadowingsAsync(projectId.Value);
+            if (ProjectId != projectId) return;
             Foreshadowings = new ObservableCollection<Foreshadowing>(fs);
 
             GenerateStatus = $"已加载 {nodes.Count} 个情节节点，{fs.Count} 个伏笔。";

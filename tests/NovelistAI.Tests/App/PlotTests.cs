@@ -12,6 +12,7 @@ using NovelistAI.Core.Enums;
 using NovelistAI.Core.Models;
 using NovelistAI.Core.Models.AI;
 using NovelistAI.Core.Models.Characters;
+using NovelistAI.Core.Models.Plot;
 using NovelistAI.Core.Services;
 
 namespace NovelistAI.Tests.App;
@@ -46,6 +47,49 @@ public class PlotTests
         Assert.True(page.Foreshadowings.Single(f => f.Id == resolved).IsResolved);
         Assert.False(page.Foreshadowings.Single(f => f.Id != resolved).IsResolved);
         Assert.Equal("已加载 1 个情节节点，2 个伏笔。", page.GenerateStatus);
+    }
+
+    [Fact]
+    public async Task A_project_switch_keeps_the_second_projects_lists_when_the_first_load_ends_last()
+    {
+        var (first, second) = (Guid.NewGuid(), Guid.NewGuid());
+        var store = new GatedPlotService(first, second);
+        var page = new PlotViewModel(store, null!);
+
+        // Off the test's synchronization context, each released load runs to its end at once.
+        await Task.Run(() =>
+        {
+            page.ProjectId = first;
+            page.ProjectId = second;
+            store.Gates[second].SetResult();
+            store.Gates[first].SetResult();
+        });
+
+        Assert.Equal(second, Assert.Single(page.PlotNodes).ProjectId);
+        Assert.Equal(second, Assert.Single(page.Foreshadowings).ProjectId);
+    }
+
+    /// <summary>A project's node list waits for its gate; each list holds one item of that project.</summary>
+    private sealed class GatedPlotService(params Guid[] projects) : IPlotService
+    {
+        public Dictionary<Guid, TaskCompletionSource> Gates { get; } = projects.ToDictionary(p => p, _ => new TaskCompletionSource());
+
+        public async Task<List<PlotNode>> GetProjectPlotNodesAsync(Guid projectId)
+        {
+            await Gates[projectId].Task;
+            return [new PlotNode { ProjectId = projectId }];
+        }
+
+        public Task<List<Foreshadowing>> GetProjectForeshadowingsAsync(Guid projectId) =>
+            Task.FromResult<List<Foreshadowing>>([new Foreshadowing { ProjectId = projectId }]);
+
+        public Task<PlotNode> CreatePlotNodeAsync(PlotNode node) => throw new NotSupportedException();
+        public Task<PlotNode?> GetPlotNodeAsync(Guid id) => throw new NotSupportedException();
+        public Task<List<PlotNode>> GetChildNodesAsync(Guid parentId) => throw new NotSupportedException();
+        public Task UpdatePlotNodeAsync(PlotNode node) => throw new NotSupportedException();
+        public Task DeletePlotNodeAsync(Guid id) => throw new NotSupportedException();
+        public Task<Foreshadowing> CreateForeshadowingAsync(Foreshadowing f) => throw new NotSupportedException();
+        public Task UpdateForeshadowingAsync(Foreshadowing f) => throw new NotSupportedException();
     }
 
     [Fact]
