@@ -87,7 +87,11 @@ public partial class ChapterViewModel : ObservableObject
         // produces new Chapter objects; a chapter with Order 3 stays selected if one with Order 3
         // still exists.
         var savedOrder = SelectedChapter?.Order;
-        var list = await _chapterService.GetProjectChaptersAsync(ProjectId.Value);
+        // A load overtaken by a book switch stops, so an older load finishing last cannot
+        // overwrite the newer book's chapters.
+        var projectId = ProjectId;
+        var list = await _chapterService.GetProjectChaptersAsync(projectId.Value);
+        if (ProjectId != projectId) return;
         Chapters = new ObservableCollection<Chapter>(list.OrderBy(c => c.Order));
 
         if (savedOrder.HasValue)
