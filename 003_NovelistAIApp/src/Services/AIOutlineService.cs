@@ -1755,7 +1755,8 @@ JSON格式：{{""score"": 0-100, ""passed"": true/false, ""issues"": [""问题1"
         /// Splits the target chapters evenly into 8 to 18 stages (target / 12, clamped) with
         /// contiguous integer ranges ending at the target, and adds three foreshadowings at fixed
         /// fractions. Example: 100 chapters give 8 stages; stage 1 covers 1 to 12, stage 2 covers
-        /// 13 to 25, and stage 8 covers 88 to 100.
+        /// 13 to 25, and stage 8 covers 88 to 100. Below 8 chapters neighbouring stages share a
+        /// chapter: 3 chapters give stages 1 to 3 chapter 1, stages 4 to 6 chapter 2, 7 and 8 chapter 3.
         /// </summary>
         private static string BuildFallbackPlotJson(NovelProject project, string charList, string reviewInstructions)
         {
@@ -1766,7 +1767,7 @@ JSON格式：{{""score"": 0-100, ""passed"": true/false, ""issues"": [""问题1"
             for (var i = 0; i < stageCount; i++)
             {
                 var startChapter = (i * targetChapters / stageCount) + 1;
-                var endChapter = ((i + 1) * targetChapters) / stageCount;
+                var endChapter = Math.Max(startChapter, ((i + 1) * targetChapters) / stageCount);
                 // Named titles cover stages 1 to 11; beyond that, the last stage gets a closing
                 // title and the rest get a numbered generic title.
                 var title = i switch
