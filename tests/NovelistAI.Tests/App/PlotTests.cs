@@ -12,6 +12,7 @@ using NovelistAI.Core.Enums;
 using NovelistAI.Core.Models;
 using NovelistAI.Core.Models.AI;
 using NovelistAI.Core.Models.Characters;
+using NovelistAI.Core.Models.Plot;
 using NovelistAI.Core.Services;
 
 namespace NovelistAI.Tests.App;
@@ -49,6 +50,49 @@ public class PlotTests
     }
 
     [Fact]
+    public async Task A_project_switch_keeps_the_second_projects_lists_when_the_first_load_ends_last()
+    {
+        var (first, second) = (Guid.NewGuid(), Guid.NewGuid());
+        var store = new GatedPlotService(first, second);
+        var page = new PlotViewModel(store, null!);
+
+        // Off the test's synchronization context, each released load runs to its end at once.
+        await Task.Run(() =>
+        {
+            page.ProjectId = first;
+            page.ProjectId = second;
+            store.Gates[second].SetResult();
+            store.Gates[first].SetResult();
+        });
+
+        Assert.Equal(second, Assert.Single(page.PlotNodes).ProjectId);
+        Assert.Equal(second, Assert.Single(page.Foreshadowings).ProjectId);
+    }
+
+    /// <summary>A project's node list waits for its gate; each list holds one item of that project.</summary>
+    private sealed class GatedPlotService(params Guid[] projects) : IPlotService
+    {
+        public Dictionary<Guid, TaskCompletionSource> Gates { get; } = projects.ToDictionary(p => p, _ => new TaskCompletionSource());
+
+        public async Task<List<PlotNode>> GetProjectPlotNodesAsync(Guid projectId)
+        {
+            await Gates[projectId].Task;
+            return [new PlotNode { ProjectId = projectId }];
+        }
+
+        public Task<List<Foreshadowing>> GetProjectForeshadowingsAsync(Guid projectId) =>
+            Task.FromResult<List<Foreshadowing>>([new Foreshadowing { ProjectId = projectId }]);
+
+        public Task<PlotNode> CreatePlotNodeAsync(PlotNode node) => throw new NotSupportedException();
+        public Task<PlotNode?> GetPlotNodeAsync(Guid id) => throw new NotSupportedException();
+        public Task<List<PlotNode>> GetChildNodesAsync(Guid parentId) => throw new NotSupportedException();
+        public Task UpdatePlotNodeAsync(PlotNode node) => throw new NotSupportedException();
+        public Task DeletePlotNodeAsync(Guid id) => throw new NotSupportedException();
+        public Task<Foreshadowing> CreateForeshadowingAsync(Foreshadowing f) => throw new NotSupportedException();
+        public Task UpdateForeshadowingAsync(Foreshadowing f) => throw new NotSupportedException();
+    }
+
+    [Fact]
     public async Task AI_plot_outline_saves_nodes_covering_the_target_chapters_and_foreshadowings_from_the_reply()
     {
         using var app = new TestApp();
@@ -59,7 +103,7 @@ public class PlotTests
             Genre = NovelGenre.Mystery, Length = NovelLength.Short, TargetChapterCount = 3, WordsPerChapter = 900,
         });
         var characters = app.Get<ICharacterService>();
-        foreach (var name in new[] { "沈岸", "顾迟" })
+        foreach (var name in new[] { "沈岸", "顾迟", "沈岸" })
             await characters.CreateCharacterAsync(new Character { ProjectId = project.Id, Name = name });
         var cast = await characters.GetProjectCharactersAsync(project.Id);
         var ai = app.Get<IAIOutlineService>();
