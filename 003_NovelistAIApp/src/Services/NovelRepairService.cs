@@ -202,9 +202,10 @@ public class NovelRepairService : INovelRepairService
         var chapterBlocks = new List<string>();
         for (var i = 0; i < matches.Count; i++)
         {
-            var start = matches[i].Index;
+            var start = i == 0 ? 0 : matches[i].Index;
             // Each block runs from its own heading to the next heading, or to the end of the text
-            // for the last one.
+            // for the last one; the first starts at the text's start, so a title or preface before
+            // the first heading stays in the first block.
             var end = i + 1 < matches.Count ? matches[i + 1].Index : content.Length;
             chapterBlocks.Add(content[start..end].Trim());
         }

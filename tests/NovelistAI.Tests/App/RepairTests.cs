@@ -1,6 +1,7 @@
 /*
  * Job 16 (novel repair) through the program's container and the LLM stand-in: RepairNovelAsync
- * runs each segment of a three-chapter text through its three "editing" passes and reports it;
+ * runs each segment of a three-chapter text (also one with a title and preface before the first
+ * heading, which stays in the result) through its three "editing" passes and reports it;
  * the repair page saves the result beside the source without overwriting an earlier result, and a
  * cancel mid-run, also during the last segment's review, ends the run as cancelled. The page's progress callbacks run inline here, as they
  * would on the UI thread, so what they show is in place when a step is checked.
@@ -13,12 +14,14 @@ namespace NovelistAI.Tests.App;
 
 public class RepairTests
 {
-    [Fact]
-    public async Task Three_chapter_text_is_repaired_segment_by_segment_and_each_segment_reported()
+    [Theory]
+    [InlineData("")]
+    [InlineData("雾港夜航\n\n序：这是守夜人沈岸最后一年的故事。\n\n")]
+    public async Task Three_chapter_text_is_repaired_segment_by_segment_and_each_segment_reported(string preface)
     {
         using var app = new TestApp();
         await app.UseStandInAsync();
-        var text = Chapters(3);
+        var text = preface + Chapters(3);
         var reports = new List<NovelRepairProgress>();
 
         var result = await app.Get<INovelRepairService>().RepairNovelAsync(text, new Inline<NovelRepairProgress>(reports.Add));
