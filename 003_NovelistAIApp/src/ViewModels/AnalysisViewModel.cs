@@ -117,19 +117,26 @@ public partial class AnalysisViewModel : ObservableObject
         // after ClearAll.
         if (Report == null) return;
 
-        var style = await _analysisService.GenerateStyleSettingsFromAnalysisAsync(Report);
-        var dialog = new SaveFileDialog
+        try
         {
-            Filter = "JSON文件|*.json|所有文件|*.*",
-            Title = "保存文风设定",
-            FileName = "style_" + Report.Title + ".json"
-        };
+            var style = await _analysisService.GenerateStyleSettingsFromAnalysisAsync(Report);
+            var dialog = new SaveFileDialog
+            {
+                Filter = "JSON文件|*.json|所有文件|*.*",
+                Title = "保存文风设定",
+                FileName = "style_" + Report.Title + ".json"
+            };
 
-        if (dialog.ShowDialog() == true)
+            if (dialog.ShowDialog() == true)
+            {
+                var json = JsonSerializer.Serialize(style, new JsonSerializerOptions { WriteIndented = true });
+                await File.WriteAllTextAsync(dialog.FileName, json);
+                AnalysisProgress = $"文风设定已保存到：{dialog.FileName}";
+            }
+        }
+        catch (Exception ex)
         {
-            var json = JsonSerializer.Serialize(style, new JsonSerializerOptions { WriteIndented = true });
-            await File.WriteAllTextAsync(dialog.FileName, json);
-            AnalysisProgress = $"文风设定已保存到：{dialog.FileName}";
+            AnalysisProgress = $"保存失败：{ex.Message}";
         }
     }
 
