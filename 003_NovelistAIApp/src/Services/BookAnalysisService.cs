@@ -125,8 +125,8 @@ public class BookAnalysisService : IBookAnalysisService
         // Runs no asynchronous work. The mappers only overwrite fields for which the report holds
         // usable data, so every other value keeps the StyleSettings default. Two mappers write
         // into settings.Narrative: MapNarrativeAnalysis sets POV, timeline and suspense, and
-        // MapRhythmAnalysis sets Pacing. The CoreTheme that MapStyleTags takes from the first tag
-        // is then overwritten by Narrative.InfoReveal.
+        // MapRhythmAnalysis sets Pacing. CoreTheme comes from the first tag; Narrative.InfoReveal
+        // fills it only when there are no tags.
         var settings = new StyleSettings
         {
             Name = $"仿写风格-{report.Title}",
@@ -155,7 +155,7 @@ public class BookAnalysisService : IBookAnalysisService
         MapStyleTags(report.StyleTags, settings);
 
         // 更新主题
-        settings.Theme.CoreTheme = report.Narrative.InfoReveal;
+        if (string.IsNullOrEmpty(settings.Theme.CoreTheme)) settings.Theme.CoreTheme = report.Narrative.InfoReveal;
         // Uses the local character counts per chapter, excluding whitespace. With 3 chapters of
         // 2000, 2500 and 3000 characters, the target becomes 7500. Any text before the first
         // chapter heading is not counted.
@@ -1418,8 +1418,8 @@ public class BookAnalysisService : IBookAnalysisService
     }
 
     /// <summary>
-    /// Tests "快" before "交替", so "快慢交替" becomes Fast, while "先慢后快" also becomes Fast because it
-    /// contains "快". An empty pattern leaves Pacing untouched.
+    /// Tests "交替" and "变" before "快", so "快慢交替" becomes Variable, while "先慢后快" becomes Fast
+    /// because it contains "快". An empty pattern leaves Pacing untouched.
     /// </summary>
     private static void MapRhythmAnalysis(RhythmAnalysis analysis, NarrativeStyle style)
     {
@@ -1427,17 +1427,17 @@ public class BookAnalysisService : IBookAnalysisService
         if (!string.IsNullOrEmpty(analysis.PacePattern))
         {
             // 根据节奏模式调整文风的节奏参数
-            if (analysis.PacePattern.Contains("快"))
+            if (analysis.PacePattern.Contains("交替") || analysis.PacePattern.Contains("变"))
+            {
+                style.Pacing = NarrativePacing.Variable;
+            }
+            else if (analysis.PacePattern.Contains("快"))
             {
                 style.Pacing = NarrativePacing.Fast;
             }
             else if (analysis.PacePattern.Contains("慢"))
             {
                 style.Pacing = NarrativePacing.Slow;
-            }
-            else if (analysis.PacePattern.Contains("交替") || analysis.PacePattern.Contains("变"))
-            {
-                style.Pacing = NarrativePacing.Variable;
             }
             else
             {
@@ -1452,9 +1452,7 @@ public class BookAnalysisService : IBookAnalysisService
 
         // 标签映射为文风关键词
         style.Theme.Motifs = tags;
-        // The caller sets CoreTheme again right after this call, so the first tag only survives
-        // here as part of Motifs. The placeholder tags from GenerateStyleTagsAsync are assigned
-        // like real ones.
+        // The placeholder tags from GenerateStyleTagsAsync are assigned like real ones.
         style.Theme.CoreTheme = tags.FirstOrDefault() ?? string.Empty;
     }
 }
