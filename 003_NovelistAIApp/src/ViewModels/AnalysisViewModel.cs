@@ -61,12 +61,12 @@ public partial class AnalysisViewModel : ObservableObject
         };
         if (dialog.ShowDialog() == true)
         {
-            FilePath = dialog.FileName;
             try
             {
                 // The whole file is read at once. On failure the message goes to AnalysisProgress
-                // and BookContent keeps its earlier text.
-                BookContent = File.ReadAllText(FilePath);
+                // and BookContent and FilePath keep their earlier values.
+                BookContent = File.ReadAllText(dialog.FileName);
+                FilePath = dialog.FileName;
                 AnalysisProgress = $"已加载文件：{Path.GetFileName(FilePath)}（{BookContent.Length}字符）";
             }
             catch (Exception ex)

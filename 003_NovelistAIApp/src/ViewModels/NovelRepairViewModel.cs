@@ -83,8 +83,8 @@ public partial class NovelRepairViewModel : ObservableObject
 
         try
         {
+            var content = await File.ReadAllTextAsync(dialog.FileName);
             SourceFilePath = dialog.FileName;
-            var content = await File.ReadAllTextAsync(SourceFilePath);
             SourceContent = content;
             // A newly loaded file clears the previous run's result, output path, log and progress.
             RepairedContent = string.Empty;
