@@ -61,12 +61,12 @@ public partial class AnalysisViewModel : ObservableObject
         };
         if (dialog.ShowDialog() == true)
         {
-            FilePath = dialog.FileName;
             try
             {
                 // The whole file is read at once. On failure the message goes to AnalysisProgress
-                // and BookContent keeps its earlier text.
-                BookContent = File.ReadAllText(FilePath);
+                // and BookContent and FilePath keep their earlier values.
+                BookContent = File.ReadAllText(dialog.FileName);
+                FilePath = dialog.FileName;
                 AnalysisProgress = $"已加载文件：{Path.GetFileName(FilePath)}（{BookContent.Length}字符）";
             }
             catch (Exception ex)
@@ -117,19 +117,26 @@ public partial class AnalysisViewModel : ObservableObject
         // after ClearAll.
         if (Report == null) return;
 
-        var style = await _analysisService.GenerateStyleSettingsFromAnalysisAsync(Report);
-        var dialog = new SaveFileDialog
+        try
         {
-            Filter = "JSON文件|*.json|所有文件|*.*",
-            Title = "保存文风设定",
-            FileName = "style_" + Report.Title + ".json"
-        };
+            var style = await _analysisService.GenerateStyleSettingsFromAnalysisAsync(Report);
+            var dialog = new SaveFileDialog
+            {
+                Filter = "JSON文件|*.json|所有文件|*.*",
+                Title = "保存文风设定",
+                FileName = "style_" + Report.Title + ".json"
+            };
 
-        if (dialog.ShowDialog() == true)
+            if (dialog.ShowDialog() == true)
+            {
+                var json = JsonSerializer.Serialize(style, new JsonSerializerOptions { WriteIndented = true });
+                await File.WriteAllTextAsync(dialog.FileName, json);
+                AnalysisProgress = $"文风设定已保存到：{dialog.FileName}";
+            }
+        }
+        catch (Exception ex)
         {
-            var json = JsonSerializer.Serialize(style, new JsonSerializerOptions { WriteIndented = true });
-            await File.WriteAllTextAsync(dialog.FileName, json);
-            AnalysisProgress = $"文风设定已保存到：{dialog.FileName}";
+            AnalysisProgress = $"保存失败：{ex.Message}";
         }
     }
 
