@@ -191,14 +191,16 @@ public class OpenAIEngine : IAIEngine
             // diagnostic, so callers must check Content as well as Success.
             response.Error = responseDiagnostic;
 
-            // When usage is present, all three counts are read with GetProperty as integers. A
-            // missing or non-numeric count throws, and the call is reported as failed even though
-            // text was received.
-            if (doc.RootElement.TryGetProperty("usage", out var usage))
+            // When usage is an object, each count that is a number is read; a null usage or a
+            // missing or non-numeric count leaves that count at 0 and the reply still succeeds.
+            if (doc.RootElement.TryGetProperty("usage", out var usage) && usage.ValueKind == JsonValueKind.Object)
             {
-                response.PromptTokens = usage.GetProperty("prompt_tokens").GetInt32();
-                response.CompletionTokens = usage.GetProperty("completion_tokens").GetInt32();
-                response.TotalTokens = usage.GetProperty("total_tokens").GetInt32();
+                if (usage.TryGetProperty("prompt_tokens", out var prompt) && prompt.ValueKind == JsonValueKind.Number)
+                    response.PromptTokens = prompt.GetInt32();
+                if (usage.TryGetProperty("completion_tokens", out var completion) && completion.ValueKind == JsonValueKind.Number)
+                    response.CompletionTokens = completion.GetInt32();
+                if (usage.TryGetProperty("total_tokens", out var total) && total.ValueKind == JsonValueKind.Number)
+                    response.TotalTokens = total.GetInt32();
             }
 
             response.Success = true;
@@ -921,13 +923,11 @@ public class OpenAIEngine : IAIEngine
             var sseBuffer = new System.Text.StringBuilder();
             var sseBufferOpen = false;
 
-            while (!reader.EndOfStream)
+            while (await reader.ReadLineAsync(ct) is { } rawLine)
             {
                 ct.ThrowIfCancellationRequested();
-                var rawLine = await reader.ReadLineAsync(ct);
-                // Trims NUL and space padding; a null line means end of stream.
-                var line = rawLine?.Trim('\0', ' ');
-                if (line == null) break;
+                // Trims NUL and space padding; ReadLineAsync gives null at end of stream.
+                var line = rawLine.Trim('\0', ' ');
 
                 // 空行表示当前 SSE 事件结束，需把累积片段提交给解析器
                 if (line.Length == 0)

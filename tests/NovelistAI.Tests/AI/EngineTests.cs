@@ -3,6 +3,7 @@
  * in-process on a free port: plain chat, streaming, failure reporting, and OpenAIEngine's key
  * checks (the connection test and the model list are tried through the AI settings page).
  */
+using System.IO.Pipelines;
 using System.Net;
 using System.Text;
 using LlmStandIn;
@@ -44,6 +45,12 @@ internal static class StandIn
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
             Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body, Encoding.UTF8, "application/json") });
     }
+
+    public sealed class StreamReply(Stream body) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StreamContent(body) });
+    }
 }
 
 public sealed class EngineTests : IDisposable
@@ -66,6 +73,16 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(response.PromptTokens + response.CompletionTokens, response.TotalTokens);
     }
 
+    [Theory, InlineData("null"), InlineData("{\"prompt_tokens\":12}")]
+    public async Task OpenAI_keeps_the_reply_when_usage_is_null_or_lacks_counts(string usage)
+    {
+        var body = "{\"choices\":[{\"message\":{\"role\":\"assistant\",\"content\":\"雾港的灯亮了。\"},\"finish_reason\":\"stop\"}],\"usage\":" + usage + "}";
+        var response = await StandIn.Engine(StandIn.OpenAI("http://127.0.0.1:9/"), new StandIn.FixedReply(body)).ChatAsync(StandIn.Request());
+
+        Assert.True(response.Success, response.Error);
+        Assert.Equal("雾港的灯亮了。", response.Content);
+    }
+
     [Theory, InlineData(false), InlineData(true)]
     public async Task StreamChatAsync_yields_pieces_that_join_to_the_plain_reply(bool ollama)
     {
@@ -76,6 +93,24 @@ public sealed class EngineTests : IDisposable
 
         Assert.True(pieces.Count > 1);
         Assert.Equal((await engine.ChatAsync(StandIn.Request())).Content, string.Concat(pieces));
+    }
+
+    [Fact]
+    public async Task OpenAI_stream_returns_to_the_caller_while_the_next_chunk_is_on_its_way()
+    {
+        var pipe = new Pipe();
+        var engine = StandIn.Engine(StandIn.OpenAI("http://127.0.0.1:9/"), new StandIn.StreamReply(pipe.Reader.AsStream()));
+        await using var pieces = engine.StreamChatAsync(StandIn.Request()).GetAsyncEnumerator();
+        _ = Task.Delay(500).ContinueWith(async _ =>
+        {
+            await pipe.Writer.WriteAsync(Encoding.UTF8.GetBytes("data: {\"choices\":[{\"delta\":{\"content\":\"雾港\"}}]}\n\ndata: [DONE]\n\n"));
+            await pipe.Writer.CompleteAsync();
+        });
+
+        var next = pieces.MoveNextAsync();
+        Assert.False(next.IsCompleted);
+        Assert.True(await next);
+        Assert.Equal("雾港", pieces.Current);
     }
 
     [Theory, InlineData(false), InlineData(true)]
