@@ -112,8 +112,8 @@ namespace NovelistAI.App.ViewModels
         {
             _engineManager = engineManager;
             _configService = configService;
-            // Any exception from loading, including one from LoadTaskRoutesAsync, is swallowed by
-            // the empty catch, leaving the lists as far as they got.
+            // Any exception from loading, including one from LoadTaskRoutesAsync, is shown in
+            // TestResult, and the lists stay as far as they got.
             LoadEnginesAsync();
         }
 
@@ -154,7 +154,10 @@ namespace NovelistAI.App.ViewModels
                 // that exist at this moment; saving, activating and removing an engine rebuild them.
                 await LoadTaskRoutesAsync();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                TestResult = $"加载AI配置失败：{ex.Message}";
+            }
         }
 
         // 没有保存记录的任务默认指向 ActiveEngine。
@@ -196,14 +199,15 @@ namespace NovelistAI.App.ViewModels
                 }
 
                 // 优先使用保存的路由，其次 ActiveEngine，最后第一个列表项。
-                if (savedMap.TryGetValue(def.TaskType, out var saveId))
+                // A saved route to an engine no longer in Engines counts as no record.
+                if (savedMap.TryGetValue(def.TaskType, out var saveId) && (!saveId.HasValue || Engines.Any(e => e.Id == saveId)))
                 {
                     // Trace: a saved "editing" record with a null EngineId stays null and shows
                     // the placeholder; a saved "writing" record with null falls back to
                     // ActiveEngineId; a task with no record uses ActiveEngineId, or for writing
                     // only the first engine when no engine is active.
-                    // Saved routes are handed on to the manager too; one to a removed engine is not,
-                    // so that task keeps the fallback RemoveEngine left it.
+                    // Saved routes are handed on to the manager too, unless the engine is not
+                    // registered yet.
                     if (saveId.HasValue) { item.SelectedEngineId = saveId; if (_engineManager.GetEngine(saveId.Value) != null) _engineManager.SetRouting(def.TaskType, saveId.Value); }
                     else if (def.CanDisable) { item.SelectedEngineId = null; _engineManager.DisableRouting(def.TaskType); } // 子任务空记录：保持【不启用】
                     else if (ActiveEngineId.HasValue) { item.SelectedEngineId = ActiveEngineId; } // 核心任务空记录回落到 ActiveEngine
@@ -403,11 +407,12 @@ namespace NovelistAI.App.ViewModels
         {
             // The engine is deleted from storage, then from the manager, then from the list;
             // clearing the selection afterwards also clears AvailableModels through the selection
-            // hook.
+            // hook. Removing the active engine hands that role to the one the manager now writes with.
             if (SelectedEngine == null)
                 return;
             await _configService.DeleteEngineAsync(SelectedEngine.Id);
             _engineManager.RemoveEngine(SelectedEngine.Id);
+            if (ActiveEngineId == SelectedEngine.Id) ActiveEngineId = _engineManager.GetActiveEngineId();
             Engines.Remove(SelectedEngine);
             SelectedEngine = null;
             await LoadTaskRoutesAsync();
@@ -552,14 +557,17 @@ namespace NovelistAI.App.ViewModels
 
     private async Task RefreshModelsSilentlyAsync()
     {
+        // Captured before the first await, so a selection changed or cleared meanwhile is neither
+        // saved nor fetched, and its model list is left to its own refresh.
+        var selected = SelectedEngine!;
         try
         {
-            // Saves and registers the current selection before fetching, the same order as
-            // GetModels; any exception, including one from that save, is dropped without a status
-            // message.
-            await _configService.SaveEngineAsync(SelectedEngine!);
-            var engine = _engineManager.RegisterEngine(SelectedEngine!);
+            // Saves and registers the selection before fetching, the same order as GetModels; any
+            // exception, including one from that save, gets no status message.
+            await _configService.SaveEngineAsync(selected);
+            var engine = _engineManager.RegisterEngine(selected);
             var models = await engine.GetAvailableModelsAsync();
+            if (SelectedEngine != selected) return;
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
                 AvailableModels.Clear();
@@ -569,7 +577,8 @@ namespace NovelistAI.App.ViewModels
         }
         catch
         {
-            // 获取失败时静默忽略
+            // 获取失败时不提示，但清空上一个引擎的模型列表
+            if (SelectedEngine == selected) AvailableModels.Clear();
         }
     }
 

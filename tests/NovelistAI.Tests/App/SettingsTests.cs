@@ -112,6 +112,24 @@ public class SettingsTests
     }
 
     [Fact]
+    public async Task Removing_the_active_engine_leaves_active_and_saved_routes_on_the_engine_left()
+    {
+        using var app = new TestApp();
+        var vm = await Start(app.Services);
+        var left = await Add(vm, vm.AddEngineCommand);
+        await Add(vm, vm.AddMiMoEngineCommand);
+        await vm.SetActiveCommand.ExecuteAsync(null);
+        await vm.SaveRoutingCommand.ExecuteAsync(null);
+
+        await vm.RemoveEngineCommand.ExecuteAsync(null);
+        await vm.SaveRoutingCommand.ExecuteAsync(null);
+
+        Assert.Equal(left.Id, vm.ActiveEngineId);
+        Assert.All(vm.TaskRoutes, r => Assert.Equal(left.Id, r.SelectedEngineId));
+        Assert.True(app.Get<AIEngineManager>().IsTaskEnabled("editing"));
+    }
+
+    [Fact]
     public async Task Test_connection_and_model_list_against_the_stand_in_for_both_engine_kinds()
     {
         using var standIn = LlmStandInServer.Start();
