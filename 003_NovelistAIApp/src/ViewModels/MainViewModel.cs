@@ -1314,7 +1314,7 @@ public partial class MainViewModel : ObservableObject
 
                 Log($"第 {chapter.Order} 章《{chapter.Title}》已完成（{chapter.WordCount}字）");
                 await _services.GetRequiredService<ChapterViewModel>().ReloadAsync();
-            });
+            }).Task.Unwrap();
         }
         catch (Exception ex)
         {
