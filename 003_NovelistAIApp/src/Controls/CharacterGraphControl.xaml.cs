@@ -665,7 +665,9 @@ public partial class CharacterGraphControl : UserControl
                     var p2 = positions[rel.TargetCharacterId];
                     var dx = p2.X - p1.X;
                     var dy = p2.Y - p1.Y;
-                    var dist = Math.Sqrt(dx * dx + dy * dy);
+                    // Floored at 1 as in repulsion, so a self-relation or coinciding pair gets no
+                    // push instead of a NaN from dividing by zero.
+                    var dist = Math.Max(1.0, Math.Sqrt(dx * dx + dy * dy));
                     // Ideal length shrinks as strength rises: strength 5 gives 100 and strength 1
                     // gives 220.
                     var idealLength = 100 + (5 - rel.Strength) * 30;
