@@ -127,11 +127,12 @@ public partial class PlotTimelineControl : UserControl
                 row++;
 
             // Either opens a new row or records this node as the row's latest occupant. Only its
-            // end chapter is read later.
+            // end chapter is read later, and it is the drawn end: a single-chapter bar is widened
+            // to two chapters below, so one at chapter 3 keeps its row through chapter 4.
             if (rowEndChapters.Count <= row)
-                rowEndChapters.Add((node.StartChapter, node.EndChapter));
+                rowEndChapters.Add((node.StartChapter, Math.Max(node.EndChapter, node.StartChapter + 1)));
             else
-                rowEndChapters[row] = (node.StartChapter, node.EndChapter);
+                rowEndChapters[row] = (node.StartChapter, Math.Max(node.EndChapter, node.StartChapter + 1));
 
             // Chapters are 1-based, so chapter 1 starts right at LeftPadding.
             double x = LeftPadding + (node.StartChapter - 1) * ChapterWidth;
