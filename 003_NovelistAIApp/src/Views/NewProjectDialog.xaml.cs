@@ -282,6 +282,11 @@ public partial class NewProjectDialog : Window
                 MessageBox.Show($"{GetModeDisplayName(mode)}模式下请先选择文风 JSON 文件。", "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
+
+            // Only the chosen source's file is returned, so a file picked before switching to
+            // another source does not override it in the caller's style setup.
+            if (selectedSource != ImitationSource.ReferenceText) ImitationReferenceFilePath = null;
+            if (selectedSource != ImitationSource.StyleJsonFile) StyleJsonFilePath = null;
         }
 
         // Edit mode writes into the existing object instead of replacing it, so any references the
@@ -302,9 +307,9 @@ public partial class NewProjectDialog : Window
             Result.TargetWordCount = int.TryParse(TargetWordsBox.Text, out var w) ? w : 50000;
             Result.TargetChapterCount = int.TryParse(TargetChaptersBox.Text, out var c) ? c : 30;
             Result.WordsPerChapter = int.TryParse(WordsPerChapterBox.Text, out var pc) ? pc : 2500;
-            // A preset id is kept only in imitation mode with a StyleSettings item selected,
-            // whichever source is chosen. Continuation and all other modes set it to null.
-            Result.StylePresetId = mode == CreationMode.Imitation && PresetBox.SelectedItem is StyleSettings sp ? sp.Id : null;
+            // Imitation and continuation take the selected preset's id when the preset source is
+            // chosen and keep the stored id under the other sources; all other modes set it to null.
+            Result.StylePresetId = requiresReferenceMode && (ImitationSourceBox.SelectedValue as ImitationSource?) == ImitationSource.ExistingPreset && PresetBox.SelectedItem is StyleSettings sp ? sp.Id : requiresReferenceMode ? Result.StylePresetId : null;
             Result.HumanizationLevel = GetHumanizationSelection();
         }
         else
@@ -323,7 +328,7 @@ public partial class NewProjectDialog : Window
                 TargetChapterCount = int.TryParse(TargetChaptersBox.Text, out var c) ? c : 30,
                 WordsPerChapter = int.TryParse(WordsPerChapterBox.Text, out var pc) ? pc : 2500,
                 Status = NovelistAI.Core.Enums.ProjectStatus.Planning,
-                StylePresetId = mode == CreationMode.Imitation && PresetBox.SelectedItem is StyleSettings sx ? sx.Id : null,
+                StylePresetId = requiresReferenceMode && (ImitationSourceBox.SelectedValue as ImitationSource?) == ImitationSource.ExistingPreset && PresetBox.SelectedItem is StyleSettings sx ? sx.Id : null,
                 HumanizationLevel = GetHumanizationSelection()
             };
         }
