@@ -58,7 +58,7 @@ public class AutoWritingEngine : IAutoWritingEngine
         _logger.LogInformation("Starting auto-writing for project {ProjectId}", projectId);
         ProgressChanged?.Invoke("准备开始自动化写作...", 0, 0);
 
-        _ = Task.Run(() => RunWritingLoopAsync(projectId, _cts.Token), _cts.Token);
+        _ = Task.Run(() => RunWritingLoopAsync(projectId, _cts.Token));
 
         return Task.FromResult(true);
     }
@@ -69,7 +69,6 @@ public class AutoWritingEngine : IAutoWritingEngine
         {
             if (!IsRunning) return Task.CompletedTask;
             _cts?.Cancel();
-            IsRunning = false;
         }
 
         _logger.LogInformation("Auto-writing stopped");

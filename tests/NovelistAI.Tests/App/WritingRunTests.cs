@@ -131,9 +131,18 @@ public class WritingRunTests
         using var app = new TestApp();
         await app.UseStandInAsync();
         var id = await SeedProjectAsync(app, target: 3);
+        var engine = app.Get<IAutoWritingEngine>();
+        bool? restarted = null; // a start while the stopped run is still inside its step
+        Action<string, int, int> restart = (msg, _, _) =>
+        {
+            if (restarted == null && msg.StartsWith(stopAt)) { engine.StopAutoWritingAsync(); restarted = engine.StartAutoWritingAsync(id).Result; }
+        };
+        engine.ProgressChanged += restart;
 
-        var (events, _) = await RunAsync(app.Get<IAutoWritingEngine>(), id, stopAt);
+        var (events, _) = await RunAsync(engine, id, stopAt);
 
+        engine.ProgressChanged -= restart;
+        Assert.False(restarted);
         Assert.Contains("写作已停止", events);
         Assert.Empty(await app.Get<IChapterService>().GetProjectChaptersAsync(id));
         Assert.DoesNotContain(events, e => e.StartsWith("chapter "));
