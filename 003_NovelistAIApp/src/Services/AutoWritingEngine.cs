@@ -347,9 +347,8 @@ public class AutoWritingEngine : IAutoWritingEngine
             }
         };
 
-        // ═══ AI 调用包在 try/catch 中，草稿生成失败时返回占位草稿而非抛异常 ═══
+        // ═══ 草稿生成失败时抛出，不保存占位草稿：写作循环报告失败并重试本章 ═══
         // A stop (cancelled token) is no generation failure: it ends the chapter without a placeholder.
-        bool draftSucceeded = true;
         string draft;
         try
         {
@@ -359,14 +358,13 @@ public class AutoWritingEngine : IAutoWritingEngine
         {
             _logger.LogWarning(ex, "Chapter {Chapter} draft generation failed", chapterOrder);
             ErrorOccurred?.Invoke($"第 {chapterOrder} 章草稿生成失败：{ex.Message}");
-            draft = $"第{chapterOrder}章草稿生成失败\n\n（AI引擎未能返回正文，请检查推理额度或降低每章字数目标后重试。）";
-            draftSucceeded = false;
+            throw;
         }
         var (title, content) = ParseChapterContent(draft, chapterOrder);
         var wordCount = CountWords(content);
         // 草稿过短判断：低于 wordsPerChapter 的 20%（且至少150字）视为异常
         var minWordThreshold = Math.Max(150, wordsPerChapter / 5);
-        var draftTooShort = !draftSucceeded || wordCount < minWordThreshold;
+        var draftTooShort = wordCount < minWordThreshold;
 
         // ═══ 检查编辑/分析路由是否启用 ═══
         var editingEnabled = aiEngineMgr.IsTaskEnabled("editing");
@@ -423,7 +421,7 @@ public class AutoWritingEngine : IAutoWritingEngine
         }
 
         // ═══ 章节保存前做一次整体AI审查和修订 ═══
-        // 草稿过短 / 生成失败 / 审查编辑路由禁用时跳过AI审查
+        // 草稿过短 / 审查编辑路由禁用时跳过AI审查
         bool reviewPatched = false;   // 本次审查是否实际打过补丁
         if (!draftTooShort && editingEnabled)
         {
@@ -477,7 +475,7 @@ public class AutoWritingEngine : IAutoWritingEngine
         }
         else
         {
-            // 草稿过短或生成失败 / editing 路由禁用：直接用本地摘要，避免基于短草稿生成无意义摘要
+            // 草稿过短 / editing 路由禁用：直接用本地摘要，避免基于短草稿生成无意义摘要
             synopsis = BuildLocalSynopsis(title, content);
         }
 

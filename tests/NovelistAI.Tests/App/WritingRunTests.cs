@@ -185,6 +185,18 @@ public class WritingRunTests
     }
 
     [Fact]
+    public async Task A_failed_draft_fails_the_chapter_and_stores_nothing()
+    {
+        using var app = new TestApp();
+        await ScriptedStandIn.InstallAsync(app, (_, user) => user.Contains("请撰写《") ? "" : null);
+        var id = await SeedProjectAsync(app, target: 2);
+
+        await Assert.ThrowsAnyAsync<Exception>(() => app.Get<IAutoWritingEngine>().GenerateChapterAsync(id, 1));
+
+        Assert.Empty(await app.Get<IChapterService>().GetProjectChaptersAsync(id));
+    }
+
+    [Fact]
     public async Task Consistency_check_answers_from_the_models_json_and_counts_an_unreadable_reply_as_consistent()
     {
         using var app = new TestApp();
