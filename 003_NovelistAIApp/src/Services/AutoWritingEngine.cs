@@ -1504,7 +1504,7 @@ public class AutoWritingEngine : IAutoWritingEngine
 
         // 委托 AIEngineManager 的统一路由接口（editing 任务）
         var response = await aiEngineMgr.ChatAsync("editing", request, ct);
-        return response.Success ? response.Content.Trim() : string.Empty;
+        return response.Success ? response.Content.Trim() : throw new InvalidOperationException(response.Error);
     }
 
     /// <summary>修订一致性问题</summary>

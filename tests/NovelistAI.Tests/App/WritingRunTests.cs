@@ -201,7 +201,7 @@ public class WritingRunTests
     {
         using var app = new TestApp();
         var verdict = "{\"consistent\": false, \"issues\": [\"林舟的船工身份前后矛盾\"]}";
-        var model = await ScriptedStandIn.InstallAsync(app, (system, _) => system.Contains("全局一致性") ? verdict : null);
+        var model = await ScriptedStandIn.InstallAsync(app, (system, _) => system.Contains("全局一致性") ? verdict : system.Contains("概括本章正文") ? "" : null);
         var id = await SeedProjectAsync(app, target: 2);
         var engine = app.Get<IAutoWritingEngine>();
         const string chapter = "第一章 暗潮\n林舟是灯塔的守夜人，从没上过船。";
@@ -216,6 +216,8 @@ public class WritingRunTests
         verdict = "{\"consistent\": false, \"issues\": [\"林舟的船工身份前后矛盾\"]}";
         await engine.GenerateChapterAsync(id, 1);
         Assert.Contains(model.Prompts, p => p.User.Contains("林舟的船工身份前后矛盾") && p.User.Contains("=== 需修订的章节 ==="));
-        Assert.StartsWith("第一章", Assert.Single(await app.Get<IChapterService>().GetProjectChaptersAsync(id)).Title);
+        var written = Assert.Single(await app.Get<IChapterService>().GetProjectChaptersAsync(id));
+        Assert.StartsWith("第一章", written.Title);
+        Assert.StartsWith($"{written.Title}：本章共", written.Synopsis); // an empty synopsis reply falls back to the local one
     }
 }
