@@ -1762,7 +1762,7 @@ public class AutoWritingEngine : IAutoWritingEngine
     /// 找独立成行且长度合规（2~30 字）的短标题，返回 (extractedTitle, contentStartIndex)，
     /// contentStartIndex 为正文开始的下标。找不到返回 null 交回调用方处理。
     /// 规则：① 行长度 2~30；② 剥离尾部标点后前 8 个字符内不含标点（否则视为正文句子）；
-    ///       ③ 剥离「第N章」前缀后长度仍在 2~30；④ 找到即返回。
+    ///       ③ 剥离「第N章」前缀后长度仍在 2~30；④ 找到即返回；不合①②的行是正文，遇到即停止，不跳过正文找标题。
     /// </summary>
     internal static (string Title, int ContentStartIndex)? TryExtractTitleFromBodyLine(string[] allLines)
     {
@@ -1771,15 +1771,15 @@ public class AutoWritingEngine : IAutoWritingEngine
         for (var i = 1; i <= upperBound; i++)
         {
             var line = allLines[i].Trim();
-            if (line.Length < 2 || line.Length > 30) continue;
+            if (line.Length < 2 || line.Length > 30) break;
 
             // 剥离尾部标点后再验证合法性
             var cleaned = SanitizeTitleTail(line);
-            if (cleaned.Length < 2) continue;
+            if (cleaned.Length < 2) break;
 
             // 短标题不能含标点（否则是 AI 续写的第一句话）
             if (cleaned.IndexOfAny(new[] { '，', '。', '！', '？', '；', ',', '!', '?', '.', ';' }, 0, Math.Min(8, cleaned.Length)) >= 0)
-                continue;
+                break;
 
             var stripped = ChineseNumber.StripChapterPrefix(cleaned, "章节回卷部");
             if (string.IsNullOrEmpty(stripped) || stripped.Length < 2 || stripped.Length > 30) continue;

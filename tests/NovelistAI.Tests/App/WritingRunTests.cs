@@ -197,6 +197,19 @@ public class WritingRunTests
     }
 
     [Fact]
+    public async Task A_body_paragraph_after_a_bare_chapter_number_stays_in_the_chapter()
+    {
+        using var app = new TestApp();
+        const string paragraph = "林舟推开灯塔的铁门，锈屑簌簌落在肩上，楼梯尽头的灯罩已经裂了一道缝。";
+        await ScriptedStandIn.InstallAsync(app, (_, user) => user.Contains("请撰写《") ? $"第一章\n{paragraph}\n雨停了\n老周没有回头。" : null);
+        var id = await SeedProjectAsync(app, target: 2, wordsPerChapter: 100);
+
+        await app.Get<IAutoWritingEngine>().GenerateChapterAsync(id, 1);
+
+        Assert.StartsWith(paragraph, Assert.Single(await app.Get<IChapterService>().GetProjectChaptersAsync(id)).Content);
+    }
+
+    [Fact]
     public async Task Consistency_check_answers_from_the_models_json_and_counts_an_unreadable_reply_as_consistent()
     {
         using var app = new TestApp();
