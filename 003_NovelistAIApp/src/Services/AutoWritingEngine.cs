@@ -540,7 +540,7 @@ public class AutoWritingEngine : IAutoWritingEngine
             Config = new AIModelConfig { Temperature = 0.3, MaxTokens = 1000 }
         };
 
-        var response = await aiEngineMgr.ChatAsync("editing", request, ct);
+        var response = await aiEngineMgr.ChatAsync("analysis", request, ct);
         if (!response.Success || string.IsNullOrEmpty(response.Content))
             return (true, string.Empty);
 
@@ -1594,7 +1594,7 @@ public class AutoWritingEngine : IAutoWritingEngine
 
             if (isTitleRoutine || isShortPhrase)
             {
-                text = string.Join("\n", split.Skip(1)).Trim();
+                text = text[(text.IndexOf(firstLine, StringComparison.Ordinal) + firstLine.Length)..].Trim();
             }
         }
 
