@@ -58,7 +58,7 @@ public class AutoWritingEngine : IAutoWritingEngine
         _logger.LogInformation("Starting auto-writing for project {ProjectId}", projectId);
         ProgressChanged?.Invoke("准备开始自动化写作...", 0, 0);
 
-        _ = Task.Run(() => RunWritingLoopAsync(projectId, _cts.Token), _cts.Token);
+        _ = Task.Run(() => RunWritingLoopAsync(projectId, _cts.Token));
 
         return Task.FromResult(true);
     }
@@ -69,7 +69,6 @@ public class AutoWritingEngine : IAutoWritingEngine
         {
             if (!IsRunning) return Task.CompletedTask;
             _cts?.Cancel();
-            IsRunning = false;
         }
 
         _logger.LogInformation("Auto-writing stopped");
@@ -348,9 +347,8 @@ public class AutoWritingEngine : IAutoWritingEngine
             }
         };
 
-        // ═══ AI 调用包在 try/catch 中，草稿生成失败时返回占位草稿而非抛异常 ═══
+        // ═══ 草稿生成失败时抛出，不保存占位草稿：写作循环报告失败并重试本章 ═══
         // A stop (cancelled token) is no generation failure: it ends the chapter without a placeholder.
-        bool draftSucceeded = true;
         string draft;
         try
         {
@@ -360,14 +358,13 @@ public class AutoWritingEngine : IAutoWritingEngine
         {
             _logger.LogWarning(ex, "Chapter {Chapter} draft generation failed", chapterOrder);
             ErrorOccurred?.Invoke($"第 {chapterOrder} 章草稿生成失败：{ex.Message}");
-            draft = $"第{chapterOrder}章草稿生成失败\n\n（AI引擎未能返回正文，请检查推理额度或降低每章字数目标后重试。）";
-            draftSucceeded = false;
+            throw;
         }
         var (title, content) = ParseChapterContent(draft, chapterOrder);
         var wordCount = CountWords(content);
         // 草稿过短判断：低于 wordsPerChapter 的 20%（且至少150字）视为异常
         var minWordThreshold = Math.Max(150, wordsPerChapter / 5);
-        var draftTooShort = !draftSucceeded || wordCount < minWordThreshold;
+        var draftTooShort = wordCount < minWordThreshold;
 
         // ═══ 检查编辑/分析路由是否启用 ═══
         var editingEnabled = aiEngineMgr.IsTaskEnabled("editing");
@@ -424,7 +421,7 @@ public class AutoWritingEngine : IAutoWritingEngine
         }
 
         // ═══ 章节保存前做一次整体AI审查和修订 ═══
-        // 草稿过短 / 生成失败 / 审查编辑路由禁用时跳过AI审查
+        // 草稿过短 / 审查编辑路由禁用时跳过AI审查
         bool reviewPatched = false;   // 本次审查是否实际打过补丁
         if (!draftTooShort && editingEnabled)
         {
@@ -478,7 +475,7 @@ public class AutoWritingEngine : IAutoWritingEngine
         }
         else
         {
-            // 草稿过短或生成失败 / editing 路由禁用：直接用本地摘要，避免基于短草稿生成无意义摘要
+            // 草稿过短 / editing 路由禁用：直接用本地摘要，避免基于短草稿生成无意义摘要
             synopsis = BuildLocalSynopsis(title, content);
         }
 
@@ -543,7 +540,7 @@ public class AutoWritingEngine : IAutoWritingEngine
             Config = new AIModelConfig { Temperature = 0.3, MaxTokens = 1000 }
         };
 
-        var response = await aiEngineMgr.ChatAsync("editing", request, ct);
+        var response = await aiEngineMgr.ChatAsync("analysis", request, ct);
         if (!response.Success || string.IsNullOrEmpty(response.Content))
             return (true, string.Empty);
 
@@ -1507,7 +1504,7 @@ public class AutoWritingEngine : IAutoWritingEngine
 
         // 委托 AIEngineManager 的统一路由接口（editing 任务）
         var response = await aiEngineMgr.ChatAsync("editing", request, ct);
-        return response.Success ? response.Content.Trim() : string.Empty;
+        return response.Success ? response.Content.Trim() : throw new InvalidOperationException(response.Error);
     }
 
     /// <summary>修订一致性问题</summary>
@@ -1597,7 +1594,7 @@ public class AutoWritingEngine : IAutoWritingEngine
 
             if (isTitleRoutine || isShortPhrase)
             {
-                text = string.Join("\n", split.Skip(1)).Trim();
+                text = text[(text.IndexOf(firstLine, StringComparison.Ordinal) + firstLine.Length)..].Trim();
             }
         }
 
@@ -1765,7 +1762,7 @@ public class AutoWritingEngine : IAutoWritingEngine
     /// 找独立成行且长度合规（2~30 字）的短标题，返回 (extractedTitle, contentStartIndex)，
     /// contentStartIndex 为正文开始的下标。找不到返回 null 交回调用方处理。
     /// 规则：① 行长度 2~30；② 剥离尾部标点后前 8 个字符内不含标点（否则视为正文句子）；
-    ///       ③ 剥离「第N章」前缀后长度仍在 2~30；④ 找到即返回。
+    ///       ③ 剥离「第N章」前缀后长度仍在 2~30；④ 找到即返回；不合①②的行是正文，遇到即停止，不跳过正文找标题。
     /// </summary>
     internal static (string Title, int ContentStartIndex)? TryExtractTitleFromBodyLine(string[] allLines)
     {
@@ -1774,15 +1771,15 @@ public class AutoWritingEngine : IAutoWritingEngine
         for (var i = 1; i <= upperBound; i++)
         {
             var line = allLines[i].Trim();
-            if (line.Length < 2 || line.Length > 30) continue;
+            if (line.Length < 2 || line.Length > 30) break;
 
             // 剥离尾部标点后再验证合法性
             var cleaned = SanitizeTitleTail(line);
-            if (cleaned.Length < 2) continue;
+            if (cleaned.Length < 2) break;
 
             // 短标题不能含标点（否则是 AI 续写的第一句话）
             if (cleaned.IndexOfAny(new[] { '，', '。', '！', '？', '；', ',', '!', '?', '.', ';' }, 0, Math.Min(8, cleaned.Length)) >= 0)
-                continue;
+                break;
 
             var stripped = ChineseNumber.StripChapterPrefix(cleaned, "章节回卷部");
             if (string.IsNullOrEmpty(stripped) || stripped.Length < 2 || stripped.Length > 30) continue;

@@ -131,9 +131,18 @@ public class WritingRunTests
         using var app = new TestApp();
         await app.UseStandInAsync();
         var id = await SeedProjectAsync(app, target: 3);
+        var engine = app.Get<IAutoWritingEngine>();
+        bool? restarted = null; // a start while the stopped run is still inside its step
+        Action<string, int, int> restart = (msg, _, _) =>
+        {
+            if (restarted == null && msg.StartsWith(stopAt)) { engine.StopAutoWritingAsync(); restarted = engine.StartAutoWritingAsync(id).Result; }
+        };
+        engine.ProgressChanged += restart;
 
-        var (events, _) = await RunAsync(app.Get<IAutoWritingEngine>(), id, stopAt);
+        var (events, _) = await RunAsync(engine, id, stopAt);
 
+        engine.ProgressChanged -= restart;
+        Assert.False(restarted);
         Assert.Contains("写作已停止", events);
         Assert.Empty(await app.Get<IChapterService>().GetProjectChaptersAsync(id));
         Assert.DoesNotContain(events, e => e.StartsWith("chapter "));
@@ -176,11 +185,36 @@ public class WritingRunTests
     }
 
     [Fact]
+    public async Task A_failed_draft_fails_the_chapter_and_stores_nothing()
+    {
+        using var app = new TestApp();
+        await ScriptedStandIn.InstallAsync(app, (_, user) => user.Contains("请撰写《") ? "" : null);
+        var id = await SeedProjectAsync(app, target: 2);
+
+        await Assert.ThrowsAnyAsync<Exception>(() => app.Get<IAutoWritingEngine>().GenerateChapterAsync(id, 1));
+
+        Assert.Empty(await app.Get<IChapterService>().GetProjectChaptersAsync(id));
+    }
+
+    [Fact]
+    public async Task A_body_paragraph_after_a_bare_chapter_number_stays_in_the_chapter()
+    {
+        using var app = new TestApp();
+        const string paragraph = "林舟推开灯塔的铁门，锈屑簌簌落在肩上，楼梯尽头的灯罩已经裂了一道缝。";
+        await ScriptedStandIn.InstallAsync(app, (_, user) => user.Contains("请撰写《") ? $"第一章\n{paragraph}\n雨停了\n老周没有回头。" : null);
+        var id = await SeedProjectAsync(app, target: 2, wordsPerChapter: 100);
+
+        await app.Get<IAutoWritingEngine>().GenerateChapterAsync(id, 1);
+
+        Assert.StartsWith(paragraph, Assert.Single(await app.Get<IChapterService>().GetProjectChaptersAsync(id)).Content);
+    }
+
+    [Fact]
     public async Task Consistency_check_answers_from_the_models_json_and_counts_an_unreadable_reply_as_consistent()
     {
         using var app = new TestApp();
         var verdict = "{\"consistent\": false, \"issues\": [\"林舟的船工身份前后矛盾\"]}";
-        var model = await ScriptedStandIn.InstallAsync(app, (system, _) => system.Contains("全局一致性") ? verdict : null);
+        var model = await ScriptedStandIn.InstallAsync(app, (system, _) => system.Contains("全局一致性") ? verdict : system.Contains("概括本章正文") ? "" : null);
         var id = await SeedProjectAsync(app, target: 2);
         var engine = app.Get<IAutoWritingEngine>();
         const string chapter = "第一章 暗潮\n林舟是灯塔的守夜人，从没上过船。";
@@ -195,6 +229,8 @@ public class WritingRunTests
         verdict = "{\"consistent\": false, \"issues\": [\"林舟的船工身份前后矛盾\"]}";
         await engine.GenerateChapterAsync(id, 1);
         Assert.Contains(model.Prompts, p => p.User.Contains("林舟的船工身份前后矛盾") && p.User.Contains("=== 需修订的章节 ==="));
-        Assert.StartsWith("第一章", Assert.Single(await app.Get<IChapterService>().GetProjectChaptersAsync(id)).Title);
+        var written = Assert.Single(await app.Get<IChapterService>().GetProjectChaptersAsync(id));
+        Assert.StartsWith("第一章", written.Title);
+        Assert.StartsWith($"{written.Title}：本章共", written.Synopsis); // an empty synopsis reply falls back to the local one
     }
 }
