@@ -180,8 +180,11 @@ public partial class StyleViewModel : ObservableObject
         if (dialog.ShowDialog() == true && !string.IsNullOrWhiteSpace(dialog.InputText))
         {
             await _styleService.SaveAsPresetAsync(CurrentStyle, dialog.InputText);
-            // Reloads only the preset list, so unsaved edits in CurrentStyle stay.
+            // Reloads only the preset list, so unsaved edits in CurrentStyle stay. Replacing the list
+            // can clear the preset box's selection, which is bound to CurrentStyle, so it is put back.
+            var current = CurrentStyle;
             Presets = new ObservableCollection<StyleSettings>(await _styleService.GetPresetsAsync());
+            CurrentStyle = current;
         }
     }
 

@@ -101,7 +101,7 @@ public sealed class EngineTests : IDisposable
         var pipe = new Pipe();
         var engine = StandIn.Engine(StandIn.OpenAI("http://127.0.0.1:9/"), new StandIn.StreamReply(pipe.Reader.AsStream()));
         await using var pieces = engine.StreamChatAsync(StandIn.Request()).GetAsyncEnumerator();
-        _ = Task.Delay(500).ContinueWith(async _ =>
+        _ = Task.Delay(1000).ContinueWith(async _ =>
         {
             await pipe.Writer.WriteAsync(Encoding.UTF8.GetBytes("data: {\"choices\":[{\"delta\":{\"content\":\"雾港\"}}]}\n\ndata: [DONE]\n\n"));
             await pipe.Writer.CompleteAsync();

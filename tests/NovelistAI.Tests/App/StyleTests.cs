@@ -1,7 +1,7 @@
 /*
  * Job 12 (style settings page): StyleViewModel from the program's container, on a fresh database.
  * "Save as preset" asks for its name through InputDialog, so the test makes the call the command
- * makes behind the dialog and reloads the page as the command does.
+ * makes behind the dialog, then reloads the page.
  */
 using NovelistAI.App.ViewModels;
 using NovelistAI.Core.Enums;
