@@ -348,7 +348,7 @@ public class AutoWritingEngine : IAutoWritingEngine
         };
 
         // ═══ 草稿生成失败时抛出，不保存占位草稿：写作循环报告失败并重试本章 ═══
-        // A stop (cancelled token) is no generation failure: it ends the chapter without a placeholder.
+        // A stop (cancelled token) is no generation failure and is not reported as one.
         string draft;
         try
         {
