@@ -1020,8 +1020,8 @@ public class BookAnalysisService : IBookAnalysisService
         // Computes the mean squared deviation from the overall average (a variance, not a standard
         // deviation). Example: [0.1, 0.3, 0.1, 0.3] has equal halves and a variance of 0.01, so
         // the result is "平稳推进".
-        var std = emotions.Average(e => Math.Pow(e - emotions.Average(), 2));
-        if (std > 0.05)
+        var variance = emotions.Average(e => Math.Pow(e - emotions.Average(), 2));
+        if (variance > 0.05)
             return "跌宕起伏";
 
         return "平稳推进";
