@@ -1056,7 +1056,7 @@ public class BookAnalysisService : IBookAnalysisService
     /// </summary>
     private static string FixJson(string json)
     {
-        var sb = new System.Text.StringBuilder(json.Length);
+        var sb = new StringBuilder(json.Length);
         bool inString = false;
         bool isEscaped = false;
 

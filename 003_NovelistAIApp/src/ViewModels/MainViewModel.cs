@@ -962,7 +962,7 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private static string BuildRelationExtractionPrompt(List<CharacterCoOccurrence> coOccurrences)
     {
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         sb.AppendLine("/no_think");
         sb.AppendLine("请从以下角色互动段落中提取人物关系。只返回JSON格式的relations数组：");
         for (int i = 0; i < coOccurrences.Count; i++)
@@ -995,7 +995,7 @@ public partial class MainViewModel : ObservableObject
         // For each candidate the prompt gives the name, its count, and one context window around
         // the first occurrence: up to 160 characters starting 60 before it, with line breaks
         // flattened so each context stays on one line.
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         sb.AppendLine("/no_think");
         sb.AppendLine("请核验以下全文扫描候选。括号中是人物发言/心理描写出现次数。只输出真实人物及候选之间明确可判断的关系：");
 
