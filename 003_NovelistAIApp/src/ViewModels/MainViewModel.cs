@@ -664,7 +664,7 @@ public partial class MainViewModel : ObservableObject
             var allCharacters = new Dictionary<string, Core.Models.Characters.Character>(StringComparer.Ordinal);
             // Relations stay as name-based tuples until the characters are saved and their Ids are
             // known.
-            var allRelations = new List<(string src, string tgt, Core.Enums.RelationshipType type, int strength, string desc, bool bi)>();
+            var allRelations = new List<(string src, string tgt, RelationshipType type, int strength, string desc, bool bi)>();
 
             // Batches of five: 23 candidates make 5 batches. With no candidates the count is still
             // 1, but the empty batch breaks out at once, which leads to the fallback below.
@@ -1041,7 +1041,7 @@ public partial class MainViewModel : ObservableObject
     /// merge whatever comes back. Nothing is sent when the character_design route is disabled. The
     /// low temperature of 0.2 keeps the JSON output steady.
     /// </summary>
-    private async Task<(List<Core.Models.Characters.Character> chars, List<(string src, string tgt, Core.Enums.RelationshipType type, int strength, string desc, bool bi)> rels)> TryExtractCharactersAsync(Guid projectId, AIEngineManager aiEngine, string systemPrompt, string sample)
+    private async Task<(List<Core.Models.Characters.Character> chars, List<(string src, string tgt, RelationshipType type, int strength, string desc, bool bi)> rels)> TryExtractCharactersAsync(Guid projectId, AIEngineManager aiEngine, string systemPrompt, string sample)
     {
         // 人物设计路由未启用时，直接跳过人物抽取
         if (!aiEngine.IsTaskEnabled("character_design"))
@@ -1091,10 +1091,10 @@ public partial class MainViewModel : ObservableObject
     /// strength defaults to 3 and the two-way flag to false. Any exception from parsing or from
     /// reading an element falls back to pulling quoted name fields out with regular expressions.
     /// </summary>
-    private static (List<Core.Models.Characters.Character> chars, List<(string src, string tgt, Core.Enums.RelationshipType type, int strength, string desc, bool bi)> rels) ParseCharacterJsonFromResponse(string content, Guid projectId)
+    private static (List<Core.Models.Characters.Character> chars, List<(string src, string tgt, RelationshipType type, int strength, string desc, bool bi)> rels) ParseCharacterJsonFromResponse(string content, Guid projectId)
     {
         var characters = new List<Core.Models.Characters.Character>();
-        var relations = new List<(string src, string tgt, Core.Enums.RelationshipType type, int strength, string desc, bool bi)>();
+        var relations = new List<(string src, string tgt, RelationshipType type, int strength, string desc, bool bi)>();
 
         try
         {
@@ -1160,7 +1160,7 @@ public partial class MainViewModel : ObservableObject
                         // The type is parsed ignoring case and anything unknown becomes Other; as
                         // with any Enum.TryParse, a numeric string parses to the member with that
                         // value.
-                        var parsedType = Enum.TryParse<Core.Enums.RelationshipType>(type, true, out var rt) ? rt : Core.Enums.RelationshipType.Other;
+                        var parsedType = Enum.TryParse<RelationshipType>(type, true, out var rt) ? rt : RelationshipType.Other;
                         relations.Add((src, tgt, parsedType,
                             el.TryGetProperty("strength", out var st) && st.TryGetInt32(out var sv) ? sv : 3,
                             el.TryGetProperty("description", out var d) ? d.GetString() ?? "" : "",
@@ -1224,15 +1224,15 @@ public partial class MainViewModel : ObservableObject
     /// Case-insensitive. "background" is also accepted though the prompts do not offer it, and null
     /// or unknown values become Supporting.
     /// </summary>
-    private static Core.Enums.CharacterRole ParseRole(string? role) => role?.ToLowerInvariant() switch
+    private static CharacterRole ParseRole(string? role) => role?.ToLowerInvariant() switch
     {
-        "protagonist" => Core.Enums.CharacterRole.Protagonist,
-        "deuteragonist" => Core.Enums.CharacterRole.Deuteragonist,
-        "antagonist" => Core.Enums.CharacterRole.Antagonist,
-        "supporting" => Core.Enums.CharacterRole.Supporting,
-        "minor" => Core.Enums.CharacterRole.Minor,
-        "background" => Core.Enums.CharacterRole.Background,
-        _ => Core.Enums.CharacterRole.Supporting
+        "protagonist" => CharacterRole.Protagonist,
+        "deuteragonist" => CharacterRole.Deuteragonist,
+        "antagonist" => CharacterRole.Antagonist,
+        "supporting" => CharacterRole.Supporting,
+        "minor" => CharacterRole.Minor,
+        "background" => CharacterRole.Background,
+        _ => CharacterRole.Supporting
     };
 
     /// <summary>
