@@ -1478,8 +1478,7 @@ public partial class MainViewModel : ObservableObject
             // 限制输出窗口内容长度，避免长时间运行后界面卡顿
             if (LiveOutput.Length > 50000)
             {
-                var content = LiveOutput;
-                LiveOutput = content[40000..];
+                LiveOutput = LiveOutput[40000..];
             }
             LiveOutput += text;
         });
