@@ -1213,7 +1213,6 @@ public partial class MainViewModel : ObservableObject
                         characters.Add(ch);
                     }
                 }
-                _ = characters.Count;
             }
             catch { }
         }
