@@ -832,10 +832,10 @@ public partial class MainViewModel : ObservableObject
                 if (surnames.Contains(name[0]))
                 {
                     // 排除含"的/了/是/在/有"等助词的
-                    var hasArticle = name.Any(ch => "的了是在有与和也都就又而被把让向从给对将这那只却便才仍更已正很一不人他她它我你们".Contains(ch));
+                    var hasFunctionWord = name.Any(ch => "的了是在有与和也都就又而被把让向从给对将这那只却便才仍更已正很一不人他她它我你们".Contains(ch));
                     // Skips only this suffix length; shorter and longer suffixes of the same
                     // capture are still tried.
-                    if (hasArticle) continue;
+                    if (hasFunctionWord) continue;
                     counter[name] = counter.GetValueOrDefault(name) + 1;
                 }
             }
