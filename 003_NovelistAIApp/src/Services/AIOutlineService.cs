@@ -2466,7 +2466,7 @@ JSON格式：{{""score"": 0-100, ""passed"": true/false, ""issues"": [""问题1"
                 text = text.Replace("```json", "").Replace("```", "").Trim();
             }
             // 找第一个完整的 { ... } JSON对象（防止AI在JSON前/后输出解释文字）
-            var m = System.Text.RegularExpressions.Regex.Match(text, @"\{[\s\S]*\}");
+            var m = Regex.Match(text, @"\{[\s\S]*\}");
             if (m.Success) text = m.Value;
             // 修复常见 JSON 错误：尾随逗号、注释等
             text = FixJson(text);
@@ -2482,7 +2482,7 @@ JSON格式：{{""score"": 0-100, ""passed"": true/false, ""issues"": [""问题1"
         private static string FixJson(string json)
         {
             // 用字符级解析器，确保字符串值内部（含中文引号）不受影响
-            var sb = new System.Text.StringBuilder(json.Length);
+            var sb = new StringBuilder(json.Length);
             bool inString = false;
             bool escape = false;
 
