@@ -2365,9 +2365,9 @@ JSON格式：{{""score"": 0-100, ""passed"": true/false, ""issues"": [""问题1"
 
                     // 角色名引用（稍后映射到ID）
                     List<string>? names = null;
-                    if (pn.TryGetProperty("involvedCharacterNames", out var names_el))
+                    if (pn.TryGetProperty("involvedCharacterNames", out var namesEl))
                     {
-                        names = names_el.EnumerateArray().Select(n => n.GetString() ?? "").ToList();
+                        names = namesEl.EnumerateArray().Select(n => n.GetString() ?? "").ToList();
                     }
                     // Added for every node, null included, so charNameRefs stays index-aligned
                     // with nodes.
@@ -2377,9 +2377,9 @@ JSON格式：{{""score"": 0-100, ""passed"": true/false, ""issues"": [""问题1"
                 }
             }
 
-            if (root.TryGetProperty("foreshadowings", out var foreshadowings_arr))
+            if (root.TryGetProperty("foreshadowings", out var foreshadowingsEl))
             {
-                foreach (var f in foreshadowings_arr.EnumerateArray())
+                foreach (var f in foreshadowingsEl.EnumerateArray())
                 {
                     var fn = new Foreshadowing
                     {
