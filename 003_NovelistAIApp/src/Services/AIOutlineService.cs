@@ -2381,14 +2381,13 @@ JSON格式：{{""score"": 0-100, ""passed"": true/false, ""issues"": [""问题1"
             {
                 foreach (var f in foreshadowingsEl.EnumerateArray())
                 {
-                    var fn = new Foreshadowing
+                    foreshadowings.Add(new Foreshadowing
                     {
                         ProjectId = projectId,
                         Content = GetProp(f, "content", ""),
                         SetInChapter = GetIntProp(f, "setInChapter", 1),
                         ExpectedResolutionChapter = GetIntProp(f, "expectedResolutionChapter", null)
-                    };
-                    foreshadowings.Add(fn);
+                    });
                 }
             }
 
@@ -2469,8 +2468,7 @@ JSON格式：{{""score"": 0-100, ""passed"": true/false, ""issues"": [""问题1"
             var m = Regex.Match(text, @"\{[\s\S]*\}");
             if (m.Success) text = m.Value;
             // 修复常见 JSON 错误：尾随逗号、注释等
-            text = FixJson(text);
-            return text;
+            return FixJson(text);
         }
 
         /// <summary>
