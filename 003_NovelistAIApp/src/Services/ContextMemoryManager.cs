@@ -89,12 +89,12 @@ public class ContextMemoryManager : IContextMemoryManager
         {
             using var scope = _services.CreateScope();
             var chapterSvc = scope.ServiceProvider.GetRequiredService<IChapterService>();
-            var plotSvc2 = scope.ServiceProvider.GetRequiredService<IPlotService>();
+            var plotSvc = scope.ServiceProvider.GetRequiredService<IPlotService>();
             var allChapters = (await chapterSvc.GetProjectChaptersAsync(projectId))
                 .Where(c => c.Order < currentChapter).OrderBy(c => c.Order).ToList();
 
             // 转折章节：主线剧情节点首个章节，标注为"剧情拐点"让Agent知道这是什么时候发生的
-            var plotNodes = await plotSvc2.GetProjectPlotNodesAsync(projectId);
+            var plotNodes = await plotSvc.GetProjectPlotNodesAsync(projectId);
             // Holds the start chapters of main-plot nodes. A StartChapter of zero or less is
             // ignored, so such nodes never mark a chapter as a turning point.
             var mainPlotStarts = new HashSet<int>();
@@ -333,10 +333,10 @@ public class ContextMemoryManager : IContextMemoryManager
     {
         using var scope = _services.CreateScope();
         var plotSvc = scope.ServiceProvider.GetRequiredService<IPlotService>();
-        var fshs = await plotSvc.GetProjectForeshadowingsAsync(projectId);
+        var foreshadowings = await plotSvc.GetProjectForeshadowingsAsync(projectId);
         // Keeps only foreshadowing that is neither resolved nor abandoned, and passes on its
         // Content text alone.
-        return fshs.Where(f => !f.IsResolved && !f.IsAbandoned).Select(f => f.Content).ToList();
+        return foreshadowings.Where(f => !f.IsResolved && !f.IsAbandoned).Select(f => f.Content).ToList();
     }
 
     /// <summary>
