@@ -231,9 +231,9 @@ public class ContextMemoryManager : IContextMemoryManager
         if (characters.Count > 0)
         {
             sb.AppendLine("主要人物：");
-            // Only characters whose Role converts to an integer of 2 or less are listed. The same
+            // Only roles up to Antagonist in enum order are listed. The same
             // filter is used in GetCharacterStatesAsync.
-            foreach (var c in characters.Where(c => (int)c.Role <= 2))
+            foreach (var c in characters.Where(c => c.Role <= Core.Enums.CharacterRole.Antagonist))
             {
                 sb.AppendLine($"  - {c.Name}（{c.Identity}）：{c.Personality}");
             }
@@ -307,7 +307,7 @@ public class ContextMemoryManager : IContextMemoryManager
         var chars = await charSvc.GetProjectCharactersAsync(projectId);
 
         // Uses Motivation here, where the global section uses Personality for the same characters.
-        foreach (var c in chars.Where(c => (int)c.Role <= 2))
+        foreach (var c in chars.Where(c => c.Role <= Core.Enums.CharacterRole.Antagonist))
         {
             sb.AppendLine($"- {c.Name}：{c.Identity}，{c.Motivation}");
         }
