@@ -2365,9 +2365,9 @@ JSON格式：{{""score"": 0-100, ""passed"": true/false, ""issues"": [""问题1"
 
                     // 角色名引用（稍后映射到ID）
                     List<string>? names = null;
-                    if (pn.TryGetProperty("involvedCharacterNames", out var names_el))
+                    if (pn.TryGetProperty("involvedCharacterNames", out var namesEl))
                     {
-                        names = names_el.EnumerateArray().Select(n => n.GetString() ?? "").ToList();
+                        names = namesEl.EnumerateArray().Select(n => n.GetString() ?? "").ToList();
                     }
                     // Added for every node, null included, so charNameRefs stays index-aligned
                     // with nodes.
@@ -2377,18 +2377,17 @@ JSON格式：{{""score"": 0-100, ""passed"": true/false, ""issues"": [""问题1"
                 }
             }
 
-            if (root.TryGetProperty("foreshadowings", out var foreshadowings_arr))
+            if (root.TryGetProperty("foreshadowings", out var foreshadowingsEl))
             {
-                foreach (var f in foreshadowings_arr.EnumerateArray())
+                foreach (var f in foreshadowingsEl.EnumerateArray())
                 {
-                    var fn = new Foreshadowing
+                    foreshadowings.Add(new Foreshadowing
                     {
                         ProjectId = projectId,
                         Content = GetProp(f, "content", ""),
                         SetInChapter = GetIntProp(f, "setInChapter", 1),
                         ExpectedResolutionChapter = GetIntProp(f, "expectedResolutionChapter", null)
-                    };
-                    foreshadowings.Add(fn);
+                    });
                 }
             }
 
@@ -2466,11 +2465,10 @@ JSON格式：{{""score"": 0-100, ""passed"": true/false, ""issues"": [""问题1"
                 text = text.Replace("```json", "").Replace("```", "").Trim();
             }
             // 找第一个完整的 { ... } JSON对象（防止AI在JSON前/后输出解释文字）
-            var m = System.Text.RegularExpressions.Regex.Match(text, @"\{[\s\S]*\}");
+            var m = Regex.Match(text, @"\{[\s\S]*\}");
             if (m.Success) text = m.Value;
             // 修复常见 JSON 错误：尾随逗号、注释等
-            text = FixJson(text);
-            return text;
+            return FixJson(text);
         }
 
         /// <summary>
@@ -2482,7 +2480,7 @@ JSON格式：{{""score"": 0-100, ""passed"": true/false, ""issues"": [""问题1"
         private static string FixJson(string json)
         {
             // 用字符级解析器，确保字符串值内部（含中文引号）不受影响
-            var sb = new System.Text.StringBuilder(json.Length);
+            var sb = new StringBuilder(json.Length);
             bool inString = false;
             bool escape = false;
 
