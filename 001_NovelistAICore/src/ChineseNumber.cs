@@ -87,16 +87,14 @@ public static class ChineseNumber
 
         if (yi > 0)
         {
-            string s = ConvertSection(yi, false, true);
-            result.Append(s).Append('亿');
+            result.Append(ConvertSection(yi, false, true)).Append('亿');
             hasPrev = true;
             first = false;
         }
         if (wan > 0)
         {
             if (hasPrev && wan < 1000) result.Append('零');
-            string s = ConvertSection(wan, hasPrev && yi > 0, first);
-            result.Append(s).Append('万');
+            result.Append(ConvertSection(wan, hasPrev && yi > 0, first)).Append('万');
             hasPrev = true;
             first = false;
         }
@@ -107,8 +105,7 @@ public static class ChineseNumber
             // Example 10005: wan is 1 and ge is 5, so a 零 goes here, giving 一万零五.
             if (hasPrev && (value % 10_000) < 1000 && wan > 0 && ge < 1000)
                 result.Append('零');
-            string s = ConvertSection(ge, hasPrev, first);
-            result.Append(s);
+            result.Append(ConvertSection(ge, hasPrev, first));
         }
 
         return result.Length > 0 ? result.ToString() : "零";
