@@ -22,10 +22,10 @@ public static class ChineseNumber
         {
             if (section == 0) return string.Empty;
             var sb = new StringBuilder(8);
-            int p = section / 1000; section %= 1000;
-            int q = section / 100; section %= 100;
-            int r = section / 10;
-            int s = section % 10;
+            int thousands = section / 1000; section %= 1000;
+            int hundreds = section / 100; section %= 100;
+            int tens = section / 10;
+            int ones = section % 10;
 
             // Keeps a run of zero digits from producing more than one 零.
             bool addedZero = false;
@@ -34,9 +34,9 @@ public static class ChineseNumber
                 if (sb.Length > 0 && !addedZero) { sb.Append('零'); addedZero = true; }
             }
 
-            if (p > 0)
+            if (thousands > 0)
             {
-                sb.Append(Digits[p]).Append('千');
+                sb.Append(Digits[thousands]).Append('千');
                 leadingZero = false;
             }
             else if (!isTop || leadingZero)
@@ -44,32 +44,32 @@ public static class ChineseNumber
                 leadingZero = true;
             }
 
-            if (q > 0)
+            if (hundreds > 0)
             {
                 if (leadingZero && sb.Length > 0) sb.Append('零');
-                sb.Append(Digits[q]).Append('百');
+                sb.Append(Digits[hundreds]).Append('百');
                 leadingZero = false;
                 addedZero = false;
             }
-            else if (p > 0)
+            else if (thousands > 0)
             {
-                if (r > 0 || s > 0) leadingZero = true;
+                if (tens > 0 || ones > 0) leadingZero = true;
             }
 
-            if (r > 0)
+            if (tens > 0)
             {
-                if ((p > 0 && q == 0) || (p == 0 && q == 0 && leadingZero && sb.Length > 0))
+                if ((thousands > 0 && hundreds == 0) || (thousands == 0 && hundreds == 0 && leadingZero && sb.Length > 0))
                     AddZeroIfNeeded();
-                if (p == 0 && q == 0 && isTop && r == 1) sb.Append('十');
-                else sb.Append(Digits[r]).Append('十');
+                if (thousands == 0 && hundreds == 0 && isTop && tens == 1) sb.Append('十');
+                else sb.Append(Digits[tens]).Append('十');
                 leadingZero = false; addedZero = false;
             }
-            else if (p > 0 || q > 0)
+            else if (thousands > 0 || hundreds > 0)
             {
-                if (s > 0 && r == 0) AddZeroIfNeeded();
+                if (ones > 0 && tens == 0) AddZeroIfNeeded();
             }
 
-            if (s > 0) sb.Append(Digits[s]);
+            if (ones > 0) sb.Append(Digits[ones]);
             return sb.ToString();
         }
 
