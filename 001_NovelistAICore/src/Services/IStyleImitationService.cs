@@ -24,5 +24,5 @@ public interface IStyleImitationService
     /// <summary>
     /// 从 JSON 文件生成风格设置。
     /// </summary>
-    Task<NovelistAI.Core.Models.Style.StyleSettings> GenerateStyleFromFileAsync(string jsonPath);
+    Task<StyleSettings> GenerateStyleFromFileAsync(string jsonPath);
 }
