@@ -16,7 +16,7 @@ public interface IPlotService
     Task UpdatePlotNodeAsync(PlotNode node);
     Task DeletePlotNodeAsync(Guid id);
 
-    Task<Foreshadowing> CreateForeshadowingAsync(Foreshadowing f);
+    Task<Foreshadowing> CreateForeshadowingAsync(Foreshadowing foreshadowing);
     Task<List<Foreshadowing>> GetProjectForeshadowingsAsync(Guid projectId);
-    Task UpdateForeshadowingAsync(Foreshadowing f);
+    Task UpdateForeshadowingAsync(Foreshadowing foreshadowing);
 }
