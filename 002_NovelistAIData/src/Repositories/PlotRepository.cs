@@ -93,7 +93,7 @@ public class PlotRepository : IPlotService
 
     // --- Foreshadowing ---
 
-    public async Task<Foreshadowing> CreateForeshadowingAsync(Foreshadowing f)
+    public async Task<Foreshadowing> CreateForeshadowingAsync(Foreshadowing foreshadowing)
     {
         using var conn = new SqliteConnection(_connStr);
         await conn.OpenAsync();
@@ -103,8 +103,8 @@ public class PlotRepository : IPlotService
             INSERT INTO Foreshadowings (Id, ProjectId, Content, SetInChapter,
                 ExpectedResolutionChapter, ResolvedInChapter, IsResolved, IsAbandoned, CreatedAt)
             VALUES (@Id, @ProjectId, @Content, @SetInChapter,
-                @ExpectedResolutionChapter, @ResolvedInChapter, @IsResolved, @IsAbandoned, @CreatedAt)", f);
-        return f;
+                @ExpectedResolutionChapter, @ResolvedInChapter, @IsResolved, @IsAbandoned, @CreatedAt)", foreshadowing);
+        return foreshadowing;
     }
 
     public async Task<List<Foreshadowing>> GetProjectForeshadowingsAsync(Guid projectId)
@@ -116,7 +116,7 @@ public class PlotRepository : IPlotService
             "SELECT * FROM Foreshadowings WHERE ProjectId = @Id ORDER BY SetInChapter", new { Id = projectId })).ToList();
     }
 
-    public async Task UpdateForeshadowingAsync(Foreshadowing f)
+    public async Task UpdateForeshadowingAsync(Foreshadowing foreshadowing)
     {
         using var conn = new SqliteConnection(_connStr);
         await conn.OpenAsync();
@@ -126,6 +126,6 @@ public class PlotRepository : IPlotService
             UPDATE Foreshadowings SET Content=@Content, SetInChapter=@SetInChapter,
                 ExpectedResolutionChapter=@ExpectedResolutionChapter,
                 ResolvedInChapter=@ResolvedInChapter, IsResolved=@IsResolved,
-                IsAbandoned=@IsAbandoned WHERE Id=@Id", f);
+                IsAbandoned=@IsAbandoned WHERE Id=@Id", foreshadowing);
     }
 }
