@@ -172,7 +172,7 @@ public class AIConfigRepository : IAIConfigService
             var engineId = (string?)row.EngineId;
             routings.Add(new TaskRouting
             {
-                TaskType = (string)row.TaskType ?? "default",
+                TaskType = (string)row.TaskType ?? TaskTypes.Default,
                 EngineId = string.IsNullOrWhiteSpace(engineId) ? null : Guid.Parse(engineId),
             });
         }
