@@ -302,11 +302,11 @@ public class DatabaseInitializer
     public static string GetDefaultConnectionString()
     {
         var appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        var dbPath = Path.Combine(appData, "NovelistAI");
+        var dbFolder = Path.Combine(appData, "NovelistAI");
         // SQLite creates a missing file but not a missing directory, and CreateDirectory does
         // nothing when the folder already exists.
-        Directory.CreateDirectory(dbPath);
-        var dbFile = Path.Combine(dbPath, "novelistai.db");
+        Directory.CreateDirectory(dbFolder);
+        var dbFile = Path.Combine(dbFolder, "novelistai.db");
         return $"Data Source={dbFile}";
     }
 }
