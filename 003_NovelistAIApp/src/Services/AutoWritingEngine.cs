@@ -608,10 +608,10 @@ public class AutoWritingEngine : IAutoWritingEngine
         var segmentPatches = await ReviewChapterBySegmentsAsync(aiEngineMgr, project, chapterOrder, content, ct);
         if (segmentPatches.Count > 0)
         {
-            var (patchedContent2, appliedReport2) = ApplyAiTracePatches(content, segmentPatches);
-            if (!string.IsNullOrWhiteSpace(appliedReport2))
+            var (segmentPatchedContent, segmentAppliedReport) = ApplyAiTracePatches(content, segmentPatches);
+            if (!string.IsNullOrWhiteSpace(segmentAppliedReport))
             {
-                return new AiTraceReviewResult(patchedContent2, $"分段审查成功，" + appliedReport2, true);
+                return new AiTraceReviewResult(segmentPatchedContent, "分段审查成功，" + segmentAppliedReport, true);
             }
         }
         var localFallback = BuildLocalAiTraceReport(content, project.HumanizationLevel);
