@@ -1449,10 +1449,10 @@ public class AutoWritingEngine : IAutoWritingEngine
             }
 
             // 首行有自己正常的标题（N章+一定长度的非空标题）
-            var chosenTitle2 = BuildChapterTitle(chapterOrder, rawTitleTail);
+            var title = BuildChapterTitle(chapterOrder, rawTitleTail);
             var contentLines = allLines.Skip(1).ToList();
-            var contentText2 = contentLines.Count == 0 ? normalized : CleanParagraphs(string.Join("\n", contentLines));
-            return (chosenTitle2, string.IsNullOrWhiteSpace(contentText2) ? normalized : contentText2);
+            var contentText = contentLines.Count == 0 ? normalized : CleanParagraphs(string.Join("\n", contentLines));
+            return (title, string.IsNullOrWhiteSpace(contentText) ? normalized : contentText);
         }
         else if (firstLine.Length <= 40 && !firstLine.Contains('。') && !firstLine.Contains('！') &&
                  !firstLine.Contains('？') && !firstLine.Contains('，'))
