@@ -1587,12 +1587,12 @@ public class AutoWritingEngine : IAutoWritingEngine
         {
             var firstLine = split[0].Trim();
             // 匹配 "第N章/节/回" 开头（含编号）或无句末标点的短语形式
-            var isTitleRoutine = System.Text.RegularExpressions.Regex.IsMatch(firstLine,
+            var isTitleLine = System.Text.RegularExpressions.Regex.IsMatch(firstLine,
                 @"^\s*第\s*\d+\s*[章节回]", System.Text.RegularExpressions.RegexOptions.Singleline);
             var isShortPhrase = firstLine.Length <= 40 && !firstLine.Contains('。') && !firstLine.Contains('！') &&
                                 !firstLine.Contains('？') && !firstLine.Contains('，');
 
-            if (isTitleRoutine || isShortPhrase)
+            if (isTitleLine || isShortPhrase)
             {
                 text = text[(text.IndexOf(firstLine, StringComparison.Ordinal) + firstLine.Length)..].Trim();
             }
