@@ -847,7 +847,7 @@ public class AutoWritingEngine : IAutoWritingEngine
     {
         var sb = new System.Text.StringBuilder();
 
-        // 找到覆盖此章节的情节节点（Event或Scene）
+        // 找到覆盖此章节的情节节点（Chapter或Scene）
         var allNodes = await plotSvc.GetProjectPlotNodesAsync(projectId);
         var matchingNodes = allNodes
             .Where(n => (n.Type == PlotNodeType.Chapter || n.Type == PlotNodeType.Scene))
