@@ -328,7 +328,7 @@ public class AutoWritingEngine : IAutoWritingEngine
             _ => 1.0
         };
         var requestedDraftTokens = Math.Clamp(wordsPerChapter * 2, 1600, 8192);
-        var draftMaxTokens = writingEngine?.ReasoningEffort switch
+        var draftMinTokens = writingEngine?.ReasoningEffort switch
         {
             ReasoningEffort.Max => 16384,
             ReasoningEffort.High => 13000,
@@ -343,7 +343,7 @@ public class AutoWritingEngine : IAutoWritingEngine
             {
                 Model = string.Empty,
                 Temperature = styleSettings?.Narrative.Pacing == NarrativePacing.Fast ? 0.9 : 0.8,
-                MaxTokens = Math.Clamp((int)(requestedDraftTokens * writingTokenMultiplier), draftMaxTokens, 16384)
+                MaxTokens = Math.Clamp((int)(requestedDraftTokens * writingTokenMultiplier), draftMinTokens, 16384)
             }
         };
 
