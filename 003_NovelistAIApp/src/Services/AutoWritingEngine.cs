@@ -514,8 +514,8 @@ public class AutoWritingEngine : IAutoWritingEngine
         // 获取最后一章的序号用于构建上下文
         var chapterSvc = scope.ServiceProvider.GetRequiredService<IChapterService>();
         var chapters = await chapterSvc.GetProjectChaptersAsync(projectId);
-        var lastOrder = chapters.Count == 0 ? 1 : chapters.Max(c => c.Order) + 1;
-        var result = await CheckConsistencyAsync(projectId, lastOrder, chapterContent, CancellationToken.None);
+        var nextOrder = chapters.Count == 0 ? 1 : chapters.Max(c => c.Order) + 1;
+        var result = await CheckConsistencyAsync(projectId, nextOrder, chapterContent, CancellationToken.None);
         return result.consistent;
     }
 
