@@ -1414,7 +1414,7 @@ public class AutoWritingEngine : IAutoWritingEngine
         if (titleMatch.Success)
         {
             // 抽取原文标题行里的标题部分（去除"第N章"等前缀），规范化为 "第N章 标题"
-            var rawTitleTail = titleMatch.Groups["title"].Value?.Trim() ?? string.Empty;
+            var rawTitleTail = titleMatch.Groups["title"].Value.Trim();
             var trimmedTail = ChineseNumber.StripChapterPrefix(rawTitleTail, "章节回卷部");
 
             // 首行 AI 只写了「第N章」编号、标题名为空或过短，说明 AI 漏写了标题名，
