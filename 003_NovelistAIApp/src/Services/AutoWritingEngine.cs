@@ -328,7 +328,7 @@ public class AutoWritingEngine : IAutoWritingEngine
             _ => 1.0
         };
         var requestedDraftTokens = Math.Clamp(wordsPerChapter * 2, 1600, 8192);
-        var draftMaxTokens = writingEngine?.ReasoningEffort switch
+        var draftMinTokens = writingEngine?.ReasoningEffort switch
         {
             ReasoningEffort.Max => 16384,
             ReasoningEffort.High => 13000,
@@ -343,7 +343,7 @@ public class AutoWritingEngine : IAutoWritingEngine
             {
                 Model = string.Empty,
                 Temperature = styleSettings?.Narrative.Pacing == NarrativePacing.Fast ? 0.9 : 0.8,
-                MaxTokens = Math.Clamp((int)(requestedDraftTokens * writingTokenMultiplier), draftMaxTokens, 16384)
+                MaxTokens = Math.Clamp((int)(requestedDraftTokens * writingTokenMultiplier), draftMinTokens, 16384)
             }
         };
 
@@ -514,8 +514,8 @@ public class AutoWritingEngine : IAutoWritingEngine
         // 获取最后一章的序号用于构建上下文
         var chapterSvc = scope.ServiceProvider.GetRequiredService<IChapterService>();
         var chapters = await chapterSvc.GetProjectChaptersAsync(projectId);
-        var lastOrder = chapters.Count == 0 ? 1 : chapters.Max(c => c.Order) + 1;
-        var result = await CheckConsistencyAsync(projectId, lastOrder, chapterContent, CancellationToken.None);
+        var nextOrder = chapters.Count == 0 ? 1 : chapters.Max(c => c.Order) + 1;
+        var result = await CheckConsistencyAsync(projectId, nextOrder, chapterContent, CancellationToken.None);
         return result.consistent;
     }
 
@@ -608,10 +608,10 @@ public class AutoWritingEngine : IAutoWritingEngine
         var segmentPatches = await ReviewChapterBySegmentsAsync(aiEngineMgr, project, chapterOrder, content, ct);
         if (segmentPatches.Count > 0)
         {
-            var (patchedContent2, appliedReport2) = ApplyAiTracePatches(content, segmentPatches);
-            if (!string.IsNullOrWhiteSpace(appliedReport2))
+            var (segmentPatchedContent, segmentAppliedReport) = ApplyAiTracePatches(content, segmentPatches);
+            if (!string.IsNullOrWhiteSpace(segmentAppliedReport))
             {
-                return new AiTraceReviewResult(patchedContent2, $"分段审查成功，" + appliedReport2, true);
+                return new AiTraceReviewResult(segmentPatchedContent, "分段审查成功，" + segmentAppliedReport, true);
             }
         }
         var localFallback = BuildLocalAiTraceReport(content, project.HumanizationLevel);
@@ -847,7 +847,7 @@ public class AutoWritingEngine : IAutoWritingEngine
     {
         var sb = new System.Text.StringBuilder();
 
-        // 找到覆盖此章节的情节节点（Event或Scene）
+        // 找到覆盖此章节的情节节点（Chapter或Scene）
         var allNodes = await plotSvc.GetProjectPlotNodesAsync(projectId);
         var matchingNodes = allNodes
             .Where(n => (n.Type == PlotNodeType.Chapter || n.Type == PlotNodeType.Scene))
@@ -1414,7 +1414,7 @@ public class AutoWritingEngine : IAutoWritingEngine
         if (titleMatch.Success)
         {
             // 抽取原文标题行里的标题部分（去除"第N章"等前缀），规范化为 "第N章 标题"
-            var rawTitleTail = titleMatch.Groups["title"].Value?.Trim() ?? string.Empty;
+            var rawTitleTail = titleMatch.Groups["title"].Value.Trim();
             var trimmedTail = ChineseNumber.StripChapterPrefix(rawTitleTail, "章节回卷部");
 
             // 首行 AI 只写了「第N章」编号、标题名为空或过短，说明 AI 漏写了标题名，
@@ -1449,10 +1449,10 @@ public class AutoWritingEngine : IAutoWritingEngine
             }
 
             // 首行有自己正常的标题（N章+一定长度的非空标题）
-            var chosenTitle2 = BuildChapterTitle(chapterOrder, rawTitleTail);
+            var title = BuildChapterTitle(chapterOrder, rawTitleTail);
             var contentLines = allLines.Skip(1).ToList();
-            var contentText2 = contentLines.Count == 0 ? normalized : CleanParagraphs(string.Join("\n", contentLines));
-            return (chosenTitle2, string.IsNullOrWhiteSpace(contentText2) ? normalized : contentText2);
+            var contentText = contentLines.Count == 0 ? normalized : CleanParagraphs(string.Join("\n", contentLines));
+            return (title, string.IsNullOrWhiteSpace(contentText) ? normalized : contentText);
         }
         else if (firstLine.Length <= 40 && !firstLine.Contains('。') && !firstLine.Contains('！') &&
                  !firstLine.Contains('？') && !firstLine.Contains('，'))
@@ -1587,12 +1587,12 @@ public class AutoWritingEngine : IAutoWritingEngine
         {
             var firstLine = split[0].Trim();
             // 匹配 "第N章/节/回" 开头（含编号）或无句末标点的短语形式
-            var isTitleRoutine = System.Text.RegularExpressions.Regex.IsMatch(firstLine,
+            var isTitleLine = System.Text.RegularExpressions.Regex.IsMatch(firstLine,
                 @"^\s*第\s*\d+\s*[章节回]", System.Text.RegularExpressions.RegexOptions.Singleline);
             var isShortPhrase = firstLine.Length <= 40 && !firstLine.Contains('。') && !firstLine.Contains('！') &&
                                 !firstLine.Contains('？') && !firstLine.Contains('，');
 
-            if (isTitleRoutine || isShortPhrase)
+            if (isTitleLine || isShortPhrase)
             {
                 text = text[(text.IndexOf(firstLine, StringComparison.Ordinal) + firstLine.Length)..].Trim();
             }
