@@ -25,8 +25,8 @@ public class OpenAIEngine : IAIEngine
     /// name and reasoning effort. BuildPayload falls back to these values when the request leaves
     /// its own unset.
     /// </summary>
-    private readonly NovelistAI.Core.Models.AI.AIEngineConfig _config;
-    private readonly Microsoft.Extensions.Logging.ILogger<OpenAIEngine> _logger;
+    private readonly AIEngineConfig _config;
+    private readonly ILogger<OpenAIEngine> _logger;
 
     public Guid Id => _config.Id;
     public string Name => _config.Name;
@@ -34,7 +34,7 @@ public class OpenAIEngine : IAIEngine
     public AIEngineConfig CurrentConfig => _config;
 
     public OpenAIEngine(HttpClient httpClient, AIEngineConfig config,
-        Microsoft.Extensions.Logging.ILogger<OpenAIEngine> logger)
+        ILogger<OpenAIEngine> logger)
     {
         _config = config;
         _logger = logger;
@@ -920,7 +920,7 @@ public class OpenAIEngine : IAIEngine
 
             // SSE 帧合并缓冲区：超长 JSON 可能被切成多段 data 行下发，逐行 JSON.Parse 会因不完整而失败。
             // 累积片段直到 JSON 括号配平后再解析
-            var sseBuffer = new System.Text.StringBuilder();
+            var sseBuffer = new StringBuilder();
             var sseBufferOpen = false;
 
             while (await reader.ReadLineAsync(ct) is { } rawLine)
