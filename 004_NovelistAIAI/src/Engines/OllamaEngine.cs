@@ -14,6 +14,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
+using NovelistAI.Core.Enums;
 using NovelistAI.Core.Models.AI;
 using NovelistAI.Core.Services;
 
@@ -27,7 +28,7 @@ public class OllamaEngine : IAIEngine
 
     public Guid Id => _config.Id;
     public string Name => _config.Name;
-    public Core.Enums.AIEngineType Type => _config.Type;
+    public AIEngineType Type => _config.Type;
     public AIEngineConfig CurrentConfig => _config;
 
     public OllamaEngine(HttpClient httpClient, AIEngineConfig config, ILogger<OllamaEngine> logger)

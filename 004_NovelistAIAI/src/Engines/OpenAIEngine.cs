@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
+using NovelistAI.Core.Enums;
 using NovelistAI.Core.Models.AI;
 using NovelistAI.Core.Services;
 
@@ -30,7 +31,7 @@ public class OpenAIEngine : IAIEngine
 
     public Guid Id => _config.Id;
     public string Name => _config.Name;
-    public Core.Enums.AIEngineType Type => _config.Type;
+    public AIEngineType Type => _config.Type;
     public AIEngineConfig CurrentConfig => _config;
 
     public OpenAIEngine(HttpClient httpClient, AIEngineConfig config,

@@ -14,6 +14,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
+using NovelistAI.Core.Enums;
 using NovelistAI.Core.Models.AI;
 using NovelistAI.Core.Services;
 using NovelistAI.AI.Engines;
@@ -54,7 +55,7 @@ public class AIEngineManager
         IAIEngine engine;
         // Ollama is chosen only when both the type and the provider string match (provider
         // compared case-insensitively); every other combination gets an OpenAIEngine.
-        if (config.Type == Core.Enums.AIEngineType.Local &&
+        if (config.Type == AIEngineType.Local &&
             config.Provider.Equals("ollama", StringComparison.OrdinalIgnoreCase))
         {
             engine = new OllamaEngine(client, config, _loggerFactory.CreateLogger<OllamaEngine>());
