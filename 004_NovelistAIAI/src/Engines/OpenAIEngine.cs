@@ -342,9 +342,9 @@ public class OpenAIEngine : IAIEngine
 
                         if (hasPayload)
                         {
-                            if (payloadElement.TryGetProperty("content", out var cnt))
+                            if (payloadElement.TryGetProperty("content", out var content))
                             {
-                                var text = ExtractContentValue(cnt);
+                                var text = ExtractContentValue(content);
                                 if (!string.IsNullOrEmpty(text))
                                 {
                                     // Once any chunk has non-empty content, receivedText stays
@@ -422,7 +422,7 @@ public class OpenAIEngine : IAIEngine
             var responseBody = await response.Content.ReadAsStringAsync();
             using var doc = JsonDocument.Parse(responseBody);
             // Any non-empty choices array counts as success; the content itself is not checked.
-            if (doc.RootElement.TryGetProperty("choices", out var chs) && chs.ValueKind == JsonValueKind.Array && chs.GetArrayLength() > 0)
+            if (doc.RootElement.TryGetProperty("choices", out var choices) && choices.ValueKind == JsonValueKind.Array && choices.GetArrayLength() > 0)
                 return true;
             throw new InvalidDataException("API响应格式不正确：" + GetResponseSummary(responseBody));
         }
@@ -856,14 +856,14 @@ public class OpenAIEngine : IAIEngine
         {
             var json = JsonSerializer.Serialize(payload);
             using var content = new StringContent(json, Encoding.UTF8, "application/json");
-            using var request2 = new HttpRequestMessage(HttpMethod.Post, ChatUrl) { Content = content };
+            using var httpRequest = new HttpRequestMessage(HttpMethod.Post, ChatUrl) { Content = content };
             // The previous failed response is disposed before it is replaced, so only the latest
             // one stays open.
             response?.Dispose();
 
             // ResponseHeadersRead returns once headers arrive, so chunks can be read and yielded
             // while the body is still coming.
-            response = await _httpClient.SendAsync(request2, HttpCompletionOption.ResponseHeadersRead, ct);
+            response = await _httpClient.SendAsync(httpRequest, HttpCompletionOption.ResponseHeadersRead, ct);
             if (response.IsSuccessStatusCode) break;
 
             var errBody = await response.Content.ReadAsStringAsync(ct);
