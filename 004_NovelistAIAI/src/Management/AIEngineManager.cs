@@ -125,18 +125,18 @@ public class AIEngineManager
             return;
 
         // This overwrites any disabled entries for these six task types.
-        _routing["writing"] = engineId;
-        _routing["character_design"] = engineId;
-        _routing["plot_structure"] = engineId;
-        _routing["editing"] = engineId;
-        _routing["analysis"] = engineId;
-        _routing["default"] = engineId;
+        _routing[TaskTypes.Writing] = engineId;
+        _routing[TaskTypes.CharacterDesign] = engineId;
+        _routing[TaskTypes.PlotStructure] = engineId;
+        _routing[TaskTypes.Editing] = engineId;
+        _routing[TaskTypes.Analysis] = engineId;
+        _routing[TaskTypes.Default] = engineId;
     }
 
     public Guid? GetActiveEngineId()
     {
         // A disabled "writing" route returns Guid.Empty here, not the fallback.
-        if (_routing.TryGetValue("writing", out var activeId))
+        if (_routing.TryGetValue(TaskTypes.Writing, out var activeId))
         {
             return activeId;
         }
