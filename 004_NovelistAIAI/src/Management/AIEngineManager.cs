@@ -47,7 +47,6 @@ public class AIEngineManager
 
     public IAIEngine RegisterEngine(AIEngineConfig config)
     {
-        var logger = _loggerFactory.CreateLogger<OpenAIEngine>();
         // The client name is keyed by config id, so each engine can have its own named client
         // setup.
         var client = _httpClientFactory.CreateClient($"engine_{config.Id}");
@@ -62,7 +61,7 @@ public class AIEngineManager
         }
         else
         {
-            engine = new OpenAIEngine(client, config, logger);
+            engine = new OpenAIEngine(client, config, _loggerFactory.CreateLogger<OpenAIEngine>());
         }
         // Registering an existing id replaces the previous instance, and routes to that id then
         // reach the new one.
