@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
 using NovelistAI.Core.Enums;
 using NovelistAI.Core.Models.AI;
@@ -1057,64 +1058,64 @@ public class OpenAIEngine : IAIEngine
     /// </summary>
     private class OpenAIPayload
     {
-        [System.Text.Json.Serialization.JsonPropertyName("model")]
+        [JsonPropertyName("model")]
         public string Model { get; set; } = string.Empty;
 
-        [System.Text.Json.Serialization.JsonPropertyName("messages")]
+        [JsonPropertyName("messages")]
         public List<OpenAIMessage> Messages { get; set; } = new();
 
-        [System.Text.Json.Serialization.JsonPropertyName("max_tokens")]
+        [JsonPropertyName("max_tokens")]
         public int MaxTokens { get; set; } = 4096;
 
-        [System.Text.Json.Serialization.JsonPropertyName("temperature")]
-        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        [JsonPropertyName("temperature")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public double? Temperature { get; set; } = 0.8;
 
-        [System.Text.Json.Serialization.JsonPropertyName("top_p")]
-        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        [JsonPropertyName("top_p")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public double? TopP { get; set; } = 1.0;
 
-        [System.Text.Json.Serialization.JsonPropertyName("frequency_penalty")]
-        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        [JsonPropertyName("frequency_penalty")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public double? FrequencyPenalty { get; set; } = 0.0;
 
-        [System.Text.Json.Serialization.JsonPropertyName("presence_penalty")]
-        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        [JsonPropertyName("presence_penalty")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public double? PresencePenalty { get; set; } = 0.0;
 
-        [System.Text.Json.Serialization.JsonPropertyName("stream")]
+        [JsonPropertyName("stream")]
         public bool Stream { get; set; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("enable_thinking")]
-        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        [JsonPropertyName("enable_thinking")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public bool? EnableThinking { get; set; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("reasoning_effort")]
-        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        [JsonPropertyName("reasoning_effort")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public string? ReasoningEffort { get; set; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("thinking")]
-        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        [JsonPropertyName("thinking")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public ThinkingPayload? Thinking { get; set; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("include_reasoning")]
-        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        [JsonPropertyName("include_reasoning")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public bool? IncludeReasoning { get; set; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("max_reasoning_tokens")]
-        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        [JsonPropertyName("max_reasoning_tokens")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public int? MaxReasoningTokens { get; set; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("stream_options")]
-        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        [JsonPropertyName("stream_options")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public StreamOptionsPayload? StreamOptions { get; set; }
 
         // 本次请求实际命中的思考开关规则（用于日志诊断，NOT被序列化发送给厂商）
-        [System.Text.Json.Serialization.JsonIgnore]
+        [JsonIgnore]
         public string? DiagnosticReasoningHit { get; set; }
 
         // 本次请求实际发送的推理控制字段（用于日志诊断，NOT被序列化发送给厂商）
-        [System.Text.Json.Serialization.JsonIgnore]
+        [JsonIgnore]
         public string? DiagnosticReasoningControls { get; set; }
     }
 
@@ -1123,7 +1124,7 @@ public class OpenAIEngine : IAIEngine
     /// </summary>
     private class ThinkingPayload
     {
-        [System.Text.Json.Serialization.JsonPropertyName("type")]
+        [JsonPropertyName("type")]
         public string Type { get; set; } = "disabled";
     }
 
@@ -1132,7 +1133,7 @@ public class OpenAIEngine : IAIEngine
     /// </summary>
     private class StreamOptionsPayload
     {
-        [System.Text.Json.Serialization.JsonPropertyName("include_usage")]
+        [JsonPropertyName("include_usage")]
         public bool IncludeUsage { get; set; }
     }
 
@@ -1141,10 +1142,10 @@ public class OpenAIEngine : IAIEngine
     /// </summary>
     private class OpenAIMessage
     {
-        [System.Text.Json.Serialization.JsonPropertyName("role")]
+        [JsonPropertyName("role")]
         public string Role { get; set; } = "user";
 
-        [System.Text.Json.Serialization.JsonPropertyName("content")]
+        [JsonPropertyName("content")]
         public string Content { get; set; } = string.Empty;
     }
 
