@@ -3,7 +3,9 @@ using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
+using NovelistAI.Core.Enums;
 using NovelistAI.Core.Models.AI;
 using NovelistAI.Core.Services;
 
@@ -25,16 +27,16 @@ public class OpenAIEngine : IAIEngine
     /// name and reasoning effort. BuildPayload falls back to these values when the request leaves
     /// its own unset.
     /// </summary>
-    private readonly NovelistAI.Core.Models.AI.AIEngineConfig _config;
-    private readonly Microsoft.Extensions.Logging.ILogger<OpenAIEngine> _logger;
+    private readonly AIEngineConfig _config;
+    private readonly ILogger<OpenAIEngine> _logger;
 
     public Guid Id => _config.Id;
     public string Name => _config.Name;
-    public Core.Enums.AIEngineType Type => _config.Type;
+    public AIEngineType Type => _config.Type;
     public AIEngineConfig CurrentConfig => _config;
 
     public OpenAIEngine(HttpClient httpClient, AIEngineConfig config,
-        Microsoft.Extensions.Logging.ILogger<OpenAIEngine> logger)
+        ILogger<OpenAIEngine> logger)
     {
         _config = config;
         _logger = logger;
@@ -341,9 +343,9 @@ public class OpenAIEngine : IAIEngine
 
                         if (hasPayload)
                         {
-                            if (payloadElement.TryGetProperty("content", out var cnt))
+                            if (payloadElement.TryGetProperty("content", out var content))
                             {
-                                var text = ExtractContentValue(cnt);
+                                var text = ExtractContentValue(content);
                                 if (!string.IsNullOrEmpty(text))
                                 {
                                     // Once any chunk has non-empty content, receivedText stays
@@ -421,7 +423,7 @@ public class OpenAIEngine : IAIEngine
             var responseBody = await response.Content.ReadAsStringAsync();
             using var doc = JsonDocument.Parse(responseBody);
             // Any non-empty choices array counts as success; the content itself is not checked.
-            if (doc.RootElement.TryGetProperty("choices", out var chs) && chs.ValueKind == JsonValueKind.Array && chs.GetArrayLength() > 0)
+            if (doc.RootElement.TryGetProperty("choices", out var choices) && choices.ValueKind == JsonValueKind.Array && choices.GetArrayLength() > 0)
                 return true;
             throw new InvalidDataException("API响应格式不正确：" + GetResponseSummary(responseBody));
         }
@@ -855,14 +857,14 @@ public class OpenAIEngine : IAIEngine
         {
             var json = JsonSerializer.Serialize(payload);
             using var content = new StringContent(json, Encoding.UTF8, "application/json");
-            using var request2 = new HttpRequestMessage(HttpMethod.Post, ChatUrl) { Content = content };
+            using var httpRequest = new HttpRequestMessage(HttpMethod.Post, ChatUrl) { Content = content };
             // The previous failed response is disposed before it is replaced, so only the latest
             // one stays open.
             response?.Dispose();
 
             // ResponseHeadersRead returns once headers arrive, so chunks can be read and yielded
             // while the body is still coming.
-            response = await _httpClient.SendAsync(request2, HttpCompletionOption.ResponseHeadersRead, ct);
+            response = await _httpClient.SendAsync(httpRequest, HttpCompletionOption.ResponseHeadersRead, ct);
             if (response.IsSuccessStatusCode) break;
 
             var errBody = await response.Content.ReadAsStringAsync(ct);
@@ -920,7 +922,7 @@ public class OpenAIEngine : IAIEngine
 
             // SSE 帧合并缓冲区：超长 JSON 可能被切成多段 data 行下发，逐行 JSON.Parse 会因不完整而失败。
             // 累积片段直到 JSON 括号配平后再解析
-            var sseBuffer = new System.Text.StringBuilder();
+            var sseBuffer = new StringBuilder();
             var sseBufferOpen = false;
 
             while (await reader.ReadLineAsync(ct) is { } rawLine)
@@ -1056,64 +1058,64 @@ public class OpenAIEngine : IAIEngine
     /// </summary>
     private class OpenAIPayload
     {
-        [System.Text.Json.Serialization.JsonPropertyName("model")]
+        [JsonPropertyName("model")]
         public string Model { get; set; } = string.Empty;
 
-        [System.Text.Json.Serialization.JsonPropertyName("messages")]
+        [JsonPropertyName("messages")]
         public List<OpenAIMessage> Messages { get; set; } = new();
 
-        [System.Text.Json.Serialization.JsonPropertyName("max_tokens")]
+        [JsonPropertyName("max_tokens")]
         public int MaxTokens { get; set; } = 4096;
 
-        [System.Text.Json.Serialization.JsonPropertyName("temperature")]
-        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        [JsonPropertyName("temperature")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public double? Temperature { get; set; } = 0.8;
 
-        [System.Text.Json.Serialization.JsonPropertyName("top_p")]
-        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        [JsonPropertyName("top_p")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public double? TopP { get; set; } = 1.0;
 
-        [System.Text.Json.Serialization.JsonPropertyName("frequency_penalty")]
-        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        [JsonPropertyName("frequency_penalty")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public double? FrequencyPenalty { get; set; } = 0.0;
 
-        [System.Text.Json.Serialization.JsonPropertyName("presence_penalty")]
-        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        [JsonPropertyName("presence_penalty")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public double? PresencePenalty { get; set; } = 0.0;
 
-        [System.Text.Json.Serialization.JsonPropertyName("stream")]
+        [JsonPropertyName("stream")]
         public bool Stream { get; set; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("enable_thinking")]
-        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        [JsonPropertyName("enable_thinking")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public bool? EnableThinking { get; set; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("reasoning_effort")]
-        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        [JsonPropertyName("reasoning_effort")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public string? ReasoningEffort { get; set; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("thinking")]
-        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        [JsonPropertyName("thinking")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public ThinkingPayload? Thinking { get; set; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("include_reasoning")]
-        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        [JsonPropertyName("include_reasoning")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public bool? IncludeReasoning { get; set; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("max_reasoning_tokens")]
-        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        [JsonPropertyName("max_reasoning_tokens")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public int? MaxReasoningTokens { get; set; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("stream_options")]
-        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        [JsonPropertyName("stream_options")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public StreamOptionsPayload? StreamOptions { get; set; }
 
         // 本次请求实际命中的思考开关规则（用于日志诊断，NOT被序列化发送给厂商）
-        [System.Text.Json.Serialization.JsonIgnore]
+        [JsonIgnore]
         public string? DiagnosticReasoningHit { get; set; }
 
         // 本次请求实际发送的推理控制字段（用于日志诊断，NOT被序列化发送给厂商）
-        [System.Text.Json.Serialization.JsonIgnore]
+        [JsonIgnore]
         public string? DiagnosticReasoningControls { get; set; }
     }
 
@@ -1122,7 +1124,7 @@ public class OpenAIEngine : IAIEngine
     /// </summary>
     private class ThinkingPayload
     {
-        [System.Text.Json.Serialization.JsonPropertyName("type")]
+        [JsonPropertyName("type")]
         public string Type { get; set; } = "disabled";
     }
 
@@ -1131,7 +1133,7 @@ public class OpenAIEngine : IAIEngine
     /// </summary>
     private class StreamOptionsPayload
     {
-        [System.Text.Json.Serialization.JsonPropertyName("include_usage")]
+        [JsonPropertyName("include_usage")]
         public bool IncludeUsage { get; set; }
     }
 
@@ -1140,10 +1142,10 @@ public class OpenAIEngine : IAIEngine
     /// </summary>
     private class OpenAIMessage
     {
-        [System.Text.Json.Serialization.JsonPropertyName("role")]
+        [JsonPropertyName("role")]
         public string Role { get; set; } = "user";
 
-        [System.Text.Json.Serialization.JsonPropertyName("content")]
+        [JsonPropertyName("content")]
         public string Content { get; set; } = string.Empty;
     }
 

@@ -14,6 +14,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
+using NovelistAI.Core.Enums;
 using NovelistAI.Core.Models.AI;
 using NovelistAI.Core.Services;
 using NovelistAI.AI.Engines;
@@ -46,7 +47,6 @@ public class AIEngineManager
 
     public IAIEngine RegisterEngine(AIEngineConfig config)
     {
-        var logger = _loggerFactory.CreateLogger<OpenAIEngine>();
         // The client name is keyed by config id, so each engine can have its own named client
         // setup.
         var client = _httpClientFactory.CreateClient($"engine_{config.Id}");
@@ -54,14 +54,14 @@ public class AIEngineManager
         IAIEngine engine;
         // Ollama is chosen only when both the type and the provider string match (provider
         // compared case-insensitively); every other combination gets an OpenAIEngine.
-        if (config.Type == Core.Enums.AIEngineType.Local &&
+        if (config.Type == AIEngineType.Local &&
             config.Provider.Equals("ollama", StringComparison.OrdinalIgnoreCase))
         {
             engine = new OllamaEngine(client, config, _loggerFactory.CreateLogger<OllamaEngine>());
         }
         else
         {
-            engine = new OpenAIEngine(client, config, logger);
+            engine = new OpenAIEngine(client, config, _loggerFactory.CreateLogger<OpenAIEngine>());
         }
         // Registering an existing id replaces the previous instance, and routes to that id then
         // reach the new one.
@@ -124,18 +124,18 @@ public class AIEngineManager
             return;
 
         // This overwrites any disabled entries for these six task types.
-        _routing["writing"] = engineId;
-        _routing["character_design"] = engineId;
-        _routing["plot_structure"] = engineId;
-        _routing["editing"] = engineId;
-        _routing["analysis"] = engineId;
-        _routing["default"] = engineId;
+        _routing[TaskTypes.Writing] = engineId;
+        _routing[TaskTypes.CharacterDesign] = engineId;
+        _routing[TaskTypes.PlotStructure] = engineId;
+        _routing[TaskTypes.Editing] = engineId;
+        _routing[TaskTypes.Analysis] = engineId;
+        _routing[TaskTypes.Default] = engineId;
     }
 
     public Guid? GetActiveEngineId()
     {
         // A disabled "writing" route returns Guid.Empty here, not the fallback.
-        if (_routing.TryGetValue("writing", out var activeId))
+        if (_routing.TryGetValue(TaskTypes.Writing, out var activeId))
         {
             return activeId;
         }
