@@ -77,15 +77,15 @@ public partial class CharacterGraphControl : UserControl
         DependencyProperty.Register(nameof(SelectedCharacterId), typeof(Guid?),
             typeof(CharacterGraphControl), new PropertyMetadata(null, OnSelectedChanged));
 
-    public System.Collections.ObjectModel.ObservableCollection<Character>? Characters
+    public ObservableCollection<Character>? Characters
     {
-        get => (System.Collections.ObjectModel.ObservableCollection<Character>?)GetValue(CharactersProperty);
+        get => (ObservableCollection<Character>?)GetValue(CharactersProperty);
         set => SetValue(CharactersProperty, value);
     }
 
-    public System.Collections.ObjectModel.ObservableCollection<CharacterRelation>? Relations
+    public ObservableCollection<CharacterRelation>? Relations
     {
-        get => (System.Collections.ObjectModel.ObservableCollection<CharacterRelation>?)GetValue(RelationsProperty);
+        get => (ObservableCollection<CharacterRelation>?)GetValue(RelationsProperty);
         set => SetValue(RelationsProperty, value);
     }
 
@@ -354,7 +354,7 @@ public partial class CharacterGraphControl : UserControl
                     continue;
 
                 var isSelected = SelectedCharacterId == character.Id;
-                var nodeBrush = new SolidColorBrush(ColorConverter(character.Color));
+                var nodeBrush = new SolidColorBrush(ParseHexColor(character.Color));
                 // This value is used as the ellipse's width and height; every value, including the
                 // +8 for selection, is even, so the halves used for centring below are exact.
                 var nodeRadius = character.Role switch
@@ -717,25 +717,25 @@ public partial class CharacterGraphControl : UserControl
     /// Parses "#RRGGBB"; an alpha channel is not read. A null, short or non-hex string lands in the
     /// catch and gets the fixed fallback colour, as does any string without a leading "#".
     /// </summary>
-    private static System.Windows.Media.Color ColorConverter(string hex)
+    private static Color ParseHexColor(string hex)
     {
         try
         {
             if (hex.StartsWith("#"))
-                return System.Windows.Media.Color.FromRgb(
+                return Color.FromRgb(
                     Convert.ToByte(hex.Substring(1, 2), 16),
                     Convert.ToByte(hex.Substring(3, 2), 16),
                     Convert.ToByte(hex.Substring(5, 2), 16));
         }
         catch { }
-        return System.Windows.Media.Color.FromRgb(99, 102, 241);
+        return Color.FromRgb(99, 102, 241);
     }
 
     /// <summary>
     /// Returns a new brush on each call; Mentor and Master share a colour, and any other type gets
     /// the grey default.
     /// </summary>
-    private static System.Windows.Media.Brush GetRelationshipBrush(RelationshipType type) => type switch
+    private static Brush GetRelationshipBrush(RelationshipType type) => type switch
     {
         RelationshipType.Family => new SolidColorBrush(Color.FromRgb(255, 107, 107)),
         RelationshipType.Love => new SolidColorBrush(Color.FromRgb(255, 77, 157)),
