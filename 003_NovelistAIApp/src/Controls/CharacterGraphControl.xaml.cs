@@ -132,10 +132,10 @@ public partial class CharacterGraphControl : UserControl
     private void OnMouseWheel(object sender, MouseWheelEventArgs e)
     {
         var position = e.GetPosition(this);
-        var delta = e.Delta > 0 ? ZoomFactor : 1 / ZoomFactor;
+        var zoomStep = e.Delta > 0 ? ZoomFactor : 1 / ZoomFactor;
 
         // Positive Delta zooms in; the result is clamped to MinScale..MaxScale.
-        var newScale = Math.Clamp(ScaleTransform.ScaleX * delta, MinScale, MaxScale);
+        var newScale = Math.Clamp(ScaleTransform.ScaleX * zoomStep, MinScale, MaxScale);
 
         // 以鼠标位置为中心缩放
         var offsetX = (position.X - TranslateTransform.X) / ScaleTransform.ScaleX;
@@ -357,7 +357,7 @@ public partial class CharacterGraphControl : UserControl
                 var nodeBrush = new SolidColorBrush(ParseHexColor(character.Color));
                 // This value is used as the ellipse's width and height; every value, including the
                 // +8 for selection, is even, so the halves used for centring below are exact.
-                var nodeRadius = character.Role switch
+                var nodeSize = character.Role switch
                 {
                     CharacterRole.Protagonist => 40,
                     CharacterRole.Deuteragonist => 32,
@@ -368,7 +368,7 @@ public partial class CharacterGraphControl : UserControl
 
                 // Example: a selected protagonist becomes 48 wide, and its glow ring 72 wide,
                 // drawn from pos.X − 36.
-                if (isSelected) nodeRadius += 8; // 选中放大
+                if (isSelected) nodeSize += 8; // 选中放大
 
                 // 选中节点的发光环
                 if (isSelected)
@@ -376,16 +376,16 @@ public partial class CharacterGraphControl : UserControl
                     // The glow ring is added before the node so the node draws on top of it.
                     var glow = new Ellipse
                     {
-                        Width = nodeRadius + 24,
-                        Height = nodeRadius + 24,
+                        Width = nodeSize + 24,
+                        Height = nodeSize + 24,
                         Fill = new SolidColorBrush(Color.FromArgb(60, nodeBrush.Color.R, nodeBrush.Color.G, nodeBrush.Color.B)),
                         Stroke = nodeBrush,
                         StrokeThickness = 2,
                         StrokeDashArray = new DoubleCollection { 4, 2 },
                         IsHitTestVisible = false
                     };
-                    Canvas.SetLeft(glow, pos.X - (nodeRadius + 24) / 2);
-                    Canvas.SetTop(glow, pos.Y - (nodeRadius + 24) / 2);
+                    Canvas.SetLeft(glow, pos.X - (nodeSize + 24) / 2);
+                    Canvas.SetTop(glow, pos.Y - (nodeSize + 24) / 2);
                     GraphCanvas.Children.Add(glow);
                 }
                 else
@@ -398,13 +398,13 @@ public partial class CharacterGraphControl : UserControl
                         // halo 12 pixels wider than the node instead of the glow ring.
                         var halo = new Ellipse
                         {
-                            Width = nodeRadius + 12,
-                            Height = nodeRadius + 12,
+                            Width = nodeSize + 12,
+                            Height = nodeSize + 12,
                             Fill = new SolidColorBrush(Color.FromArgb(40, nodeBrush.Color.R, nodeBrush.Color.G, nodeBrush.Color.B)),
                             IsHitTestVisible = false
                         };
-                        Canvas.SetLeft(halo, pos.X - (nodeRadius + 12) / 2);
-                        Canvas.SetTop(halo, pos.Y - (nodeRadius + 12) / 2);
+                        Canvas.SetLeft(halo, pos.X - (nodeSize + 12) / 2);
+                        Canvas.SetTop(halo, pos.Y - (nodeSize + 12) / 2);
                         GraphCanvas.Children.Add(halo);
                     }
                 }
@@ -412,8 +412,8 @@ public partial class CharacterGraphControl : UserControl
                 // 节点
                 var ellipse = new Ellipse
                 {
-                    Width = nodeRadius,
-                    Height = nodeRadius,
+                    Width = nodeSize,
+                    Height = nodeSize,
                     Fill = nodeBrush,
                     Stroke = isSelected ? nodeBrush : FindResource("SurfaceBrush") as Brush,
                     StrokeThickness = isSelected ? 3 : 2,
@@ -422,8 +422,8 @@ public partial class CharacterGraphControl : UserControl
                 };
                 // Canvas.Left and Top set the corner, so half the width is subtracted to centre
                 // the node on its stored position.
-                Canvas.SetLeft(ellipse, pos.X - nodeRadius / 2);
-                Canvas.SetTop(ellipse, pos.Y - nodeRadius / 2);
+                Canvas.SetLeft(ellipse, pos.X - nodeSize / 2);
+                Canvas.SetTop(ellipse, pos.Y - nodeSize / 2);
 
                 // 捕获当前角色ID用于拖拽
                 var nodeId = character.Id;
@@ -469,7 +469,7 @@ public partial class CharacterGraphControl : UserControl
                 // The label is centred by an estimate of about eight pixels per character and
                 // placed 4 pixels below the node's lower edge.
                 Canvas.SetLeft(nameBg, pos.X - character.Name.Length * 4);
-                Canvas.SetTop(nameBg, pos.Y + nodeRadius / 2 + 4);
+                Canvas.SetTop(nameBg, pos.Y + nodeSize / 2 + 4);
                 nameBg.MouseLeftButtonDown += (_, e) =>
                 {
                     _isDraggingNode = true;
