@@ -23,7 +23,7 @@ public partial class PlotTimelineControl : UserControl
     public static readonly DependencyProperty PlotNodesProperty =
         DependencyProperty.Register(
             nameof(PlotNodes),
-            typeof(ObservableCollection<NovelistAI.Core.Models.Plot.PlotNode>),
+            typeof(ObservableCollection<PlotNode>),
             typeof(PlotTimelineControl),
             new PropertyMetadata(null, OnDataChanged));
 
@@ -34,9 +34,9 @@ public partial class PlotTimelineControl : UserControl
     private const double LeftPadding = 100;   // 左侧标题区宽度
     private const double TopPadding = 40;     // 顶部章节轴高度
 
-    public ObservableCollection<NovelistAI.Core.Models.Plot.PlotNode>? PlotNodes
+    public ObservableCollection<PlotNode>? PlotNodes
     {
-        get => (ObservableCollection<NovelistAI.Core.Models.Plot.PlotNode>?)GetValue(PlotNodesProperty);
+        get => (ObservableCollection<PlotNode>?)GetValue(PlotNodesProperty);
         set => SetValue(PlotNodesProperty, value);
     }
 
@@ -140,7 +140,6 @@ public partial class PlotTimelineControl : UserControl
             // The span counts both end chapters, with at least two chapter widths. Chapters 3-7
             // give 200 pixels, and a single chapter 3-3 widens from 40 to 80.
             double width = Math.Max(ChapterWidth * 2, (node.EndChapter - node.StartChapter + 1) * ChapterWidth);
-            double height = NodeHeight;
 
             var brush = GetTypeBrush(node.Type);
 
@@ -149,13 +148,13 @@ public partial class PlotTimelineControl : UserControl
             var border = new Border
             {
                 Width = width,
-                Height = height,
+                Height = NodeHeight,
                 Background = brush,
                 BorderBrush = new SolidColorBrush(Color.FromRgb(0x3D, 0x3D, 0x55)),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(4),
                 Opacity = node.IsResolved ? 0.5 : 1.0,
-                ToolTip = $"{node.Title}\n类型: {GetTypeLabel(node.Type)}\n章节: {node.StartChapter}-{node.EndChapter}\n{(string.IsNullOrEmpty(node.Summary) ? "" : node.Summary)}"
+                ToolTip = $"{node.Title}\n类型: {GetTypeLabel(node.Type)}\n章节: {node.StartChapter}-{node.EndChapter}\n{node.Summary}"
             };
 
             var stack = new StackPanel { Margin = new Thickness(6, 4, 6, 4) };
