@@ -37,7 +37,7 @@ public partial class NewProjectDialog : Window
     /// In edit mode this holds the passed-in project from the start, so it is non-null even after
     /// Cancel. In create mode it stays null until Create succeeds.
     /// </summary>
-    public NovelistAI.Core.Models.NovelProject? Result { get; private set; }
+    public NovelProject? Result { get; private set; }
     /// <summary>
     /// Filled only by the reference-file browse button. The dialog never reads the file; it only
     /// returns the chosen path.
@@ -52,7 +52,7 @@ public partial class NewProjectDialog : Window
 
     public NewProjectDialog() : this(null) { }
 
-    public NewProjectDialog(NovelistAI.Core.Models.NovelProject? existingProject)
+    public NewProjectDialog(NovelProject? existingProject)
     {
         InitializeComponent();
         // Resolved from the application's service provider. GetRequiredService throws if
@@ -309,13 +309,13 @@ public partial class NewProjectDialog : Window
             Result.WordsPerChapter = int.TryParse(WordsPerChapterBox.Text, out var pc) ? pc : 2500;
             // Imitation and continuation take the selected preset's id when the preset source is
             // chosen and keep the stored id under the other sources; all other modes set it to null.
-            Result.StylePresetId = requiresReferenceMode && (ImitationSourceBox.SelectedValue as ImitationSource?) == ImitationSource.ExistingPreset && PresetBox.SelectedItem is StyleSettings sp ? sp.Id : requiresReferenceMode ? Result.StylePresetId : null;
+            Result.StylePresetId = requiresReferenceMode && (ImitationSourceBox.SelectedValue as ImitationSource?) == ImitationSource.ExistingPreset && PresetBox.SelectedItem is StyleSettings preset ? preset.Id : requiresReferenceMode ? Result.StylePresetId : null;
             Result.HumanizationLevel = GetHumanizationSelection();
         }
         else
         {
             // 新建模式：创建全新项目
-            Result = new NovelistAI.Core.Models.NovelProject
+            Result = new NovelProject
             {
                 Title = TitleBox.Text.Trim(),
                 Author = AuthorBox.Text.Trim(),
@@ -327,8 +327,8 @@ public partial class NewProjectDialog : Window
                 TargetWordCount = int.TryParse(TargetWordsBox.Text, out var w) ? w : 50000,
                 TargetChapterCount = int.TryParse(TargetChaptersBox.Text, out var c) ? c : 30,
                 WordsPerChapter = int.TryParse(WordsPerChapterBox.Text, out var pc) ? pc : 2500,
-                Status = NovelistAI.Core.Enums.ProjectStatus.Planning,
-                StylePresetId = requiresReferenceMode && (ImitationSourceBox.SelectedValue as ImitationSource?) == ImitationSource.ExistingPreset && PresetBox.SelectedItem is StyleSettings sx ? sx.Id : null,
+                Status = ProjectStatus.Planning,
+                StylePresetId = requiresReferenceMode && (ImitationSourceBox.SelectedValue as ImitationSource?) == ImitationSource.ExistingPreset && PresetBox.SelectedItem is StyleSettings preset ? preset.Id : null,
                 HumanizationLevel = GetHumanizationSelection()
             };
         }
