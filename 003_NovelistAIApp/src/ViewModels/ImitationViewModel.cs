@@ -124,8 +124,7 @@ public partial class ImitationViewModel : ObservableObject
         try
         {
             // The style Id and Prompt are read once, when the call starts.
-            var result = await _imitationService.ImitateAsync(SelectedStyle.Id, Prompt);
-            Output = result;
+            Output = await _imitationService.ImitateAsync(SelectedStyle.Id, Prompt);
         }
         catch (Exception ex)
         {
