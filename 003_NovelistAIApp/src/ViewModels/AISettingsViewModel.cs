@@ -200,7 +200,7 @@ namespace NovelistAI.App.ViewModels
 
                 // 优先使用保存的路由，其次 ActiveEngine，最后第一个列表项。
                 // A saved route to an engine no longer in Engines counts as no record.
-                if (savedMap.TryGetValue(def.TaskType, out var saveId) && (!saveId.HasValue || Engines.Any(e => e.Id == saveId)))
+                if (savedMap.TryGetValue(def.TaskType, out var savedId) && (!savedId.HasValue || Engines.Any(e => e.Id == savedId)))
                 {
                     // Trace: a saved "editing" record with a null EngineId stays null and shows
                     // the placeholder; a saved "writing" record with null falls back to
@@ -208,7 +208,7 @@ namespace NovelistAI.App.ViewModels
                     // only the first engine when no engine is active.
                     // Saved routes are handed on to the manager too, unless the engine is not
                     // registered yet.
-                    if (saveId.HasValue) { item.SelectedEngineId = saveId; if (_engineManager.GetEngine(saveId.Value) != null) _engineManager.SetRouting(def.TaskType, saveId.Value); }
+                    if (savedId.HasValue) { item.SelectedEngineId = savedId; if (_engineManager.GetEngine(savedId.Value) != null) _engineManager.SetRouting(def.TaskType, savedId.Value); }
                     else if (def.CanDisable) { item.SelectedEngineId = null; _engineManager.DisableRouting(def.TaskType); } // 子任务空记录：保持【不启用】
                     else if (ActiveEngineId.HasValue) { item.SelectedEngineId = ActiveEngineId; } // 核心任务空记录回落到 ActiveEngine
                 }
