@@ -683,7 +683,7 @@ public class OpenAIEngine : IAIEngine
             !ContainsNoThinkingDirective(request.UserPrompt))
             return;
 
-        // 统一走官方 thinking 开关 + 厂商补底（不再按厂商分支覆盖）
+        // 统一走官方 thinking 开关 + 厂商补底（不按厂商分支覆盖）
         payload.Thinking = new ThinkingPayload { Type = "disabled" };
         payload.EnableThinking = false;
         payload.IncludeReasoning = false;
